@@ -1,0 +1,27 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+using System.Windows.Forms;
+
+namespace NorriZo
+{
+	// Token: 0x020000C3 RID: 195
+	[Serializable()]
+	[global::Microsoft.VisualBasic.CompilerServices.StandardModule()]
+	internal sealed class Win32Functions
+	{
+		// Token: 0x0600035F RID: 863
+		[DllImport("kernel32.dll", CharSet = CharSet.Auto, EntryPoint = "CreateHardLink", SetLastError = true)]
+		public static extern bool CreateHardLink(string lpFileName, string lpExistingFileName, IntPtr lpSecurityAttributes);
+
+		// Token: 0x06000360 RID: 864
+		[DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "CopyFile", SetLastError = true)]
+		public static extern bool CopyFile(string lpExistingFileName, string lpNewFileName, bool bFailIfExists);
+
+		// Token: 0x06000361 RID: 865
+		[DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "GetFileAttributes", SetLastError = true)]
+		public static extern int GetFileAttributes(string lpFileName);
+	}
+}

@@ -1,0 +1,78 @@
+namespace WWPassWrapper.My.Resources
+{
+    using System;
+    using System.Diagnostics;
+    using System.Drawing;
+    using System.Reflection;
+
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "15.0.0.0")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::Microsoft.VisualBasic.HideModuleNameAttribute()]
+    internal sealed class Resources
+    {
+        private static global::System.Resources.ResourceManager resourceMan;
+        private static global::System.Globalization.CultureInfo resourceCulture;
+
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static System.Resources.ResourceManager ResourceManager
+        {
+            get
+            {
+                if (System.Object.ReferenceEquals(resourceMan, null))
+                {
+                    System.Resources.ResourceManager temp = new System.Resources.ResourceManager("WWPassWrapper.Resources", typeof(Resources).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static System.Globalization.CultureInfo Culture
+        {
+            get
+            {
+                return resourceCulture;
+            }
+            set
+            {
+                resourceCulture = value;
+            }
+        }
+        internal static System.Drawing.Bitmap _240t
+        {
+            get
+            {
+                object obj = ResourceManager.GetObject("_240t", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap codeb
+        {
+            get
+            {
+                object obj = ResourceManager.GetObject("codeb", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap Screenshot_20240810_152544_WWPass_Key
+        {
+            get
+            {
+                object obj = ResourceManager.GetObject("Screenshot_20240810_152544_WWPass Key", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap wwp
+        {
+            get
+            {
+                object obj = ResourceManager.GetObject("wwp", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace WebSSOLib
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    internal class LicenseServerClasses
+    {
+    }
+}
