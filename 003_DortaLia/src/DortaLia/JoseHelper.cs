@@ -13,7 +13,6 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
-using JsonNet.PrivateSettersContractResolvers;
 
 namespace DortaLia
 {

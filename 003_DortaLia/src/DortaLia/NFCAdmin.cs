@@ -124,7 +124,7 @@ namespace DortaLia
             }
             try
             {
-                TokenPath = provider.CodeBDataFolder;
+                TokenPath = PlainHelper.MiteTiaDataFolder;
                 if (TokenPath is null)
                     TokenPath = "";
                 if (!string.Equals(TokenPath, "", StringComparison.Ordinal))

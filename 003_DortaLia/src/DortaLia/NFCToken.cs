@@ -12,9 +12,10 @@ using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.VisualBasic.CompilerServices;
-using DortaLia.My;
 using DortaLia.My.Resources;
 using stickcredentials;
+using NorriZo;
+using MiroFensario;
 
 namespace DortaLia
 {
@@ -883,9 +884,9 @@ namespace DortaLia
         private string[] ReaderSerial = new string[] { };
 
         [AccessedThroughProperty("mifare")]
-        private CodeB_Mifare _mifare;
+        private MiteTia_Mifare _mifare;
 
-        private CodeB_Mifare mifare
+        private MiteTia_Mifare mifare
         {
             get
             {
@@ -895,9 +896,9 @@ namespace DortaLia
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
-                CodeB_Mifare.CardWasInsertedEventHandler value_1 = mifare_CardWasInserted;
-                CodeB_Mifare.CardWasRemovedEventHandler value_2 = mifare_CardWasRemoved;
-                CodeB_Mifare.NewSerialNumberEventHandler value_3 = mifare_NewSerialNumber;
+                MiteTia_Mifare.CardWasInsertedEventHandler value_1 = mifare_CardWasInserted;
+                MiteTia_Mifare.CardWasRemovedEventHandler value_2 = mifare_CardWasRemoved;
+                MiteTia_Mifare.NewSerialNumberEventHandler value_3 = mifare_NewSerialNumber;
                 var value_4 = _mifare;
                 if (!ReferenceEquals(value_4, null))
                 {
@@ -917,7 +918,7 @@ namespace DortaLia
             }
         }
 
-        private CodeB_Mifare[] ConnectedReaders = new CodeB_Mifare[] { };
+        private MiteTia_Mifare[] ConnectedReaders = new MiteTia_Mifare[] { };
         private bool FormLoading = false;
         private string LastUsedReader = "";
         private Dictionary<string, StickUser> CredentialList = new Dictionary<string, StickUser>();
@@ -932,7 +933,7 @@ namespace DortaLia
             {
                 if (SerialNumber != null && Operators.CompareString(SerialNumber, "", false) != 0)
                 {
-                    string TokenFolder = provider.CodeBDataFolder;
+                    string TokenFolder = PlainHelper.MiteTiaDataFolder;
                     if (TokenFolder == null)
                         TokenFolder = "";
                     if (Operators.CompareString(TokenFolder, "", false) != 0 && !TokenFolder.EndsWith(@"\"))
@@ -1275,7 +1276,7 @@ namespace DortaLia
         {
             try
             {
-                string TokenFolder = provider.CodeBDataFolder;
+                string TokenFolder = PlainHelper.MiteTiaDataFolder;
                 if (Operators.CompareString(TokenFolder, "", false) != 0)
                 {
                     if (!TokenFolder.EndsWith(@"\"))

@@ -23,7 +23,7 @@ namespace DortaLia
 			{
 				if (SerialNumber != null && Operators.CompareString(SerialNumber, "", false) != 0)
 				{
-					string text = provider.CodeBDataFolder;
+					string text = PlainHelper.MiteTiaDataFolder;
 					text = ((text == null) ? "" : text);
 					// A datafolder containing a backslash is taken as a full directory and
 					// replaces the provider folder. Any other value, including the empty default,

@@ -13,7 +13,6 @@ using Microsoft.VisualBasic.CompilerServices;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using JsonNet.PrivateSettersContractResolvers;
 
 using System.Security.Cryptography.Xml;
 using System.Xml.Serialization;

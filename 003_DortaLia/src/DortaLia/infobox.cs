@@ -278,7 +278,7 @@ namespace DortaLia
                                 // provider's shared data folder. The trailing backslash is added
                                 // because file names are later appended by plain concatenation.
                                 if (RemoteTokenFolder.Contains("\\") == false)
-                                    RemoteTokenFolder = provider.RemoteCodeBDataFolder;
+                                    RemoteTokenFolder = PlainHelper.RemoteMiteTiaDataFolder;
                                 if (RemoteTokenFolder is not null && RemoteTokenFolder.Contains("\\") == true)
                                 {
                                     if (RemoteTokenFolder.EndsWith("\\") == false)
@@ -540,7 +540,7 @@ namespace DortaLia
                         if (RemoteTokenFolder is null)
                             RemoteTokenFolder = "";
                         if (RemoteTokenFolder.Contains("\\") == false)
-                            RemoteTokenFolder = provider.RemoteCodeBDataFolder;
+                            RemoteTokenFolder = PlainHelper.RemoteMiteTiaDataFolder;
                         if (RemoteTokenFolder is not null && RemoteTokenFolder.Contains("\\") == true)
                         {
                             if (RemoteTokenFolder.EndsWith("\\") == false)
@@ -1130,7 +1130,7 @@ namespace DortaLia
                                                         if (RemoteTokenFolder is null)
                                                             RemoteTokenFolder = "";
                                                         if (RemoteTokenFolder.Contains("\\") == false)
-                                                            RemoteTokenFolder = provider.RemoteCodeBDataFolder;
+                                                            RemoteTokenFolder = PlainHelper.RemoteMiteTiaDataFolder;
                                                         try
                                                         {
                                                             if (RemoteTokenFolder.Contains("\\") == true)
@@ -1139,7 +1139,7 @@ namespace DortaLia
                                                                 // the local data folder before lookup, so a
                                                                 // credential cached on another machine can be found.
                                                                 // A sync failure still lets the local file be tried.
-                                                                string LocalFolder = provider.CodeBDataFolder;
+                                                                string LocalFolder = PlainHelper.MiteTiaDataFolder;
                                                                 if (LocalFolder.Contains("\\") == true)
                                                                 {
                                                                     if (RemoteTokenFolder.EndsWith("\\") == false)

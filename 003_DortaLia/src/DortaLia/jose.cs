@@ -14,7 +14,6 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
-using JsonNet.PrivateSettersContractResolvers;
 
 using Org.BouncyCastle.Asn1.X509;
 using System.Runtime.InteropServices;

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Web;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using ProfileGenerator;
 using System.Runtime.Caching;
 using System.Security.Cryptography;
 

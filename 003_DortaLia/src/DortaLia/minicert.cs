@@ -7,6 +7,7 @@ using Microsoft.VisualBasic.CompilerServices;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Runtime.ExceptionServices;
+using NorriZo;
 
 namespace DortaLia
 {

@@ -4,7 +4,6 @@ using System.Web;
 
 using MQTTnetServer;
 using Microsoft.VisualBasic.CompilerServices;
-using PelveVik;
 using Newtonsoft.Json;
 
 namespace DortaLia
@@ -189,7 +188,7 @@ namespace DortaLia
                                     MessageString = tmpQRString;
                                 }
                             }
-                            ret = qr.GeneratePicture(MessageString, null, 20);
+                            ret = MiroFensario.qr.GeneratePicture(MessageString, null, 20);
                         }
                         catch (Exception myException)
                         {

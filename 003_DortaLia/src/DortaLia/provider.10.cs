@@ -12,6 +12,7 @@ using System.ServiceProcess;
 using System.Runtime.Serialization;
 using System.Runtime.ExceptionServices;
 using System.Security;
+using SerialNumberEventArgs = MiroFensario.SerialNumberEventArgs;
 
 namespace DortaLia {
 

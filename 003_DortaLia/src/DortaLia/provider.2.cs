@@ -6,10 +6,11 @@ using System.Security;
 using Microsoft.VisualBasic.CompilerServices;
 using static DortaLia.PlainHelper;
 using static DortaLia.NativeHelperMethods;
+using NorriZo;
 
 namespace DortaLia
 {
-	internal partial class provider : _provider, iprovider, ISerializable
+	internal partial class provider : provider._provider, iprovider, ISerializable
 	{
 		#region GPO Checks
 

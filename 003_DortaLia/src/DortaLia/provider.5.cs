@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
+using static DortaLia.PlainHelper;
 
 namespace DortaLia
 {
@@ -30,17 +31,17 @@ namespace DortaLia
 					bool matched = false;
 					// GUID strings are compared case-insensitively because Guid.ToString gives
 					// lower case while stored GUIDs may be upper case.
-					if (!matched && clsid.ToLower().Trim() == RetrieveGUIDToUse(iprovider.CredentialProviderTypes.StandardCredentialsProvider).ToLower().Trim())
+					if (!matched && clsid.ToLower().Trim() == GetRegSTR(iprovider.CredentialProviderTypes.StandardCredentialsProvider).ToLower().Trim())
 					{
 						result = true;
 						matched = true;
 					}
-					if (!matched && clsid.ToLower().Trim() == RetrieveGUIDToUse(iprovider.CredentialProviderTypes.StandardCredentialsProviderFilter).ToLower().Trim())
+					if (!matched && clsid.ToLower().Trim() == GetRegSTR(iprovider.CredentialProviderTypes.StandardCredentialsProviderFilter).ToLower().Trim())
 					{
 						result = true;
 						matched = true;
 					}
-					if (!matched && clsid.ToLower().Trim() == RetrieveGUIDToUse(iprovider.CredentialProviderTypes.ExperimentalCredentialsProvider).ToLower().Trim())
+					if (!matched && clsid.ToLower().Trim() == GetRegSTR(iprovider.CredentialProviderTypes.ExperimentalCredentialsProvider).ToLower().Trim())
 					{
 						result = true;
 						matched = true;
@@ -568,7 +569,7 @@ namespace DortaLia
 
 				try
 				{
-					string directory = MiteTiaKerberosFolder;
+					string directory = CodeBKerberosFolder;
 
 					string file_store = "";
 
@@ -608,7 +609,7 @@ namespace DortaLia
 			}
 		}
 
-		public string MiteTiaKerberosFolder
+		public string CodeBKerberosFolder
 		{
 			get
 			{

@@ -12,7 +12,8 @@ using System.Security.Principal;
 using System.Threading;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
-using NFC.Shared;
+using static DortaLia.PlainHelper;
+using cleaner = MiroFensario.cleaner;
 
 namespace DortaLia
 {
@@ -345,7 +346,7 @@ namespace DortaLia
 
                 // Both certificates are fetched only when the process has admin rights. Without
                 // them the method does nothing.
-                if (HasAdminRights())
+                if (AdminCheck.IsRunAsAdmin())
                 {
                     var certname = "MiteTia_TOTP";
                     byte[] EncCertibyte = null;

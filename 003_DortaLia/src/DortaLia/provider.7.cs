@@ -8,6 +8,7 @@ using NorriZo;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using IO = System.IO;
+using static DortaLia.PlainHelper;
 
 namespace DortaLia
 {

@@ -1,5 +1,4 @@
 using NorriZo;
-using PelveVik;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -13,6 +12,9 @@ using System.Security;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
+using static DortaLia.PlainHelper;
+using cleaner = MiroFensario.cleaner;
+using MiteTia_totp = MiroFensario.MiteTia_totp;
 
 namespace DortaLia
 {

@@ -1,12 +1,4 @@
-using SelravioCommon;
-using DortaLia.My;
-using SelravioSCP;
-using MiteTiaCardCommon;
-using MiteTiaHelperCommon;
-using CodeBLDAP;
 using NorriZo;
-using PelveVik;
-using CodeBWF;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using MiFare.Classic;
@@ -26,6 +18,9 @@ using System.Runtime.Serialization;
 using System.Security;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using static DortaLia.PlainHelper;
+using MiteTia_totp = MiroFensario.MiteTia_totp;
+using SerialNumberEventArgs = MiroFensario.SerialNumberEventArgs;
 
 namespace DortaLia
 {
@@ -743,7 +738,7 @@ namespace DortaLia
             {
                 string text = "";
                 bool flag = false;
-                string miteTiaDataFolder = MiroFensario.MiteTiaHelper.MiteTiaDataFolder;
+                string miteTiaDataFolder = PlainHelper.MiteTiaDataFolder;
                 try
                 {
                     text = MiteTia_totp.GetOTPFOlder();

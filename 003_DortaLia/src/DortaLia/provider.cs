@@ -14,6 +14,7 @@ using System.ServiceProcess;
 using System.Threading;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
+using MiroFensario;
 
 namespace DortaLia
 {

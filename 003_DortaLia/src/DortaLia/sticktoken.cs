@@ -12,6 +12,7 @@ using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using stickcredentials;
 using translatorlibrary;
+using NorriZo;
 
 namespace DortaLia
 {

@@ -8,7 +8,6 @@ using MQTTnet.Client;
 using MQTTnet.Diagnostics;
 using MQTTnet.Exceptions;
 using MQTTnet.Extensions.ManagedClient;
-using MQTTnetClient;
 using Newtonsoft.Json;
 using Serilog;
 

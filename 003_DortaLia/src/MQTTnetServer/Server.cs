@@ -29,6 +29,7 @@ using MQTTnet.Formatter.V3;
 using MQTTnet.Packets;
 
 using Newtonsoft.Json;
+using DortaLia;
 
 
 namespace MQTTnetServer

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.VisualBasic;
+using DortaLia;
 
 namespace MQTTnetServer
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using WebSSOLib;
 
 namespace MiroFensario
 {
@@ -62,7 +63,7 @@ namespace MiroFensario
             IReadOnlyList<string> readerNames = null;
             try
             {
-                readerNames = ScardCache.ReaderCache;
+                readerNames = ScardCache.get_ReaderCache(10);
                 try
                 {
                     if (readerNames == null)
@@ -71,9 +72,9 @@ namespace MiroFensario
                         try
                         {
                             if (readerNames != null)
-                                ScardCache.ReaderCache = readerNames;
+                                ScardCache.set_ReaderCache(10, readerNames);
                             else
-                                ScardCache.ReaderCache = new List<string>();
+                                ScardCache.set_ReaderCache(10, new List<string>());
                         }
                         catch { }
                     }

@@ -3,6 +3,8 @@ using System.IO;
 using System.Reflection;
 using Microsoft.VisualBasic.CompilerServices;
 using System.Web;
+using DortaLia;
+using NorriZo;
 
 namespace MiroFensario
 {
@@ -60,7 +62,7 @@ namespace MiroFensario
             try
             {
                 // Nothing is written, not even to the console, unless debugging is on.
-                if (MiteTiaHelper.IsDebugging)
+                if (PlainHelper.IsDebugging)
                 {
                     if (string.IsNullOrWhiteSpace(caller))
                     {

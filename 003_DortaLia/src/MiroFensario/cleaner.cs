@@ -2,6 +2,7 @@ using Microsoft.VisualBasic.CompilerServices;
 using System;
 using System.Runtime.CompilerServices;
 using System.Web;
+using DortaLia;
 
 namespace MiroFensario
 {

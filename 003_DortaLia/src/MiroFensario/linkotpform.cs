@@ -13,6 +13,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using translatorlibrary;
+using DortaLia;
+using NorriZo;
 
 namespace MiroFensario
 {

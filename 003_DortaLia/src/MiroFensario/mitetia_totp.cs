@@ -9,6 +9,8 @@ using System.IO;
 using static MiroFensario.qr;
 using System.Drawing;
 using Microsoft.VisualBasic;
+using DortaLia;
+using NorriZo;
 
 namespace MiroFensario
 {
@@ -21,7 +23,7 @@ namespace MiroFensario
             string ret = "";
             try
             {
-                string ad = MiteTiaHelper.MiteTiaDataFolder;
+                string ad = PlainHelper.MiteTiaDataFolder;
                 if(ad != null)
                 {
                     if(ad.Trim() != "")
@@ -62,7 +64,7 @@ namespace MiroFensario
             string ret = "";
             try
             {
-                string ad = MiteTiaHelper.MiteTiaDataFolder;
+                string ad = PlainHelper.MiteTiaDataFolder;
                 if (ad != null)
                 {
                     if (ad.Trim() != "")
@@ -103,7 +105,7 @@ namespace MiroFensario
             string ret = "";
             try
             {
-                string ad = MiteTiaHelper.MiteTiaDataFolder;
+                string ad = PlainHelper.MiteTiaDataFolder;
                 if (ad != null)
                 {
                     if (ad.Trim() != "")
@@ -344,7 +346,7 @@ namespace MiroFensario
             }
             try
             {
-                string CodeBappPath = MiteTiaHelper.MiteTiaDataFolder;
+                string CodeBappPath = PlainHelper.MiteTiaDataFolder;
                 if (CodeBappPath != null)
                 {
                     if (CodeBappPath.Trim() != "")
@@ -444,7 +446,7 @@ namespace MiroFensario
             { }
             try
             {
-                string CodeBappPath = MiteTiaHelper.MiteTiaDataFolder;
+                string CodeBappPath = PlainHelper.MiteTiaDataFolder;
                 if (CodeBappPath != null)
                 {
                     if (CodeBappPath.Trim() != "")
@@ -525,7 +527,7 @@ namespace MiroFensario
             { }
             try
             {
-                string CodeBappPath = MiteTiaHelper.MiteTiaDataFolder;
+                string CodeBappPath = PlainHelper.MiteTiaDataFolder;
                 if (CodeBappPath != null)
                 {
                     if (CodeBappPath.Trim() != "")

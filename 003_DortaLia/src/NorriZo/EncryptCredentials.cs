@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using translatorlibrary;
+using DortaLia;
 
 namespace NorriZo
 {

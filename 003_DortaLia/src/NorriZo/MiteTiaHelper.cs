@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Web;
 using Microsoft.VisualBasic.CompilerServices;
+using static DortaLia.PlainHelper;
 
 namespace NorriZo
 {

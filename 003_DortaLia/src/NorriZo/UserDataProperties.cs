@@ -4,6 +4,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Forms;
 using Microsoft.VisualBasic.CompilerServices;
+using DortaLia;
 
 namespace NorriZo
 {

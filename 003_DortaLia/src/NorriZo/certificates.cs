@@ -10,6 +10,7 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Text;
+using DortaLia;
 namespace NorriZo
 {
     [Serializable()]
@@ -878,7 +879,7 @@ namespace NorriZo
             {
                 Domain = "";
             }
-            CredFolder = MiteTiaHelper.MiteTiaDataFolder;
+            CredFolder = PlainHelper.MiteTiaDataFolder;
             if ((Operators.CompareString(Username.ToLower().Trim(), "", false) != 0))
             {
                 UserPass = Domain.ToLower().Trim() + "\\" + Username.ToLower().Trim();
@@ -1448,7 +1449,7 @@ namespace NorriZo
             }
             MiteTiaHelper.WriteLog("Entering findUserbyCard");
 
-            CredFolder = MiteTiaHelper.MiteTiaDataFolder;
+            CredFolder = PlainHelper.MiteTiaDataFolder;
             if ((Operators.CompareString(CredFolder, "", false) != 0 && !CredFolder.EndsWith("\\")))
             {
                 CredFolder += "\\";

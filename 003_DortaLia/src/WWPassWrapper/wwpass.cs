@@ -8,6 +8,7 @@ using System.Drawing;
 using System.IO;
 using System.Security.Permissions;
 using System.Runtime;
+using static DortaLia.PlainHelper;
 
 namespace WWPassWrapper
 {
@@ -106,9 +107,9 @@ namespace WWPassWrapper
             // When useEmbeddedPNG is set, the logo resource is passed to the picture generator
             // along with the code. 20 is passed unchanged in both branches.
             if (useEmbeddedPNG)
-                _Bitmap = qr.GeneratePicture(URI, My.Resources.Resources.wwp, 20);
+                _Bitmap = MiroFensario.qr.GeneratePicture(URI, My.Resources.Resources.wwp, 20);
             else
-                _Bitmap = qr.GeneratePicture(URI, null, 20);
+                _Bitmap = MiroFensario.qr.GeneratePicture(URI, null, 20);
             return _Bitmap;
         }
 

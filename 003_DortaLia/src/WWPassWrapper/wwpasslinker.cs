@@ -6,6 +6,8 @@ using Microsoft.VisualBasic.CompilerServices;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.IO;
+using DortaLia;
+using NorriZo;
 
 namespace WWPassWrapper
 {

@@ -36,6 +36,7 @@ using System.Runtime.InteropServices;
 using System.Security.Policy;
 
 using System.Security;
+using DortaLia;
 
 
 

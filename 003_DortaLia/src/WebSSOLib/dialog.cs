@@ -7,6 +7,7 @@ using System.Web;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
+using DortaLia;
 
 namespace WebSSOLib
 {

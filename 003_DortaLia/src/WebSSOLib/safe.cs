@@ -15,6 +15,7 @@ using Microsoft.VisualBasic.FileIO;
 using Newtonsoft.Json;
 using OtpNet;
 using VB = Microsoft.VisualBasic;
+using MiroFensario;
 
 namespace WebSSOLib
 {
@@ -177,7 +178,7 @@ namespace WebSSOLib
 
             try
             {
-                ReaderCache.Instance.SetList(new List<string>());
+                SCCache.SetReaderCache(new List<string>());
             }
             catch (Exception ex3)
             {
@@ -268,7 +269,7 @@ namespace WebSSOLib
             int output = 0;
             try
             {
-                IReadOnlyList<string> AllReaders = ReaderCache.Instance.GetList() as IReadOnlyList<string>;
+                IReadOnlyList<string> AllReaders = SCCache.GetReaderCache() as IReadOnlyList<string>;
                 try
                 {
                     if (AllReaders == null)
@@ -286,13 +287,13 @@ namespace WebSSOLib
                     if (AllReaders.Count > 0)
                     {
                         output = AllReaders.Count;
-                        ReaderCache.Instance.SetList(AllReaders as List<string>);
+                        SCCache.SetReaderCache(AllReaders as List<string>);
                     }
                     else
-                        ReaderCache.Instance.SetList(new List<string>());
+                        SCCache.SetReaderCache(new List<string>());
                 }
                 else
-                    ReaderCache.Instance.SetList(new List<string>());
+                    SCCache.SetReaderCache(new List<string>());
             }
             catch (Exception ex3)
             {
@@ -307,7 +308,7 @@ namespace WebSSOLib
         {
             try
             {
-                IReadOnlyList<string> PreviousReaders = ReaderCache.Instance.GetList() as IReadOnlyList<string>;
+                IReadOnlyList<string> PreviousReaders = SCCache.GetReaderCache() as IReadOnlyList<string>;
                 try
                 {
                     if (PreviousReaders == null)
@@ -328,7 +329,7 @@ namespace WebSSOLib
                         {
                             try
                             {
-                                ReaderCache.Instance.SetList(PreviousReaders as List<string>);
+                                SCCache.SetReaderCache(PreviousReaders as List<string>);
                                 int num2 = (int)Math.Round(unchecked((double)ReaderNames.Count() - 1.0));
                                 int i = 0;
                                 while (i <= num2)
@@ -396,10 +397,10 @@ namespace WebSSOLib
                         Array.Resize(ref this.ConnectedReaders, 0);
                     }
                     else
-                        ReaderCache.Instance.SetList(new List<string>());
+                        SCCache.SetReaderCache(new List<string>());
                 }
                 else
-                    ReaderCache.Instance.SetList(new List<string>());
+                    SCCache.SetReaderCache(new List<string>());
             }
             catch (Exception ex11)
             {

@@ -9,6 +9,9 @@ using InTheHand.Net.Sockets;
 using InTheHand.Net.Bluetooth;
 using translatorlibrary;
 using Newtonsoft.Json;
+using DortaLia;
+using static DortaLia.PlainHelper;
+using NorriZo;
 
 namespace ZenraRen
 {
