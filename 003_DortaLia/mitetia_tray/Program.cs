@@ -1,0 +1,26 @@
+using System;
+using System.Windows.Forms;
+using Microsoft.VisualBasic.CompilerServices;
+
+namespace mitetia_tray
+{
+    /// <summary>
+    /// The tray executable's start: opens the tool window or service named by the first argument.
+    /// </summary>
+    [StandardModule]
+    internal sealed class Program
+    {
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            string part = args.Length > 0 ? args[0].ToLowerInvariant() : "";
+            Application.EnableVisualStyles();
+            switch (part)
+            {
+                default:
+                    Console.Error.WriteLine("usage: mitetia_tray <part>");
+                    return 1;
+            }
+        }
+    }
+}
