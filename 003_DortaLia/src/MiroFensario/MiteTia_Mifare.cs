@@ -482,7 +482,8 @@ namespace MiroFensario
                             ret = await mifareCard.GetUid();
                         }
                         // If no card object could be created, ret stays empty and the serial stays
-                        // empty, so no event fires.
+                        // empty, so no event fires. An all-zero applet answer read above is dropped.
+                        Serial = "";
                         for (int x = 0, loopTo1 = ret.Length - 1; x <= loopTo1; x++)
                             Serial += ret[x].ToString("X2");
                         if ((Serial.Replace(" ", "").Replace("0", "") ?? "") != ("" ))
