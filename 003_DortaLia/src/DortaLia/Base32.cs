@@ -15,5 +15,33 @@ namespace DortaLia
 
         // Token: 0x04000002 RID: 2
         private const string cBase32Pad = "=";
+
+        /// <summary>
+        /// RFC 4648 Base32 of the bytes; with pad the text is filled with '=' to a multiple of 8.
+        /// </summary>
+        public static string ToBase32String(byte[] data, bool pad)
+        {
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            int buffer = 0;
+            int bits = 0;
+            foreach (byte b in data)
+            {
+                buffer = ((buffer << 8) | b) & 0xFFFF;
+                bits += 8;
+                while (bits >= 5)
+                {
+                    sb.Append(cBase32Alphabet[(buffer >> (bits - 5)) & 31]);
+                    bits -= 5;
+                }
+            }
+            if (bits > 0)
+                sb.Append(cBase32Alphabet[(buffer << (5 - bits)) & 31]);
+            if (pad)
+            {
+                while (sb.Length % 8 != 0)
+                    sb.Append(cBase32Pad);
+            }
+            return sb.ToString();
+        }
     }
 }

@@ -103,7 +103,7 @@ namespace DortaLia
 
         /// <summary>
         /// Writes a registry value, creating missing keys; with setit the value is a number written
-        /// as REG_DWORD, else text.
+        /// as REG_DWORD ("" as 0), else text.
         /// </summary>
         public static void set_RegistryRW_STR(string path, bool is_64bit, bool setit, string value)
         {
@@ -115,7 +115,7 @@ namespace DortaLia
                     if (key == null)
                         return;
                     if (setit)
-                        key.SetValue(valueName, unchecked((int)Conversions.ToLong(value)), RegistryValueKind.DWord);
+                        key.SetValue(valueName, unchecked((int)Conversions.ToLong(string.IsNullOrEmpty(value) ? "0" : value)), RegistryValueKind.DWord);
                     else
                         key.SetValue(valueName, value ?? "", RegistryValueKind.String);
                 }

@@ -3,6 +3,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
+using WebSSOLib;
 namespace DortaLia
 {
     [DesignerGenerated()]
@@ -17,6 +18,20 @@ namespace DortaLia
         }
 
         private translatorlibrary.translator trans;
+
+        /// <summary>
+        /// True when a licence block is recorded (a value other than "" or 0 under
+        /// Software\Selravio\127.0.0.2 in HKCU or HKLM).
+        /// </summary>
+        private bool LicenseBlockedInRegistry
+        {
+            get
+            {
+                string hkcu = PlainHelper.get_RegistryRW_STR("HKCU\\Software\\Selravio\\127.0.0.2", true, false);
+                string hklm = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\Selravio\\127.0.0.2", true, false);
+                return (Operators.CompareString(hkcu, "", false) != 0 && Operators.CompareString(hkcu, "0", false) != 0) || (Operators.CompareString(hklm, "", false) != 0 && Operators.CompareString(hklm, "0", false) != 0);
+            }
+        }
         public delegate void LicensedEventHandler();
         private LicensedEventHandler LicensedEvent;
         public event LicensedEventHandler Licensed

@@ -93,7 +93,7 @@ namespace DortaLia
             {
                 // The instance is not kept. It is created only for whatever set-up its constructor
                 // does before the static LicKey members are used.
-                new LicKey("LICENSE_KEY_PLACEHOLDER");
+                new LicKey("LICENSE_KEY_SEED");
                 LicKey.Products product = LicKey.Products.SmartLogin;
                 string licenseCsv = LicKey.get_Registry_LicenseCSV(product, "", false);
                 if (!string.IsNullOrEmpty(licenseCsv))
@@ -171,7 +171,7 @@ namespace DortaLia
                     DisplayLicenseDialog();
                     try
                     {
-                        new LicKey("LICENSE_KEY_PLACEHOLDER");
+                        new LicKey("LICENSE_KEY_SEED");
                         LicKey.Products product = LicKey.Products.SmartLogin;
                         string licenseCsv = LicKey.get_Registry_LicenseCSV(product, "", false);
                         if (!string.IsNullOrEmpty(licenseCsv))

@@ -172,11 +172,11 @@ namespace WebSSOLib
                     {
                         try
                         {
-                            LicKey licKey = new LicKey("LICENSE_KEY_PASSPHRASE");
+                            LicKey licKey = new LicKey("LICENSE_KEY_SEED");
                             var productAndUser = LicKey.Products.unknown;
                             productAndUser = licKey.get_LicenseProduct(licenseKey, true);
                             string currentProduct = productAndUser.ToString();
-                            licKey.get_LicensedUser(licenseKey, productAndUser);
+                            LicKey.get_Licensed_User(licenseKey, productAndUser);
                             if (currentProduct != null && Operators.CompareString(currentProduct.Trim(), "", false) != 0)
                             {
                                 byte[] data = Encoding.ASCII.GetBytes(currentProduct.Trim());

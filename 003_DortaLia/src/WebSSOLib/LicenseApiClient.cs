@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
+using DortaLia;
 
 namespace WebSSOLib
 {
@@ -22,6 +23,18 @@ namespace WebSSOLib
         /// request.
         /// </summary>
         private static readonly HttpClient _httpClient = CreateHttpClient();
+
+        /// <summary>
+        /// The licence server: HKLM\Software\MiteTia\LicenseServer, else the vendor's address.
+        /// </summary>
+        public static Uri ServerUri
+        {
+            get
+            {
+                string url = DortaLia.PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\LicenseServer", true, false);
+                return new Uri(url == "" ? "https://license.vendor.example/api.ashx" : url);
+            }
+        }
 
 
         private static HttpClient CreateHttpClient()
@@ -96,7 +109,7 @@ namespace WebSSOLib
                 {
                     // The result is ignored: the POST is attempted even when the network check
                     // timed out, and then fails through the exception handlers below.
-                    bool net_ok = await LicenseApiClient.WaitForNetworkAsync().ConfigureAwait(false);
+                    bool net_ok = await LicenseApiClient.WaitForNetworkAsync(5000, ServerUri.Host, ServerUri.Port).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -131,7 +144,7 @@ namespace WebSSOLib
                 var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                 // POST
-                using (var response = await _httpClient.PostAsync("https://license.vendor.example/api.ashx", content).ConfigureAwait(false))
+                using (var response = await _httpClient.PostAsync(ServerUri, content).ConfigureAwait(false))
                 {
                     // The body is read before the status check, so an error page does not stop the
                     // HTTP error message from being built.
@@ -206,7 +219,7 @@ namespace WebSSOLib
                 try
                 {
                     // The result is ignored; the ping is always attempted.
-                    bool net_ok = await LicenseApiClient.WaitForNetworkAsync().ConfigureAwait(false);
+                    bool net_ok = await LicenseApiClient.WaitForNetworkAsync(5000, ServerUri.Host, ServerUri.Port).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -242,7 +255,7 @@ namespace WebSSOLib
                 var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                 // Appel POST asynchrone
-                string url = "https://license.vendor.example/api.ashx";
+                Uri url = ServerUri;
 
                 // POST
                 using (var response = await _httpClient.PostAsync(url, content).ConfigureAwait(false))
