@@ -17,6 +17,17 @@ namespace mitetia_tray
             Application.EnableVisualStyles();
             switch (part)
             {
+                case "mqttserver":
+                    {
+                        // The SMS-relay broker with its master client; runs until Ctrl+C, stops at the end of the process.
+                        var server = new MQTTnetServer.Server();
+                        var stopped = new System.Threading.ManualResetEvent(false);
+                        Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stopped.Set(); };
+                        AppDomain.CurrentDomain.ProcessExit += (sender, e) => server.StopAll();
+                        server.StartMqttServer(MQTTnetServer.helper.MQTT_port, MQTTnetServer.helper.MQTTSSL_port);
+                        stopped.WaitOne();
+                        return 0;
+                    }
                 default:
                     Console.Error.WriteLine("usage: mitetia_tray <part>");
                     return 1;

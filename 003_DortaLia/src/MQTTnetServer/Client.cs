@@ -9,7 +9,6 @@ using MQTTnet.Diagnostics;
 using MQTTnet.Exceptions;
 using MQTTnet.Extensions.ManagedClient;
 using Newtonsoft.Json;
-using Serilog;
 
 namespace MQTTnetServer
 {
