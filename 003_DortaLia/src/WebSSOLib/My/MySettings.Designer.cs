@@ -29,4 +29,17 @@ namespace WebSSOLib.My {
             }
         }
     }
+
+    [global::Microsoft.VisualBasic.HideModuleNameAttribute()]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal static class MySettingsProperty {
+        
+        [global::System.ComponentModel.Design.HelpKeywordAttribute("My.Settings")]
+        internal static global::WebSSOLib.My.MySettings Settings {
+            get {
+                return global::WebSSOLib.My.MySettings.Default;
+            }
+        }
+    }
 }
