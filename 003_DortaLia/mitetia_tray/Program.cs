@@ -17,6 +17,9 @@ namespace mitetia_tray
             Application.EnableVisualStyles();
             switch (part)
             {
+                case "stick":
+                    Application.Run(new DortaLia.sticktoken());
+                    return 0;
                 default:
                     Console.Error.WriteLine("usage: mitetia_tray <part>");
                     return 1;

@@ -841,5 +841,177 @@ namespace DortaLia
                 ProjectData.ClearProjectError();
             }
         }
+
+        private void drivebox_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            try
+            {
+                CurrentDriveIndex = drivebox.SelectedIndex;
+                ReadToken();
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        /// <summary>
+        /// Points TokenPath at the token file of the selected drive and loads its users into
+        /// CredentialList (empty when the stick has no token yet).
+        /// </summary>
+        private void ReadToken()
+        {
+            try
+            {
+                CredentialList = new Dictionary<string, StickUser>();
+                TokenPath = "";
+                if (CurrentDriveIndex > -1L && CurrentDriveIndex < usb_drives.Length)
+                {
+                    TokenPath = stickcredentials.TokenFile(usb_drives[checked((int)CurrentDriveIndex)]);
+                    CredentialList = stickcredentials.LoadTokenFile(TokenPath);
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private void validatecredentials_Click(object sender, EventArgs e)
+        {
+            string message = "Could not validate credentials";
+            string caption = "Problem";
+            MsgBoxStyle style = MsgBoxStyle.Critical;
+            try
+            {
+                if (Operators.CompareString(username.Text.Trim(), "", false) == 0)
+                {
+                    message = "Username not set";
+                }
+                else if (Operators.CompareString(pass1.Text, pass2.Text, false) != 0)
+                {
+                    message = "Passwords do not match";
+                }
+                else if (AuthHelper.ValidateUser(username.Text.Trim(), pass1.Text.Trim(), domain.Text.Trim()))
+                {
+                    message = "Validated credentials OK";
+                    caption = "Success";
+                    style = MsgBoxStyle.Information;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+
+            translate(ref message);
+            translate(ref caption);
+            Interaction.MsgBox(message, style, caption);
+        }
+
+        /// <summary>
+        /// Checks the fields and the Windows password, then adds the user to the stick's token
+        /// under "domain\user" (replacing an entry of the same name) and writes the token file.
+        /// </summary>
+        private void store_Click(object sender, EventArgs e)
+        {
+            string message = "Could not store credentials";
+            string caption = "Problem";
+            MsgBoxStyle style = MsgBoxStyle.Critical;
+            try
+            {
+                if (Operators.CompareString(username.Text.Trim(), "", false) == 0)
+                {
+                    message = "Username not set";
+                }
+                else if (Operators.CompareString(pass1.Text.Trim(), "", false) == 0)
+                {
+                    message = "You need to specify your password";
+                }
+                else if (Operators.CompareString(pass1.Text, pass2.Text, false) != 0)
+                {
+                    message = "Passwords do not match";
+                }
+                else if (Operators.CompareString(pin1.Text.Trim(), "", false) == 0 || Operators.CompareString(pin1.Text.Trim(), pin2.Text.Trim(), false) != 0)
+                {
+                    message = "PINs do not match";
+                }
+                else if (Operators.CompareString(TokenPath, "", false) == 0)
+                {
+                    message = "No USB drive selected";
+                }
+                else if (!AuthHelper.ValidateUser(username.Text.Trim(), pass1.Text.Trim(), domain.Text.Trim()))
+                {
+                    message = "Password wrong";
+                }
+                else
+                {
+                    string serial = stickcredentials.TokenSerial(TokenPath);
+                    var user = default(StickUser);
+                    user.Username = username.Text.Trim();
+                    user.Domainname = domain.Text.Trim();
+                    if (Operators.CompareString(user.Domainname, "", false) == 0)
+                    {
+                        user.Domainname = ".";
+                    }
+
+                    user.Token = PlainHelper.AES_Encrypt(pass1.Text.Trim() + stickcredentials.paddingstring, serial + pin1.Text.Trim() + stickcredentials.paddingstring, false);
+                    user.Action = "0";
+                    if (ActionBox.SelectedIndex == 1 || ActionBox.SelectedIndex == 2)
+                    {
+                        user.Action = Conversions.ToString(ActionBox.SelectedIndex);
+                    }
+
+                    user.BluetoothFactor = "0";
+                    user.BluetoothTrigger = "0";
+                    user.Comment = "";
+                    string keyid = user.Domainname.ToLower() + "\\" + user.Username.ToLower();
+                    CredentialList.Remove(keyid);
+                    CredentialList.Add(keyid, user);
+                    string encdata = PlainHelper.AES_Encrypt(Newtonsoft.Json.JsonConvert.SerializeObject(CredentialList), serial + stickcredentials.paddingstring, false);
+                    if (Operators.CompareString(encdata, "", false) != 0)
+                    {
+                        System.IO.Directory.CreateDirectory(stickcredentials.TokenFolder(usb_drives[checked((int)CurrentDriveIndex)]));
+                        System.IO.File.WriteAllText(TokenPath, encdata);
+                        message = "Stored credentials OK";
+                        caption = "Success";
+                        style = MsgBoxStyle.Information;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception exception = ex;
+                ProjectData.ClearProjectError();
+            }
+
+            translate(ref message);
+            translate(ref caption);
+            Interaction.MsgBox(message, style, caption);
+        }
+
+        /// <summary>
+        /// The logon PIN is a number (the logon looks a PIN up only when it converts to one): only
+        /// digits and control keys reach the box.
+        /// </summary>
+        private void pin1_KeyPress(object sender, KeyPressEventArgs e)
+        {
+            if (!char.IsDigit(e.KeyChar) && !char.IsControl(e.KeyChar))
+            {
+                e.Handled = true;
+            }
+        }
+
+        private void pin2_KeyPress(object sender, KeyPressEventArgs e)
+        {
+            pin1_KeyPress(sender, e);
+        }
     }
 }

@@ -1,0 +1,146 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using DortaLia;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using stickcredentials;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The stick is a folder bind-mounted onto itself: Mono on Linux reports no mount as Removable,
+    /// so the tool lists the fixed drives, and the bind mount is one of them.
+    /// </summary>
+    public class StickTests : IDisposable
+    {
+        private readonly string stick = Path.Combine(Path.GetTempPath(), "sticktest-" + Guid.NewGuid().ToString("N"));
+        private readonly string accounts = Path.Combine(Path.GetTempPath(), "sticktest-accounts");
+
+        public StickTests()
+        {
+            Directory.CreateDirectory(stick);
+            Run("mount", "--bind " + stick + " " + stick);
+            File.WriteAllText(accounts, "CORP\\jdoe:Secret1\n");
+            Environment.SetEnvironmentVariable("SIGNIN_ACCOUNTS", accounts);
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\Wow6432Node\\Selravio"))
+                key.SetValue("language", "en");
+        }
+
+        public void Dispose()
+        {
+            Run("umount", stick);
+            Directory.Delete(stick, true);
+        }
+
+        private static void Run(string file, string args)
+        {
+            Process process = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false });
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0, file + " " + args + " failed (needs root)");
+        }
+
+        private static object Call(object form, string name, params object[] args)
+        {
+            return form.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+        }
+
+        private static object Field(object form, string name)
+        {
+            return form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        /// <summary>
+        /// Runs a handler and returns the text of the message box it shows, closing the box.
+        /// </summary>
+        private static string Answer(object form, string handler)
+        {
+            string text = null;
+            Type boxType = typeof(MessageBox).Assembly.GetType("System.Windows.Forms.MessageBox+MessageBoxForm");
+            EventHandler close = (s, e) =>
+            {
+                foreach (Form box in new ArrayList(Application.OpenForms))
+                {
+                    if (box.GetType() == boxType)
+                    {
+                        text = (string)boxType.GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                        box.Close();
+                    }
+                }
+            };
+            Application.Idle += close;
+            try
+            {
+                Call(form, handler, null, EventArgs.Empty);
+            }
+            finally
+            {
+                Application.Idle -= close;
+            }
+            return text;
+        }
+
+        private sticktoken OpenOnStick()
+        {
+            sticktoken form = new sticktoken();
+            Call(form, "sticktoken_Load", null, EventArgs.Empty);
+            form.drivebox.SelectedIndex = Array.IndexOf((string[])Field(form, "usb_drives"), stick);
+            return form;
+        }
+
+        [Fact]
+        public void StoredUserIsReturnedAtLogonWithItsPinOnly()
+        {
+            using (sticktoken form = OpenOnStick())
+            {
+                form.username.Text = "jdoe";
+                form.domain.Text = "CORP";
+                form.pass1.Text = form.pass2.Text = "Secret1";
+                form.pin1.Text = form.pin2.Text = "4711";
+                Assert.Equal("Stored credentials OK", Answer(form, "store_Click"));
+            }
+
+            string token = "", user = "JDOE", pin = "4711", domain = "";
+            Assert.Equal("Secret1", DortaLia.stickcredentials.GetUserToken(ref token, ref user, ref pin, ref domain));
+            Assert.Equal("jdoe", user);
+            Assert.Equal("CORP", domain);
+            token = "";
+            pin = "4712";
+            Assert.Equal("", DortaLia.stickcredentials.GetUserToken(ref token, ref user, ref pin, ref domain));
+        }
+
+        [Fact]
+        public void ValidateReportsAWrongPassword()
+        {
+            using (sticktoken form = new sticktoken())
+            {
+                form.username.Text = "jdoe";
+                form.domain.Text = "CORP";
+                form.pass1.Text = form.pass2.Text = "Secret1";
+                Assert.Equal("Validated credentials OK", Answer(form, "validatecredentials_Click"));
+                form.pass1.Text = form.pass2.Text = "Secret2";
+                Assert.Equal("Could not validate credentials", Answer(form, "validatecredentials_Click"));
+            }
+        }
+
+        [Fact]
+        public void ReadTokenListsTheUsersOnTheStick()
+        {
+            Dictionary<string, StickUser> users = new Dictionary<string, StickUser>
+            {
+                { "corp\\jdoe", new StickUser { Username = "jdoe", Domainname = "CORP" } },
+                { ".\\anna", new StickUser { Username = "anna", Domainname = "." } },
+            };
+            Directory.CreateDirectory(stick + "/CodeBSerialCredentials");
+            File.WriteAllText(stick + "/CodeBSerialCredentials/AB12CD.b64", PlainHelper.AES_Encrypt(JsonConvert.SerializeObject(users), "AB12CDSelravioCodeB123", false));
+
+            using (sticktoken form = OpenOnStick())
+                Assert.Equal(users.Keys, ((Dictionary<string, StickUser>)Field(form, "CredentialList")).Keys);
+        }
+    }
+}
