@@ -17,6 +17,9 @@ namespace mitetia_tray
             Application.EnableVisualStyles();
             switch (part)
             {
+                case "stick":
+                    Application.Run(new DortaLia.sticktoken());
+                    return 0;
                 case "mqttserver":
                     {
                         // The SMS-relay broker with its master client; runs until Ctrl+C, stops at the end of the process.
