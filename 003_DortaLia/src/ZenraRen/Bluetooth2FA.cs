@@ -496,7 +496,7 @@ namespace ZenraRen
             try
             {
                 var vServiceID = new System.Guid();
-                string salt = "SALT_PLACEHOLDER";
+                string salt = "<TOKEN_KEY>";
                 string RealUser = username.Text.Trim();
                 string RealDomain = domain.Text.Trim();
                 string encpass = "";
@@ -716,6 +716,25 @@ namespace ZenraRen
 
         private void PairingPin_TextChanged(object sender, EventArgs e)
         {
+        }
+
+        // the folder the provider reads: <data folder>\ZenraRen\<user@domain>.b64
+        private void SaveToken(string encryptedToken, string name)
+        {
+            string folder = MiteTiaDataFolder;
+            if (folder is not null && folder.Trim() != "" && folder.Contains("\\"))
+            {
+                if (!folder.EndsWith("\\"))
+                    folder = folder + "\\";
+                folder = folder + "ZenraRen\\";
+                if (!System.IO.Directory.Exists(folder))
+                    System.IO.Directory.CreateDirectory(folder);
+                System.IO.File.WriteAllText(folder + name + ".b64", encryptedToken);
+            }
+            else
+            {
+                Interaction.MsgBox("Data folder not set", MsgBoxStyle.Critical, "Problem");
+            }
         }
     }
 }
