@@ -20,6 +20,9 @@ namespace mitetia_tray
                 case "bluetooth":
                     Application.Run(new ZenraRen.Bluetooth2FA());
                     return 0;
+                case "stick":
+                    Application.Run(new DortaLia.sticktoken());
+                    return 0;
                 case "mqttserver":
                     {
                         // The SMS-relay broker with its master client; runs until Ctrl+C, stops at the end of the process.
