@@ -17,6 +17,9 @@ namespace mitetia_tray
             Application.EnableVisualStyles();
             switch (part)
             {
+                case "bluetooth":
+                    Application.Run(new ZenraRen.Bluetooth2FA());
+                    return 0;
                 case "stick":
                     Application.Run(new DortaLia.sticktoken());
                     return 0;
