@@ -573,7 +573,7 @@ namespace WebSSOLib
 
                 if (TNotes is null)
                 {
-                    TDomain = "";
+                    TNotes = "";
                 }
 
                 // The window gives back its values only when a domain name was entered. They are
@@ -623,7 +623,7 @@ namespace WebSSOLib
 
                 if (TNotes is null)
                 {
-                    TDomain = "";
+                    TNotes = "";
                 }
 
                 if ((TDomain.Trim() ?? "") != (""))

@@ -16,6 +16,7 @@ using Newtonsoft.Json;
 using OtpNet;
 using VB = Microsoft.VisualBasic;
 using MiroFensario;
+using DortaLia;
 
 namespace WebSSOLib
 {
@@ -409,6 +410,34 @@ namespace WebSSOLib
                 ProjectData.ClearProjectError();
             }
         }
+        private void FillReader()
+        {
+            try
+            {
+                IReadOnlyList<string> AllReaders = MiteTia_Mifare.Allreaders();
+                if (AllReaders != null && AllReaders.Count > 0)
+                {
+                    SCCache.SetReaderCache(AllReaders);
+                    Array.Resize(ref this.ReaderNames, AllReaders.Count);
+                    Array.Resize(ref this.ConnectedReaders, AllReaders.Count);
+                    for (int i = 0; i < AllReaders.Count; i++)
+                    {
+                        this.ReaderNames[i] = AllReaders[i];
+                        this.ConnectedReaders[i] = new MiteTia_Mifare();
+                        this.ConnectedReaders[i].CardWasInserted += new MiteTia_Mifare.CardWasInsertedEventHandler(mifare_CardWasInserted);
+                        this.ConnectedReaders[i].CardWasRemoved += new MiteTia_Mifare.CardWasRemovedEventHandler(mifare_CardWasRemoved);
+                        this.ConnectedReaders[i].NewSerialNumber += new MiteTia_Mifare.NewSerialNumberEventHandler(mifare_NewSerialNumber);
+                        this.ConnectedReaders[i].GetDevices(AllReaders[i]);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
         private void fillSerials()
         {
             try
@@ -773,7 +802,7 @@ namespace WebSSOLib
                                                         if (TOTPKey == null)
                                                             TOTPKey = "";
                                                         if (OutputPassword == null)
-                                                            OutputUsername = "";
+                                                            OutputPassword = "";
                                                         if (OutputUsername == null)
                                                             OutputUsername = "";
 
@@ -1336,7 +1365,7 @@ namespace WebSSOLib
                     byte[] temp = new byte[0];
                     try
                     {
-                        temp = AESModule.AES_DecryptBA(OpenBuffer, "YOUR_STORE_PASSPHRASE");
+                        temp = PlainHelper.AES_DecryptBA(OpenBuffer, "YOUR_STORE_PASSPHRASE");
                         if (temp != null && temp.Length > 10)
                             OpenBuffer = temp;
                     }
@@ -1407,7 +1436,7 @@ namespace WebSSOLib
                         byte[] temp = new byte[0];
                         try
                         {
-                            temp = AESModule.AES_EncryptBA(Bytes, "YOUR_STORE_PASSPHRASE");
+                            temp = PlainHelper.AES_EncryptBA(Bytes, "YOUR_STORE_PASSPHRASE");
                         }
                         catch (Exception ex)
                         {

@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using OtpNet;
+using WebSSOLib;
+using Xunit;
+
+namespace Tests
+{
+    public class WebSsoTests
+    {
+        const string Key = "JBSWY3DPEHPK3PXP";
+
+        // The vault lives under the local application data folder, which Mono takes from XDG_DATA_HOME.
+        static void UseFreshVaultFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "websso-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        }
+
+        static void DescribeReader(string card)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "websso-readers.json");
+            File.WriteAllText(path + ".tmp", "{\"readers\":[{\"name\":\"Reader A\"" + (card == null ? "" : ",\"card\":{\"uid\":\"" + card + "\"}") + "}]}");
+            File.Copy(path + ".tmp", path, true);
+            Environment.SetEnvironmentVariable("MIFARE_READERS", path);
+            // The program keeps the reader list for ten seconds; an earlier test may have left another.
+            ScardCache.set_ReaderCache(10, new List<string> { "Reader A" });
+        }
+
+        static string[] Ask(safe vault, string url)
+        {
+            string user = "", password = "", totp = "";
+            bool autoSubmit = false;
+            vault.AskForCredentials("{\"action\":\"getCredentials\",\"rpId\":\"shop.example\",\"origin\":\"https://shop.example\",\"url\":\"" + url + "\"}", ref user, ref password, ref autoSubmit, ref totp);
+            return new[] { user, password, totp };
+        }
+
+        [Fact]
+        public void LookupGivesTheCardAccountWhileItsCardLiesInTheReaderElseTheDefault()
+        {
+            UseFreshVaultFolder();
+            DescribeReader("04A1B2C3");
+            var domain = new VaultDomain { DomainRule = "shop.example" };
+            domain.AllowedPaths.Add(new PathRule { Pattern = "/login" });
+            domain.Accounts.Add(new VaultAccount { Username = "alice", Password = "pw-a", IsDefault = true });
+            domain.Accounts.Add(new VaultAccount { Username = "bob", Password = "pw-b", OTPKey = Key, AssignedNFCCard = "04A1B2C3" });
+            var writer = new safe { DataSafe = new List<VaultDomain> { domain } };
+            Assert.True(writer.SaveDataToFile(writer.DataFilePath));
+
+            var vault = new safe();
+            string[] found = Ask(vault, "https://shop.example/login?next=1");
+            Assert.Equal(new[] { "bob", "pw-b" }, new[] { found[0], found[1] });
+            Assert.Contains(found[2], new[] { new Totp(Base32Encoding.ToBytes(Key)).ComputeTotp(DateTime.UtcNow.AddSeconds(-2)), new Totp(Base32Encoding.ToBytes(Key)).ComputeTotp() });
+
+            DescribeReader(null);
+            Thread.Sleep(1000);
+            Assert.Equal(new[] { "alice", "pw-a", "" }, Ask(vault, "https://shop.example/login"));
+            Assert.Equal(new[] { "", "", "" }, Ask(vault, "https://shop.example/admin"));
+        }
+    }
+}
