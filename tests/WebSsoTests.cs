@@ -15,7 +15,9 @@ namespace Tests
         // The vault lives under the local application data folder, which Mono takes from XDG_DATA_HOME.
         static void UseFreshVaultFolder()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "websso-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "websso-vault");
+            if (Directory.Exists(dir))
+                Directory.Delete(dir, true);
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         }
