@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using OtpNet;
 using WebSSOLib;
 using Xunit;
@@ -38,6 +41,54 @@ namespace Tests
             bool autoSubmit = false;
             vault.AskForCredentials("{\"action\":\"getCredentials\",\"rpId\":\"shop.example\",\"origin\":\"https://shop.example\",\"url\":\"" + url + "\"}", ref user, ref password, ref autoSubmit, ref totp);
             return new[] { user, password, totp };
+        }
+
+        static void Call(object target, string handler, params object[] args)
+        {
+            target.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+        }
+
+        // Adds a user with the dialog's button; its input box is answered from another thread.
+        static void AddUser(dialog manager, string name)
+        {
+            new Thread(() =>
+            {
+                for (int i = 0; i < 100; i++, Thread.Sleep(50))
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "New user").ToList())
+                    {
+                        box.Invoke(new Action(() => { box.Controls.OfType<TextBox>().First().Text = name; box.AcceptButton.PerformClick(); }));
+                        return;
+                    }
+            }) { IsBackground = true }.Start();
+            Call(manager, "adduserbutton_Click", manager, EventArgs.Empty);
+        }
+
+        [Fact]
+        public void ADomainAddedInTheDialogWithTwoAccountsIsSavedAndLoadedBack()
+        {
+            UseFreshVaultFolder();
+            DescribeReader(null);
+            var manager = new dialog();
+            Call(manager, "dialog_Load", manager, EventArgs.Empty);
+            var window = new NewDomainForm { domainname = "https://Shop.Example/login?next=1", domainnotes = "the shop" };
+            manager.GetType().GetProperty("DomainWindows", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, window);
+            Call(manager, "DomainWindows_FormClosing", window, new FormClosingEventArgs(CloseReason.UserClosing, false));
+            AddUser(manager, "alice");
+            manager.userpassword.Text = "pw-a";
+            manager.isDefaultUser.Checked = true;
+            AddUser(manager, "bob");
+            manager.userpassword.Text = "pw-b";
+            manager.nfccardserial.Text = "04A1B2C3";
+            manager.userotp.Text = "otpauth://totp/shop:bob?secret=" + Key + "&issuer=shop";
+            Call(manager, "SaveData_Click", manager, EventArgs.Empty);
+
+            var vault = new safe();
+            Assert.DoesNotContain("alice", File.ReadAllText(vault.DataFilePath));
+            Assert.True(vault.LoadDataFromFile(vault.DataFilePath));
+            VaultDomain shop = vault.DataSafe.Single(x => x.DomainRule == "shop.example");
+            Assert.Equal(new[] { "the shop", "/login" }, new[] { shop.Notes, shop.AllowedPaths.Single().Pattern });
+            Assert.Equal(new[] { "alice pw-a True  ", "bob pw-b False 04A1B2C3 " + Key },
+                shop.Accounts.Select(a => a.Username + " " + a.Password + " " + a.IsDefault + " " + a.AssignedNFCCard + " " + a.OTPKey));
         }
 
         [Fact]

@@ -28,6 +28,9 @@ namespace mitetia_tray
                         stopped.WaitOne();
                         return 0;
                     }
+                case "websso":
+                    Application.Run(new WebSSOLib.dialog());
+                    return 0;
                 default:
                     Console.Error.WriteLine("usage: mitetia_tray <part>");
                     return 1;
