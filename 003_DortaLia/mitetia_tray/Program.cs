@@ -17,6 +17,9 @@ namespace mitetia_tray
             Application.EnableVisualStyles();
             switch (part)
             {
+                case "wwpass":
+                    Application.Run(new WWPassWrapper.wwpasslinker());
+                    return 0;
                 default:
                     Console.Error.WriteLine("usage: mitetia_tray <part>");
                     return 1;

@@ -239,8 +239,9 @@ namespace WWPassWrapper
             {
                 // SetDllDirectory must succeed before the first call into wwpcpapi.dll, since that
                 // call triggers the library load from this folder. If the path has no backslash or
-                // the call fails, no session starts and the method returns IntPtr.Zero.
-                if (dllFolderPath.Contains("\\") && SetDllDirectory(dllFolderPath))
+                // the call fails, no session starts and the method returns IntPtr.Zero. Under Mono
+                // (Unix) the dllmap in DortaLia.dll.config loads it from DortaLia.dll's folder.
+                if (Environment.OSVersion.Platform == PlatformID.Unix || (dllFolderPath.Contains("\\") && SetDllDirectory(dllFolderPath)))
                 {
                     staticupdateQrCodeCallback = HandleUpdateQrCode;
                     staticsuccessfulAuthenticationCallback = HandleSuccessfulAuthentication;

@@ -417,7 +417,7 @@ namespace WWPassWrapper
             {
                 if (ww != null)
                 {
-                    _ = ww.StopAuthenticationSession(default);
+                    ww.StopAuthenticationSession(default);
                 }
             }
             catch (global::System.Exception ex)
@@ -452,7 +452,11 @@ namespace WWPassWrapper
                 // A fresh wwpass instance is created on every click. The ww setter unhooks the
                 // previous instance, so only the newest one can reach this form.
                 ww = new wwpass(true, "");
-                _ = ww.StartAuthenticationSession(true);
+                if (ww.StartAuthenticationSession(true) == System.IntPtr.Zero)
+                {
+                    EnableFields();
+                    EnableButtons();
+                }
             }
             catch (global::System.Exception ex)
             {
@@ -579,6 +583,7 @@ namespace WWPassWrapper
 
                                             try
                                             {
+                                                Directory.CreateDirectory(wwfolder);
                                                 File.WriteAllBytes(wwfolder + puid + ".bin", encrypted);
 
                                                 // check file was created
@@ -731,7 +736,7 @@ namespace WWPassWrapper
             {
                 if (ww != null)
                 {
-                    _ = ww.StopAuthenticationSession(default);
+                    ww.StopAuthenticationSession(default);
                 }
             }
             catch (global::System.Exception ex)
@@ -767,7 +772,7 @@ namespace WWPassWrapper
                     }
                     try
                     {
-                        _ = trans.Translate(ref InputString);
+                        trans.Translate(ref InputString);
                     }
                     catch (global::System.Exception ex)
                     {
@@ -872,7 +877,11 @@ namespace WWPassWrapper
                 DisableFields();
                 DisableButtons();
                 ww = new wwpass(true, "");
-                _ = ww.StartAuthenticationSession(true);
+                if (ww.StartAuthenticationSession(true) == System.IntPtr.Zero)
+                {
+                    EnableFields();
+                    EnableButtons();
+                }
             }
             catch (global::System.Exception ex)
             {
