@@ -20,6 +20,12 @@ namespace mitetia_tray
                 case "wwpass":
                     Application.Run(new WWPassWrapper.wwpasslinker());
                     return 0;
+                case "bluetooth":
+                    Application.Run(new ZenraRen.Bluetooth2FA());
+                    return 0;
+                case "stick":
+                    Application.Run(new DortaLia.sticktoken());
+                    return 0;
                 case "mqttserver":
                     {
                         // The SMS-relay broker with its master client; runs until Ctrl+C, stops at the end of the process.
