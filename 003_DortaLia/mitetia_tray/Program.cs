@@ -17,6 +17,9 @@ namespace mitetia_tray
             Application.EnableVisualStyles();
             switch (part)
             {
+                case "wwpass":
+                    Application.Run(new WWPassWrapper.wwpasslinker());
+                    return 0;
                 case "bluetooth":
                     Application.Run(new ZenraRen.Bluetooth2FA());
                     return 0;
