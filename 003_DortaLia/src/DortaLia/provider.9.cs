@@ -435,7 +435,7 @@ namespace DortaLia
         [HandleProcessCorruptedStateExceptions]
         public static void User_Password(ref string Username, ref string Token)
         {
-            bool flag = true;
+            bool flag = false;
             try
             {
                 if (Username == null)
@@ -874,7 +874,7 @@ namespace DortaLia
                         }
                     }
                 }
-                return true;
+                return flag;
             }
         }
 
