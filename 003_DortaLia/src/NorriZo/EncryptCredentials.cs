@@ -664,6 +664,92 @@ namespace NorriZo
             return ret;
         }
 
+        /// <summary>
+        /// Links the typed user and password (and the optional secret) to the selected
+        /// certificate: the token, merged with the one stored for the certificate's key container,
+        /// is written to that container's token file.
+        /// </summary>
+        private void store_Click(object sender, EventArgs e)
+        {
+            string caption = "Problem";
+            translate(ref caption);
+            try
+            {
+                string s = "";
+                if (username.Text.Trim() == "" || pass1.Text == "")
+                    s = "Please enter username and password";
+                else if (pass1.Text != pass2.Text)
+                    s = "The passwords do not match";
+                else if (secret1.Text != secret2.Text)
+                    s = "The secrets do not match";
+                if (s != "")
+                {
+                    translate(ref s);
+                    Interaction.MsgBox(s, MsgBoxStyle.Critical, caption);
+                    return;
+                }
+
+                string user = username.Text;
+                string pass = pass1.Text;
+                string token = certificates.EncryptUserToken(ref user, ref pass, ref SelectedRSA_Provider, ref SelectedCert, domain.Text, secret1.Text, LastToken);
+                if (token != "" && MiteTiaHelper.SaveToken(SelectedUniqueContainerName, token))
+                {
+                    LastToken = token;
+                    s = "The credentials are linked to the certificate";
+                    translate(ref s);
+                    Interaction.MsgBox(s, MsgBoxStyle.Information, Text);
+                }
+                else
+                {
+                    s = "The credentials could not be stored";
+                    translate(ref s);
+                    Interaction.MsgBox(s, MsgBoxStyle.Critical, caption);
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var e1 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        /// <summary>
+        /// Decrypts the stored credentials of the typed user with the selected certificate's key
+        /// and tells whether they hold the typed password.
+        /// </summary>
+        private void validatecredentials_Click(object sender, EventArgs e)
+        {
+            string caption = "Problem";
+            translate(ref caption);
+            try
+            {
+                string token = LastToken;
+                string user = username.Text;
+                string dom = domain.Text;
+                string secret = "";
+                string password = certificates.DecryptUserToken(ref token, ref user, ref dom, ref secret);
+                string s;
+                if (password == "")
+                    s = "No stored credentials could be decrypted for this user";
+                else if (password != pass1.Text)
+                    s = "The password does not match the stored credentials";
+                else
+                    s = "The credentials are valid";
+                translate(ref s);
+                if (password != "" && password == pass1.Text)
+                    Interaction.MsgBox(s, MsgBoxStyle.Information, Text);
+                else
+                    Interaction.MsgBox(s, MsgBoxStyle.Critical, caption);
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var e1 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
         private void hardwaretoken_CheckedChanged(object sender, EventArgs e)
         {
         }

@@ -49,7 +49,7 @@ namespace NorriZo
         public static extern bool CryptGetProvParam(IntPtr hProv, uint dwParam, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pbData, ref uint pdwDataLen, uint dwFlags);
         [DllImport("advapi32.dll", EntryPoint="CryptSetProvParam", SetLastError=true)]
         public static extern bool CryptSetProvParam(IntPtr hProv, int dwParam, byte[] pbData, int dwFlags);
-        [DllImport("advapi32.dll", EntryPoint="CertSetCertificateContextProperty", SetLastError=true)]
+        [DllImport("crypt32.dll", EntryPoint="CertSetCertificateContextProperty", SetLastError=true)]
         public static extern bool CertSetCertificateContextProperty(IntPtr pCertContext, CertificateProperty propertyId, uint dwFlags, IntPtr pvData);
         [DllImport("crypt32.dll", EntryPoint="CertGetCertificateContextProperty", SetLastError=true)]
         private static extern bool CertGetCertificateContextProperty(IntPtr pCertContext, int dwPropId, IntPtr pvData, ref int pcbData);
