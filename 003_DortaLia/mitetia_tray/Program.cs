@@ -40,6 +40,9 @@ namespace mitetia_tray
                 case "websso":
                     Application.Run(new WebSSOLib.dialog());
                     return 0;
+                case "x509":
+                    Application.Run(new NorriZo.EncryptCredentials());
+                    return 0;
                 default:
                     Console.Error.WriteLine("usage: mitetia_tray <part>");
                     return 1;
