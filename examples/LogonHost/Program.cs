@@ -12,7 +12,8 @@ namespace LogonHost
     /// LogonUI's part for one call: creates the class registered under the ProgId
     /// "DortaLia.provider", calls the _provider member named on the command line late-bound, as
     /// the native credential provider calls through IDispatch, prints the result and the by-ref
-    /// values, and prints the card events while it waits.
+    /// values. With --wait it first waits, as the logon tile waits for a card, and prints the
+    /// card events meanwhile.
     ///   LogonHost member [argument | name=value ...] [--wait seconds]
     /// Arguments fill the member's parameters in order, or by name; parameters not given are
     /// passed as LogonUI passes empty fields: their default, or "" for text.
@@ -41,6 +42,11 @@ namespace LogonHost
             object provider = Interaction.CreateObject("DortaLia.provider");
             Listen(provider, "NewCardSerialNumber", nameof(OnNewCardSerialNumber));
             Listen(provider, "CardRemoved", nameof(OnCardRemoved));
+            if (wait > 0)
+            {
+                Console.WriteLine("waiting " + wait + " s for card events");
+                System.Threading.Thread.Sleep(wait * 1000);
+            }
 
             MethodInfo method = provider.GetType().GetInterface("_provider").GetMethod(member);
             if (method == null)
@@ -77,11 +83,6 @@ namespace LogonHost
                 }
             }
 
-            if (wait > 0)
-            {
-                Console.WriteLine("waiting " + wait + " s for card events");
-                System.Threading.Thread.Sleep(wait * 1000);
-            }
             return 0;
         }
 
