@@ -192,7 +192,7 @@ namespace MiroFensario
                         {
                             filename = filename.Replace(@"\", @"@");
                         }
-                        ret = dir + filename + ".token";
+                        ret = dir + filename.ToLower() + ".token";
                     }
                 }
             }
