@@ -484,15 +484,6 @@ namespace DortaLia
                 {
                     PIN = DefaultSerialPIN();
                 }
-                string TokenFolder = MiteTiaDataFolder ?? "";
-                if (TokenFolder.Contains("\\"))
-                {
-                    if (!TokenFolder.EndsWith("\\"))
-                    {
-                        TokenFolder += "\\";
-                    }
-                    TokenFolder += "CodeBSerialCredentials\\";
-                }
                 try
                 {
                     CopyRemoteFiles("CodeBSerialCredentials", "*.b64");
@@ -514,7 +505,8 @@ namespace DortaLia
                     string fdomain = "";
                     string fpassword = "";
                     string faction = "0";
-                    Dictionary<string, StickUser> CredentialList = TokenFolder.Contains("\\") ? stickcredentials.LoadTokenFile(TokenFolder + serial + ".b64") : new Dictionary<string, StickUser>();
+                    Dictionary<string, StickUser> CredentialList = new Dictionary<string, StickUser>();
+                    TokenEdit.LoadTokenFile(serial, ref CredentialList);
                     foreach (KeyValuePair<string, StickUser> kv in CredentialList)
                     {
                         StickUser stickUser = kv.Value;
