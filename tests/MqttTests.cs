@@ -16,12 +16,14 @@ using MQTTnet.Protocol;
 using MQTTnetServer;
 using Newtonsoft.Json;
 using Xunit;
+using helper = MQTTnetServer.helper;
 
 namespace Tests
 {
     public class MqttTests
     {
         private const string Login = "com.mitetia.sms";
+        private const string Password = "<MQTT_PASSWORD>";
         private const string Key = @"HKLM\SOFTWARE\Selravio\MQTT\";
 
         // The product's broker on a free loopback port (its master client takes the port from the registry),
@@ -65,7 +67,7 @@ namespace Tests
                 inbox.Add(JsonConvert.DeserializeObject<Dictionary<string, string>>(Encoding.UTF8.GetString(e.ApplicationMessage.Payload)));
                 return Task.CompletedTask;
             };
-            var options = new MqttClientOptions { ClientId = "phone_" + topic, ChannelOptions = new MqttClientTcpOptions { Server = "127.0.0.1", Port = port }, Credentials = new MqttClientCredentials(Login, Encoding.UTF8.GetBytes(Login)) };
+            var options = new MqttClientOptions { ClientId = "phone_" + topic, ChannelOptions = new MqttClientTcpOptions { Server = "127.0.0.1", Port = port }, Credentials = new MqttClientCredentials(Login, Encoding.UTF8.GetBytes(Password)) };
             phone.StartAsync(new ManagedMqttClientOptions { ClientOptions = options }).Wait();
             phone.SubscribeAsync(new List<MqttTopicFilter> { new MqttTopicFilter { Topic = topic } }).Wait();
             WaitSubscribed(server, topic);
@@ -86,7 +88,7 @@ namespace Tests
                 string number = "+49 (170) 123-4567", errors = "", normalized = helper.PhoneNumberNormalizer(number);
                 var inbox = new BlockingCollection<Dictionary<string, string>>();
                 ManagedMqttClient phone = Phone(server, port, helper.PhoneNumberHash(ref normalized, ref errors), inbox);
-                SimpleClient client = Simple(port, Login);
+                SimpleClient client = Simple(port, Password);
                 Dictionary<string, object> dict = null;
                 string dictTopic = null;
                 client.DictReceived += (ref Dictionary<string, object> d, ref string t) => { dict = d; dictTopic = t; };

@@ -272,6 +272,23 @@ namespace DortaLia
         public static string LastIPFSData = "";
         private static string AlternativeIPFSServerCache = "";
         private static object[] Get_AlternativeIPFSServerCache = new object[0];
+
+        /// <summary>
+        /// The data folder, with a trailing backslash; "" while it is unset or has no backslash.
+        /// </summary>
+        public static string TokenFolder
+        {
+            get
+            {
+                if (!_TokenFolder.Contains("\\"))
+                {
+                    string folder = PlainHelper.MiteTiaDataFolder;
+                    if (folder != null && folder.Contains("\\"))
+                        _TokenFolder = folder.EndsWith("\\") ? folder : folder + "\\";
+                }
+                return _TokenFolder;
+            }
+        }
     }
     
     [StandardModule]
@@ -358,6 +375,45 @@ namespace DortaLia
                 }
             }
             // May return null or an empty string when all three sources fail.
+            return ret;
+        }
+
+        /// <summary>
+        /// The stored override of the app pool id, else the server's.
+        /// </summary>
+        [System.Runtime.CompilerServices.SpecialName]
+        public static string get_AppID(string DoOverWriteAppPoolID = "")
+        {
+            string ret = OverWriteAppPoolID;
+            if (Operators.CompareString(Strings.Trim(ret), "", false) == 0)
+                ret = get_ServerAppID(DoOverWriteAppPoolID);
+            return ret;
+        }
+
+        /// <summary>
+        /// A parameter of the request by name: from the query string, else the posted form, else a
+        /// header; "" when none has it or there is no request.
+        /// </summary>
+        public static string WebProperty(ref string PropertyName, ref HttpContext ccontext)
+        {
+            string ret = null;
+            try {
+                HttpRequest request = ccontext.Request;
+                ret = request.QueryString[PropertyName];
+                if (ret == null) {
+                    ret = request.Form[PropertyName];
+                }
+                if (ret == null) {
+                    ret = request.Headers[PropertyName];
+                }
+            } catch (Exception ex0) {
+                ProjectData.SetProjectError(ex0);
+                Exception ex = ex0;
+                ProjectData.ClearProjectError();
+            }
+            if (ret == null) {
+                ret = "";
+            }
             return ret;
         }
 

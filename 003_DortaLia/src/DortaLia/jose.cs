@@ -116,6 +116,64 @@ namespace DortaLia
             return result;
         }
         /// <summary>
+        /// Splits a JWT into its decoded header and payload (and the payload's claims) and checks
+        /// its ES256 signature: against the public point X, Y when the caller gives one, else
+        /// against the key the token names in its "jwk" header. True only for a good signature;
+        /// then PublicKey holds the signer's key as DER SubjectPublicKeyInfo. D and Passphrase
+        /// take no part: no caller's token is checked with a private key or a shared secret.
+        /// </summary>
+        public static bool ValidateToken(string JWT, ref string Header, ref string Payload, ref Dictionary<string, object> Claims, ref byte[] X, ref byte[] Y, ref byte[] D, string Passphrase, ref byte[] PublicKey)
+        {
+            bool retval = false;
+            try
+            {
+                string[] parts = JWT.Trim().Split('.');
+                if (parts.Length == 3)
+                {
+                    Header = Encoding.UTF8.GetString(Jose.Base64Url.Decode(parts[0]));
+                    Payload = Encoding.UTF8.GetString(Jose.Base64Url.Decode(parts[1]));
+                    Claims = JsonConvert.DeserializeObject<Dictionary<string, object>>(Payload);
+                    JObject head = JObject.Parse(Header);
+                    byte[] KX = X;
+                    byte[] KY = Y;
+                    if (X == null && Y == null && head["jwk"] != null)
+                    {
+                        KX = Jose.Base64Url.Decode((string)head["jwk"]["x"]);
+                        KY = Jose.Base64Url.Decode((string)head["jwk"]["y"]);
+                    }
+                    if (Operators.CompareString((string)head["alg"], "ES256", false) == 0 && KX != null && KY != null && KX.Length == 32 && KY.Length == 32)
+                    {
+                        var curve = Org.BouncyCastle.Asn1.X9.ECNamedCurveTable.GetByOid(Org.BouncyCastle.Asn1.Sec.SecObjectIdentifiers.SecP256r1);
+                        var key = new Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters("EC", curve.Curve.CreatePoint(new Org.BouncyCastle.Math.BigInteger(1, KX), new Org.BouncyCastle.Math.BigInteger(1, KY)), Org.BouncyCastle.Asn1.Sec.SecObjectIdentifiers.SecP256r1);
+                        ISigner verifier = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+                        verifier.Init(false, key);
+                        byte[] signed = Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]);
+                        verifier.BlockUpdate(signed, 0, signed.Length);
+                        if (verifier.VerifySignature(Jose.Base64Url.Decode(parts[2])))
+                        {
+                            PublicKey = Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(key).GetDerEncoded();
+                            retval = true;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex1)
+            {
+                ProjectData.SetProjectError(ex1);
+                Exception ex2 = ex1;
+                retval = false;
+                ProjectData.ClearProjectError();
+            }
+            return retval;
+        }
+        /// <summary>
+        /// Base64url text of the bytes, without padding.
+        /// </summary>
+        public static string EncodeBase64(byte[] Data)
+        {
+            return Jose.Base64Url.Encode(Data);
+        }
+        /// <summary>
         /// Validates the token, then reads mAuthId, app and phone claims from the payload. A claim
         /// that is missing or unreadable comes back as an empty string rather than an error.
         /// </summary>

@@ -18,6 +18,14 @@ namespace DortaLia
         public const long DefaultTokenLifeTime = 36000L;
 
         /// <summary>
+        /// Unix seconds of now plus offset seconds, as whole-number text.
+        /// </summary>
+        public static string UnixTimestampSTR(long offset)
+        {
+            return checked((long)PlainHelper.Unix_Timestamp(offset)).ToString();
+        }
+
+        /// <summary>
         /// Members take the values 0 to 4 in declaration order. Reordering them, or inserting one
         /// anywhere but the end, changes the number behind every later key, so any value kept as a
         /// number would then name a different key.

@@ -435,6 +435,24 @@ namespace DortaLia
 
 
 
+        /// <summary>
+        /// Hex of the xxHash64 of the text's UTF-8 bytes.
+        /// </summary>
+        public string xxHash(ref string InputString)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(InputString);
+            return xx_Hash(ref bytes);
+        }
+
+        /// <summary>
+        /// Hex of the bytes' xxHash64, two upper-case digits a byte.
+        /// </summary>
+        public static string xx_Hash(ref byte[] InputBytes)
+        {
+            return MQTTnetServer.helper.GetStringFromHash(System.Security.Cryptography.xxHash64.Create("System.Security.Cryptography.xxHash64").ComputeHash(InputBytes), false);
+        }
+
+
         public string FilterDigits(string input)
         {
             string ReturnValue = "";
@@ -1269,7 +1287,7 @@ namespace DortaLia
                     redirect_uri = "http://MiteTiaCredentialProviderV2";
                 }
                 Dictionary<string, string> dict = new Dictionary<string, string>();
-                string cphone = Recipient.Trim();
+                string cphone = MQTTnetServer.helper.PhoneNumberNormalizer(Recipient.Trim());
                 string cpwd = BindingPIN.Trim();
                 string cat = PlainHelper.GUIDstr;
                 string ccode = PlainHelper.GUIDstr;

@@ -519,7 +519,7 @@ namespace MQTTnetServer
 
             try
             {
-                Publisher = new Client("com.mitetia.sms", "com.mitetia.sms", helper.MQTT_port, false, "localhost", "MiteTia_Master");
+                Publisher = new Client("com.mitetia.sms", "<MQTT_PASSWORD>", helper.MQTT_port, false, "localhost", "MiteTia_Master");
 
                 Publisher.SubscriberStart("MiteTia_Master", true);
             }
@@ -695,7 +695,7 @@ namespace MQTTnetServer
 
             try
             {
-                if(arg.Password != "com.mitetia.sms")
+                if(arg.Password != "<MQTT_PASSWORD>")
                 {
 
                     arg.ReasonCode = MqttConnectReasonCode.BadUserNameOrPassword;
