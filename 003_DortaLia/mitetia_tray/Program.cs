@@ -43,6 +43,9 @@ namespace mitetia_tray
                 case "x509":
                     Application.Run(new NorriZo.EncryptCredentials());
                     return 0;
+                case "totp":
+                    Application.Run(new MiroFensario.linkotpform());
+                    return 0;
                 default:
                     Console.Error.WriteLine("usage: mitetia_tray <part>");
                     return 1;
