@@ -16,7 +16,7 @@ namespace DortaLia
     {
         private string TokenPath = "";
         private FileInfo[] Tokens = new FileInfo[0];
-        private string paddingstring = "SelravioCodeB123";
+        private string paddingstring = stickcredentials.paddingstring;
         private Dictionary<string, StickUser> userlist = new Dictionary<string, StickUser>();
         private StickUser currentuser = default(StickUser);
         private translator trans = null;
@@ -492,7 +492,7 @@ namespace DortaLia
         {
             try
             {
-                string remote = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\CodeB\RemoteDataFolder", true, false);
+                string remote = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\MiteTia\RemoteDataFolder", true, false);
                 if (remote is null) remote = "";
                 if (remote.Contains(@"\") && Directory.Exists(remote))
                 {

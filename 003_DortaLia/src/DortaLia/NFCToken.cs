@@ -11,6 +11,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using DortaLia.My.Resources;
 using stickcredentials;
@@ -945,7 +946,7 @@ namespace DortaLia
                         string TokenContents = File.ReadAllText(TokenFolder);
                         if (TokenContents != null && Operators.CompareString(TokenContents, "", false) != 0)
                         {
-                            string iv = "TOKEN_FILE_SALT_PLACEHOLDER";
+                            string iv = stickcredentials.paddingstring;
                             string Serial = "";
                             Serial = PlainHelper.AES_Decrypt(TokenContents, SerialNumber.ToUpper().Trim() + iv, false);
                             if (Serial != null && Operators.CompareString(Serial, "", false) != 0)
@@ -1254,15 +1255,390 @@ namespace DortaLia
             dovalidate();
         }
 
+        private void dovalidate()
+        {
+            string message = "Could not validate credentials";
+            string caption = "Problem";
+            MsgBoxStyle style = MsgBoxStyle.Critical;
+            try
+            {
+                if (Operators.CompareString(username.Text.Trim(), "", false) == 0)
+                    message = "Username not set";
+                else if (Operators.CompareString(pass1.Text, pass2.Text, false) != 0)
+                    message = "Passwords do not match";
+                else if (AuthHelper.ValidateUser(username.Text.Trim(), pass1.Text.Trim(), domain.Text.Trim()))
+                {
+                    message = "Validated credentials OK";
+                    caption = "Success";
+                    style = MsgBoxStyle.Information;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+
+            translate(ref message);
+            translate(ref caption);
+            Interaction.MsgBox(message, style, caption);
+        }
+
+        /// <summary>
+        /// Checks the fields and the Windows password, then links the user to the card: into the
+        /// card's token file "&lt;data folder&gt;\CodeBSerialCredentials\&lt;SERIAL&gt;.b64" (as NFCAdmin
+        /// writes it), or into the user's AD record when "Store Data in AD" is set; "Link Card as
+        /// 2nd Factor in AD" also stores the serial (with the action) on the AD account.
+        /// </summary>
+        private void store_Click(object sender, EventArgs e)
+        {
+            string message = "Could not store credentials";
+            string caption = "Problem";
+            MsgBoxStyle style = MsgBoxStyle.Critical;
+            try
+            {
+                string serial = CardSerial.Text.ToUpper().Trim();
+                if (Operators.CompareString(username.Text.Trim(), "", false) == 0)
+                    message = "Username not set";
+                else if (Operators.CompareString(pass1.Text.Trim(), "", false) == 0)
+                    message = "You need to specify your password";
+                else if (Operators.CompareString(pass1.Text, pass2.Text, false) != 0)
+                    message = "Passwords do not match";
+                else if (Operators.CompareString(pin1.Text.Trim(), "", false) == 0 || Operators.CompareString(pin1.Text.Trim(), pin2.Text.Trim(), false) != 0)
+                    message = "PINs do not match";
+                else if (Operators.CompareString(serial, "", false) == 0)
+                    message = "No card serial";
+                else if (nochecks == false && !AuthHelper.ValidateUser(username.Text.Trim(), pass1.Text.Trim(), domain.Text.Trim()))
+                    message = "Password wrong";
+                else
+                {
+                    var user = default(StickUser);
+                    user.Username = username.Text.Trim();
+                    user.Domainname = domain.Text.Trim();
+                    if (Operators.CompareString(user.Domainname, "", false) == 0)
+                        user.Domainname = ".";
+                    user.Token = PlainHelper.AES_Encrypt(pass1.Text.Trim() + stickcredentials.paddingstring, serial + pin1.Text.Trim() + stickcredentials.paddingstring, false);
+                    user.Action = "0";
+                    if (ActionBox.SelectedIndex == 1 || ActionBox.SelectedIndex == 2)
+                        user.Action = Conversions.ToString(ActionBox.SelectedIndex);
+                    if (usebt.Checked == true)
+                        user.BluetoothFactor = "1";
+                    else
+                        user.BluetoothFactor = "0";
+                    if (bttrigger.Checked == true)
+                        user.BluetoothTrigger = "1";
+                    else
+                        user.BluetoothTrigger = "0";
+                    user.Comment = comment.Text;
+                    bool stored = false;
+                    if (linkad.Checked && !TokenSerialManager.StoreSerialForUser(user.Username, serial + (Operators.CompareString(user.Action, "0", false) == 0 ? "" : "_" + user.Action), user.Username, domain.Text.Trim(), pass1.Text.Trim()))
+                    {
+                        message = "Could not store in AD";
+                    }
+                    else if (storeinAD.Checked)
+                    {
+                        // The AD record keeps the serials already allowed for the user.
+                        var adcred = default(ADCredentials);
+                        adcred.Username = user.Username;
+                        adcred.Password = pass1.Text.Trim();
+                        adcred.Domainname = user.Domainname;
+                        var serials = new List<CardSerialAndPIN>();
+                        foreach (string item in (TokenEdit.List2adSerialsByUser(user.Username) + "," + serial).Split(','))
+                        {
+                            if (Operators.CompareString(item.Trim(), "", false) != 0 && !serials.Any(s => Operators.CompareString(s.Serial, item.Trim(), false) == 0))
+                                serials.Add(new CardSerialAndPIN() { Serial = item.Trim() });
+                        }
+                        adcred.AllowedSerials = serials.ToArray();
+                        if (TokenSerialManager.StoreDataForUser(user.Username, Newtonsoft.Json.JsonConvert.SerializeObject(adcred), user.Username, domain.Text.Trim(), pass1.Text.Trim()))
+                        {
+                            deleteLocalFile();
+                            stored = true;
+                        }
+                        else
+                            message = "Could not store in AD";
+                    }
+                    else
+                    {
+                        string TokenFolder = PlainHelper.MiteTiaDataFolder;
+                        if (TokenFolder == null)
+                            TokenFolder = "";
+                        if (Operators.CompareString(TokenFolder, "", false) != 0)
+                        {
+                            if (!TokenFolder.EndsWith(@"\"))
+                                TokenFolder += @"\";
+                            TokenFolder += @"CodeBSerialCredentials\";
+                            Directory.CreateDirectory(TokenFolder);
+                            // The other users of the card stay in its file.
+                            CredentialList = new Dictionary<string, StickUser>();
+                            LoadTokenFile(serial);
+                            string keyid = user.Domainname.ToLower() + @"\" + user.Username.ToLower();
+                            CredentialList.Remove(keyid);
+                            CredentialList.Add(keyid, user);
+                            string encdata = PlainHelper.AES_Encrypt(Newtonsoft.Json.JsonConvert.SerializeObject(CredentialList), serial + stickcredentials.paddingstring, false);
+                            if (encdata != null && Operators.CompareString(encdata, "", false) != 0)
+                            {
+                                File.WriteAllText(TokenFolder + serial + ".b64", encdata);
+                                HardenFile(TokenFolder + serial + ".b64");
+                                stored = true;
+                            }
+                        }
+                    }
+
+                    if (stored)
+                    {
+                        // The card logon asks for the PIN in the TOTP field.
+                        CheckHideTOTPField();
+                        message = "Stored credentials OK";
+                        caption = "Success";
+                        style = MsgBoxStyle.Information;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+
+            translate(ref message);
+            translate(ref caption);
+            Interaction.MsgBox(message, style, caption);
+        }
+
+        /// <summary>
+        /// The logon PIN is a number: only digits and control keys reach the box.
+        /// </summary>
+        private void pin1_KeyPress(object sender, KeyPressEventArgs e)
+        {
+            if (!char.IsDigit(e.KeyChar) && !char.IsControl(e.KeyChar))
+                e.Handled = true;
+        }
+
+        private void pin2_KeyPress(object sender, KeyPressEventArgs e)
+        {
+            pin1_KeyPress(sender, e);
+        }
+
+        /// <summary>
+        /// Opens the fields once a card serial is known (DisableAll closes them); the serial box
+        /// keeps its own state.
+        /// </summary>
+        private void EnableALL()
+        {
+            try
+            {
+                username.Enabled = true;
+                domain.Enabled = true;
+                pass1.Enabled = true;
+                pass2.Enabled = true;
+                pin1.Enabled = true;
+                pin2.Enabled = true;
+                ActionBox.Enabled = true;
+                comment.Enabled = true;
+                validatecredentials.Enabled = true;
+                store.Enabled = true;
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private void DisableAll()
+        {
+            try
+            {
+                username.Enabled = false;
+                domain.Enabled = false;
+                pass1.Enabled = false;
+                pass2.Enabled = false;
+                pin1.Enabled = false;
+                pin2.Enabled = false;
+                ActionBox.Enabled = false;
+                comment.Enabled = false;
+                validatecredentials.Enabled = false;
+                store.Enabled = false;
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        /// <summary>
+        /// A watcher for each reader; their cards' serials are kept in ReaderSerial.
+        /// </summary>
+        private void FillReader()
+        {
+            try
+            {
+                IReadOnlyList<string> AllReaders = MiteTia_Mifare.Allreaders();
+                if (AllReaders != null && AllReaders.Count > 0)
+                {
+                    Array.Resize(ref ReaderNames, AllReaders.Count);
+                    Array.Resize(ref ReaderSerial, AllReaders.Count);
+                    Array.Resize(ref ConnectedReaders, AllReaders.Count);
+                    CardReaders.Items.Clear();
+                    for (int i = 0; i < AllReaders.Count; i++)
+                    {
+                        ReaderNames[i] = AllReaders[i];
+                        ReaderSerial[i] = "";
+                        CardReaders.Items.Add(AllReaders[i]);
+                        ConnectedReaders[i] = new MiteTia_Mifare();
+                        ConnectedReaders[i].CardWasInserted += mifare_CardWasInserted;
+                        ConnectedReaders[i].CardWasRemoved += mifare_CardWasRemoved;
+                        ConnectedReaders[i].NewSerialNumber += mifare_NewSerialNumber;
+                        ConnectedReaders[i].GetDevices(AllReaders[i]);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private void readSerialOfFirstReader()
+        {
+            try
+            {
+                if (ReaderNames.Length > 0)
+                    CardReaders.SelectedIndex = 0;
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        /// <summary>
+        /// Shows the serial of the card in the chosen reader (none: the fields close).
+        /// </summary>
+        private void CardReaders_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            try
+            {
+                int i = CardReaders.SelectedIndex;
+                if (IgnoreCard == false && i > -1 && i < ReaderNames.Length)
+                {
+                    LastUsedReader = ReaderNames[i];
+                    UpdateTextBox(ReaderSerial[i]);
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        /// <summary>
+        /// The form turns to the reader a card was laid on; the card's serial follows.
+        /// </summary>
+        private void mifare_CardWasInserted(MiFare.Devices.SmartCard NewSmartCard, MiFare.Devices.SmartCardReader Reader)
+        {
+            try
+            {
+                if (IgnoreCard == false && Reader != null)
+                {
+                    if (CardReaders.InvokeRequired)
+                        CardReaders.Invoke(new SetStatusbarTextCallback(UpdateReaderBox), Reader.Name);
+                    else
+                        UpdateReaderBox(Reader.Name);
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private void mifare_CardWasRemoved(MiFare.Devices.SmartCard NewSmartCard, MiFare.Devices.SmartCardReader Reader)
+        {
+            try
+            {
+                if (IgnoreCard == false && Reader != null)
+                {
+                    int i = Array.IndexOf(ReaderNames, Reader.Name);
+                    if (i > -1)
+                        ReaderSerial[i] = "";
+                    if (Operators.CompareString(Reader.Name, LastUsedReader, false) == 0)
+                    {
+                        // The card shown is gone: no serial, closed fields.
+                        MethodInvoker nocard = () =>
+                        {
+                            CardSerial.Text = "";
+                            DisableAll();
+                        };
+                        if (CardSerial.InvokeRequired)
+                            CardSerial.Invoke(nocard);
+                        else
+                            nocard();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        /// <summary>
+        /// The serial of a card laid on a reader: the form shows it and that reader.
+        /// </summary>
+        private void mifare_NewSerialNumber(string SerialNumber, MiFare.Classic.MiFareCard NewSmartCard, MiFare.Devices.SmartCardReader Reader)
+        {
+            try
+            {
+                if (IgnoreCard == false && Reader != null && SerialNumber != null && Operators.CompareString(SerialNumber.Trim(), "", false) != 0)
+                {
+                    int i = Array.IndexOf(ReaderNames, Reader.Name);
+                    if (i > -1)
+                        ReaderSerial[i] = SerialNumber.Trim();
+                    if (CardSerial.InvokeRequired)
+                    {
+                        CardSerial.Invoke(new SetStatusbarTextCallback(UpdateTextBox), SerialNumber.Trim());
+                        CardReaders.Invoke(new SetStatusbarTextCallback(UpdateReaderBox), Reader.Name);
+                    }
+                    else
+                    {
+                        UpdateTextBox(SerialNumber.Trim());
+                        UpdateReaderBox(Reader.Name);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
         private void CheckHideTOTPField()
         {
             try
             {
-                string HideTOTP = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\CodeB\Config\HideTOTPField", true, false);
+                string HideTOTP = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\Config\HideTOTPField", true, false);
                 if (HideTOTP == null)
                     HideTOTP = "";
                 if (Operators.CompareString(HideTOTP.Trim(), "1", false) == 0)
-                    PlainHelper.set_RegistryRW_STR(@"HKLM\Software\CodeB\Config\HideTOTPField", true, true, Conversions.ToString(0));
+                    PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\Config\HideTOTPField", true, true, Conversions.ToString(0));
             }
             catch (Exception ex)
             {
@@ -1373,7 +1749,7 @@ namespace DortaLia
         {
             try
             {
-                string RemoteFolder = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\CodeB\RemoteDataFolder", true, false);
+                string RemoteFolder = PlainHelper.get_RegistryRW_STR(@"HKLM\SOFTWARE\MiteTia\RemoteDataFolder", true, false);
                 if (RemoteFolder == null)
                     RemoteFolder = "";
                 if (RemoteFolder.Contains(@"\") && Directory.Exists(RemoteFolder))

@@ -49,7 +49,7 @@ namespace DortaLia
 						string text2 = File.ReadAllText(text);
 						if (text2 != null && Operators.CompareString(text2, "", false) != 0)
 						{
-							string key = "KEY_PLACEHOLDER";
+							string key = stickcredentials.paddingstring;
 							string json = "";
 							// The decryption key starts with the serial in upper case and trimmed,
 							// so "ab12 " and "AB12" open the same file. The file name itself still
@@ -388,7 +388,7 @@ namespace DortaLia
 				// skipped or failed.
 				if (Operators.CompareString(User, "", false) != 0)
 				{
-					PlainHelper.set_RegistryRW_STR("HKLM\\Software\\CodeB\\Cache\\ADCache\\" + User, true, false, "");
+					PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\Cache\\ADCache\\" + User, true, false, "");
 				}
 			}
 			catch (Exception ex9)

@@ -173,9 +173,9 @@ namespace DortaLia
 					string text = Convert.ToBase64String(result.Export(X509ContentType.Cert));
 					if (text != null && Operators.CompareString(text, "", false) != 0)
 					{
-						PlainHelper.set_RegistryRW_STR(@"HKLM\Software\CodeB\Certificates\" + SubjectName.ToLower().Trim(), true, false, text);
-						PlainHelper.set_RegistryRW_STR(@"HKLM\Software\CodeB\Certificates\" + result.Thumbprint.ToLower().Trim(), true, false, text);
-						PlainHelper.set_RegistryRW_STR(@"HKLM\Software\CodeB\Certificates\" + result.SerialNumber.ToLower().Trim(), true, false, text);
+						PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\Certificates\" + SubjectName.ToLower().Trim(), true, false, text);
+						PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\Certificates\" + result.Thumbprint.ToLower().Trim(), true, false, text);
+						PlainHelper.set_RegistryRW_STR(@"HKLM\Software\MiteTia\Certificates\" + result.SerialNumber.ToLower().Trim(), true, false, text);
 					}
 				}
 			}
@@ -191,7 +191,7 @@ namespace DortaLia
 				// certificate it returns comes from the cache and has no private key.
 				if (!DoNotWriteToRegistry && result == null)
 				{
-					string text2 = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\CodeB\Certificates\" + SubjectName.ToLower().Trim(), true, false);
+					string text2 = PlainHelper.get_RegistryRW_STR(@"HKLM\Software\MiteTia\Certificates\" + SubjectName.ToLower().Trim(), true, false);
 					if (text2 != null && Operators.CompareString(text2, "", false) != 0)
 					{
 						byte[] rawData = Convert.FromBase64String(text2);
