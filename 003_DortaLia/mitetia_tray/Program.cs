@@ -46,10 +46,58 @@ namespace mitetia_tray
                 case "totp":
                     Application.Run(new MiroFensario.linkotpform());
                     return 0;
+                case "nfctoken":
+                    DortaLia.shownfcbox.Showme();
+                    WaitWhileOpen();
+                    return 0;
+                case "nfcadmin":
+                    Application.Run(new DortaLia.NFCAdmin());
+                    return 0;
+                case "changepw":
+                    DortaLia.showchangepw.Showme(args.Length > 1 ? args[1] : "");
+                    WaitWhileOpen();
+                    return 0;
+                case "message":
+                    // message <title> <text> [seconds until the button]
+                    DortaLia.showmessageform.Showme(args.Length > 1 ? args[1] : "", args.Length > 2 ? args[2] : "", args.Length > 3 ? Conversions.ToInteger(args[3]) : 0);
+                    WaitWhileOpen();
+                    return 0;
+                case "time":
+                    // Showme opens the form modeless on this thread.
+                    DortaLia.showtimebox.Showme();
+                    if (Application.OpenForms.Count > 0)
+                        Application.Run(Application.OpenForms[0]);
+                    return 0;
+                case "monitor":
+                    Application.Run(new DortaLia.WindowMonitor());
+                    return 0;
+                case "monitorconfig":
+                    RunMonitorConfig();
+                    return 0;
                 default:
                     Console.Error.WriteLine("usage: mitetia_tray <part>");
                     return 1;
             }
+        }
+
+        /// <summary>
+        /// The monitor's configuration holds a UI Automation element (Windows only): it is made here,
+        /// not in Main, so that the other parts start where that assembly is missing (Mono).
+        /// </summary>
+        private static void RunMonitorConfig()
+        {
+            Application.Run(new DortaLia.WindowMonitorConfig());
+        }
+
+        /// <summary>
+        /// The Showme parts open their window on a thread of their own: wait for it to open and to close.
+        /// </summary>
+        private static void WaitWhileOpen()
+        {
+            for (int i = 0; i < 100 && Application.OpenForms.Count == 0; i++)
+                System.Threading.Thread.Sleep(100);
+            while (Application.OpenForms.Count > 0)
+                System.Threading.Thread.Sleep(200);
         }
     }
 }

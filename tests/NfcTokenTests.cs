@@ -1,0 +1,136 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using DortaLia;
+using Microsoft.Win32;
+using MiroFensario;
+using stickcredentials;
+using Xunit;
+
+namespace Tests
+{
+    public class NfcTokenTests : IDisposable
+    {
+        const string Serial = "04A1B2C3D4";
+        private readonly string home = Path.Combine(Path.GetTempPath(), "nfctest-" + Guid.NewGuid().ToString("N"));
+
+        public NfcTokenTests()
+        {
+            Directory.CreateDirectory(home + "/remote");
+            PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\DataFolder", true, false, home + "\\data");
+            PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\RemoteDataFolder", true, false, home + "\\remote");
+            File.WriteAllText(home + "/accounts", "CORP\\jdoe:Secret1\n");
+            Environment.SetEnvironmentVariable("SIGNIN_ACCOUNTS", home + "/accounts");
+            // The reader name the other card tests use: the reader list is cached for a while.
+            File.WriteAllText(home + "/readers.json", "{\"readers\":[{\"name\":\"Reader A\",\"card\":{\"uid\":\"" + Serial + "\"}}]}");
+            Environment.SetEnvironmentVariable("MIFARE_READERS", home + "/readers.json");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\Wow6432Node\\Selravio"))
+                key.SetValue("language", "en");
+        }
+
+        public void Dispose()
+        {
+            PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\RemoteDataFolder", true, false, "");
+            Directory.Delete(home, true);
+        }
+
+        private static object Call(object form, string name, params object[] args)
+        {
+            return form.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+        }
+
+        /// <summary>
+        /// Runs a handler and returns the text of the message box it shows, closing the box.
+        /// </summary>
+        private static string Answer(object form, string handler)
+        {
+            string text = null;
+            Type boxType = typeof(MessageBox).Assembly.GetType("System.Windows.Forms.MessageBox+MessageBoxForm");
+            EventHandler close = (s, e) =>
+            {
+                foreach (Form box in new ArrayList(Application.OpenForms))
+                {
+                    if (box.GetType() == boxType)
+                    {
+                        text = (string)boxType.GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                        box.Close();
+                    }
+                }
+            };
+            Application.Idle += close;
+            try
+            {
+                Call(form, handler, null, EventArgs.Empty);
+            }
+            finally
+            {
+                Application.Idle -= close;
+            }
+            return text;
+        }
+
+        private static bool Until(Func<bool> done)
+        {
+            for (int i = 0; i < 50 && !done(); i++) Thread.Sleep(100);
+            return done();
+        }
+
+        [Fact]
+        public void CardInTheReaderIsLinkedAndTheOtherToolsReadItsFile()
+        {
+            object ignoreCard = false;
+            using (NFCToken form = new NFCToken(ref ignoreCard))
+            {
+                Call(form, "NFCToken_Load", null, EventArgs.Empty);
+                Assert.True(Until(() => form.CardSerial.Text == Serial && form.store.Enabled));
+                form.username.Text = "jdoe";
+                form.domain.Text = "CORP";
+                form.pass1.Text = form.pass2.Text = "Secret1";
+                form.pin1.Text = form.pin2.Text = "4711";
+                Assert.Equal("Validated credentials OK", Answer(form, "validatecredentials_Click"));
+                Assert.Equal("Stored credentials OK", Answer(form, "store_Click"));
+                foreach (MiteTia_Mifare reader in (MiteTia_Mifare[])typeof(NFCToken).GetField("ConnectedReaders", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form))
+                    reader.Cleanup();
+            }
+
+            Assert.True(File.Exists(home + "/data/CodeBSerialCredentials/" + Serial + ".b64"));
+            Assert.True(Until(() => File.Exists(home + "/remote/CodeBSerialCredentials/" + Serial + ".b64")));
+
+            // TokenEdit and NFCAdmin open the file under the same key; the card and PIN open the password.
+            var users = new Dictionary<string, StickUser>();
+            TokenEdit.LoadTokenFile(Serial, ref users);
+            Assert.Equal("Secret1" + DortaLia.stickcredentials.paddingstring, PlainHelper.AES_Decrypt(users["corp\\jdoe"].Token, Serial + "4711" + DortaLia.stickcredentials.paddingstring, false));
+            using (NFCAdmin admin = new NFCAdmin())
+            {
+                Call(admin, "NFCAdmin_Load", null, EventArgs.Empty);
+                admin.tokenlist.SelectedIndex = admin.tokenlist.Items.IndexOf(Serial);
+                Assert.Equal(new[] { "corp\\jdoe" }, admin.userlistbox.Items.Cast<string>());
+            }
+        }
+
+        [Fact]
+        public void DifferentPinsOrNoUserAreRefused()
+        {
+            object ignoreCard = true;
+            using (NFCToken form = new NFCToken(ref ignoreCard))
+            {
+                form.CardSerial.Text = Serial;
+                form.username.Text = "jdoe";
+                form.domain.Text = "CORP";
+                form.pass1.Text = form.pass2.Text = "Secret1";
+                form.pin1.Text = "4711";
+                form.pin2.Text = "4712";
+                Assert.Equal("PINs do not match", Answer(form, "store_Click"));
+                form.pin2.Text = "4711";
+                form.username.Text = "";
+                Assert.Equal("Username not set", Answer(form, "store_Click"));
+            }
+            Assert.False(Directory.Exists(home + "/data/CodeBSerialCredentials"));
+        }
+    }
+}
