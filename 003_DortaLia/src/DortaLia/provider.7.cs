@@ -439,7 +439,7 @@ namespace DortaLia
         }
 
         /// <summary>
-        /// GetFullPath resolves ".." segments before comparing. The trailing backslash on the base
+        /// GetFullPath resolves ".." segments before comparing. The trailing separator on the base
         /// stops a sibling such as "OIDCCredentials2" from matching "OIDCCredentials" by prefix.
         /// Paths that GetFullPath rejects throw, and they count as outside.
         /// </summary>
@@ -448,7 +448,7 @@ namespace DortaLia
             try
             {
                 var basePath = IO.Path.GetFullPath(folder);
-                if (!basePath.EndsWith("\\")) { basePath = basePath + "\\"; }
+                if (!basePath.EndsWith("\\") && !basePath.EndsWith(IO.Path.DirectorySeparatorChar.ToString())) { basePath = basePath + IO.Path.DirectorySeparatorChar; }
                 var fullPath = IO.Path.GetFullPath(file);
                 return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
             }
