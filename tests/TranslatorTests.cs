@@ -10,7 +10,7 @@ namespace Tests
     public class TranslatorTests
     {
         // The translator reads HKLM Wow6432Node, HKLM, then HKCU; the test's value is the HKCU one.
-        static void SetLanguage(string value)
+        internal static void SetLanguage(string value)
         {
             foreach (var path in new[] { "Software\\Wow6432Node\\Selravio", "Software\\Selravio" })
                 using (var k = Registry.LocalMachine.OpenSubKey(path, true))

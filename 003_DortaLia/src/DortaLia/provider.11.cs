@@ -234,12 +234,15 @@ namespace DortaLia
         }
 
         /// <summary>
-        /// Nothing of the provider is serialised: its state is the live card readers.
+        /// The readers the provider watches and the card serial last read in each; the watchers
+        /// themselves are live devices and are not serialised.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
         [SecurityCritical]
         public void GetObjectData(SerializationInfo Info, StreamingContext Context)
         {
+            Info.AddValue("ReaderNames", ReaderNames);
+            Info.AddValue("ReaderSerial", ReaderSerial);
         }
 
         /// <summary>

@@ -766,9 +766,9 @@ namespace DortaLia
                     if (Operators.CompareString(Extension, "", false) != 0)
                     {
                         if (!Extension.StartsWith("*."))
-                            Extension = Extension + "*.";
+                            Extension = "*." + Extension;
                         if (!Extension.StartsWith("*"))
-                            Extension = Extension + "*";
+                            Extension = "*" + Extension;
                     }
                 }
                 catch (Exception ex9)
