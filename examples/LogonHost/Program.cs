@@ -13,7 +13,7 @@ namespace LogonHost
     /// "DortaLia.provider", calls the _provider member named on the command line late-bound, as
     /// the native credential provider calls through IDispatch, prints the result and the by-ref
     /// values. With --wait it first waits, as the logon tile waits for a card, and prints the
-    /// card events meanwhile.
+    /// card events meanwhile; it waits as long again after the call.
     ///   LogonHost member [argument | name=value ...] [--wait seconds]
     /// Arguments fill the member's parameters in order, or by name; parameters not given are
     /// passed as LogonUI passes empty fields: their default, or "" for text.
@@ -83,6 +83,12 @@ namespace LogonHost
                 }
             }
 
+            if (wait > 0)
+            {
+                // The call may have work left in the background (the usage ping): wait once more.
+                Console.WriteLine("waiting " + wait + " s for card events");
+                System.Threading.Thread.Sleep(wait * 1000);
+            }
             return 0;
         }
 

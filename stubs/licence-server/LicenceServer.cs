@@ -33,6 +33,7 @@ namespace LicenceServer
                 catch (Exception) { return; }
                 string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 lock (Requests) Requests.Add(body);
+                Console.WriteLine(body);
                 byte[] answer = Encoding.UTF8.GetBytes("{\"success\":true,\"message\":\"licence refused\",\"validity\":false}");
                 context.Response.ContentType = "application/json";
                 context.Response.OutputStream.Write(answer, 0, answer.Length);
