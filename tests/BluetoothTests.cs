@@ -13,7 +13,7 @@ namespace Tests
     {
         const string Service = "00001101-0000-1000-8000-00805f9b34fb";
 
-        static string Describe()
+        internal static string Describe()
         {
             string path = Path.Combine(Path.GetTempPath(), "bluetooth-devices.json");
             File.WriteAllText(path, "{\"devices\":[{\"address\":\"001122AABBCC\",\"name\":\"Phone\",\"pin\":\"1234\",\"services\":[\"" + Service + "\"]}]}");
@@ -21,13 +21,13 @@ namespace Tests
             return path;
         }
 
-        static void Call(Bluetooth2FA form, string handler)
+        internal static void Call(Bluetooth2FA form, string handler)
         {
             typeof(Bluetooth2FA).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
         }
 
         // Lists the described phone (scan), selects it and pairs with the given PIN.
-        static Bluetooth2FA ScanAndPair(string pin)
+        internal static Bluetooth2FA ScanAndPair(string pin)
         {
             var form = new Bluetooth2FA();
             Call(form, "Bluetooth2FA_Load");

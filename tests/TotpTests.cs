@@ -25,7 +25,7 @@ namespace Tests
         /// Fills the form and runs its "Link TOTP" handler; returns the text of the message box it
         /// showed (closed at once), or null when none opened.
         /// </summary>
-        private static string Link(linkotpform form, string user, string domain, string password)
+        internal static string Link(linkotpform form, string user, string domain, string password)
         {
             form.GetType().GetMethod("linkotpform_Load", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
             form.username.Text = user;

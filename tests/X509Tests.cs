@@ -15,7 +15,7 @@ namespace Tests
         /// A fresh data folder, the form loaded (it makes the machine's encryption certificate
         /// when missing) and that certificate selected in its list.
         /// </summary>
-        private static EncryptCredentials OpenForm()
+        internal static EncryptCredentials OpenForm()
         {
             string folder = Path.Combine(Path.GetTempPath(), "x509test-" + Guid.NewGuid().ToString("N")) + "\\data";
             PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\DataFolder", true, false, folder);
@@ -26,7 +26,7 @@ namespace Tests
             return form;
         }
 
-        private static void Fill(EncryptCredentials form, string user, string domain, string pass1, string pass2, string secret)
+        internal static void Fill(EncryptCredentials form, string user, string domain, string pass1, string pass2, string secret)
         {
             form.username.Text = user;
             form.domain.Text = domain;
@@ -40,7 +40,7 @@ namespace Tests
         /// Runs a handler of the form; a message box it opens is closed by a timer of the same
         /// thread, and its text is returned (null when none opened).
         /// </summary>
-        private static string Click(EncryptCredentials form, string handler)
+        internal static string Click(EncryptCredentials form, string handler)
         {
             string text = null;
             using (var timer = new Timer { Interval = 100 })

@@ -86,11 +86,11 @@ namespace DortaLia
                                 {
                                     User = Username.Split('\\')[1];
                                     UserDomain = Username.Split('\\')[0];
-                                    if (Username.Contains("@"))
-                                    {
-                                        User = Username.Split('@')[0];
-                                        UserDomain = Username.Split('@')[1];
-                                    }
+                                }
+                                if (User.Contains("@"))
+                                {
+                                    UserDomain = User.Split('@')[1];
+                                    User = User.Split('@')[0];
                                 }
 
                                 if (Operators.CompareString(UserDomain, ".", false) == 0)
