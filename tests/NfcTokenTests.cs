@@ -47,7 +47,7 @@ namespace Tests
         /// <summary>
         /// Runs a handler and returns the text of the message box it shows, closing the box.
         /// </summary>
-        private static string Answer(object form, string handler)
+        internal static string Answer(object form, string handler)
         {
             string text = null;
             Type boxType = typeof(MessageBox).Assembly.GetType("System.Windows.Forms.MessageBox+MessageBoxForm");
