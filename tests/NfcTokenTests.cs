@@ -7,6 +7,8 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DortaLia;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
 using Microsoft.Win32;
 using MiroFensario;
 using stickcredentials;
@@ -39,7 +41,7 @@ namespace Tests
             Directory.Delete(home, true);
         }
 
-        private static object Call(object form, string name, params object[] args)
+        internal static object Call(object form, string name, params object[] args)
         {
             return form.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
         }
@@ -47,7 +49,7 @@ namespace Tests
         /// <summary>
         /// Runs a handler and returns the text of the message box it shows, closing the box.
         /// </summary>
-        private static string Answer(object form, string handler)
+        internal static string Answer(object form, string handler)
         {
             string text = null;
             Type boxType = typeof(MessageBox).Assembly.GetType("System.Windows.Forms.MessageBox+MessageBoxForm");
@@ -74,14 +76,40 @@ namespace Tests
             return text;
         }
 
-        private static bool Until(Func<bool> done)
+        internal static bool Until(Func<bool> done)
         {
             for (int i = 0; i < 50 && !done(); i++) Thread.Sleep(100);
             return done();
         }
 
+        /// <summary>
+        /// The provider as LogonUI creates it (examples/LogonHost: by its ProgId), once it has seen the card.
+        /// </summary>
+        internal static object ProviderWithCard(string serial)
+        {
+            // The program keeps the reader list for ten seconds; an earlier test may have left another.
+            WebSSOLib.ScardCache.set_ReaderCache(10, new List<string> { "Reader A" });
+            helpercache.CardSerials.Clear();
+            object provider = Interaction.CreateObject("DortaLia.provider");
+            Assert.True(Until(() => helpercache.CardSerials.Values.Contains(serial)));
+            return provider;
+        }
+
+        /// <summary>
+        /// The card logon with a PIN, late-bound as LogonHost calls it: the user and password it gives, or two blanks.
+        /// </summary>
+        internal static string[] CardLogon(object provider, string pin)
+        {
+            object[] logon = { "", pin, "", false, "", pin };
+            NewLateBinding.LateCall(provider, null, "SerialUser_Password", logon, null, null, new[] { true, true, true, true, true, false }, true);
+            return (bool)logon[3] ? new[] { (string)logon[0], (string)logon[1] } : new[] { "", "" };
+        }
+
+        /// <summary>
+        /// Enrolment through NFCToken, then the card logon of the enrolled user with its PIN.
+        /// </summary>
         [Fact]
-        public void CardInTheReaderIsLinkedAndTheOtherToolsReadItsFile()
+        public void CardInTheReaderIsLinkedAndLogsOnItsUser()
         {
             object ignoreCard = false;
             using (NFCToken form = new NFCToken(ref ignoreCard))
@@ -111,6 +139,10 @@ namespace Tests
                 admin.tokenlist.SelectedIndex = admin.tokenlist.Items.IndexOf(Serial);
                 Assert.Equal(new[] { "corp\\jdoe" }, admin.userlistbox.Items.Cast<string>());
             }
+
+            object provider = ProviderWithCard(Serial);
+            Assert.Equal(new[] { "CORP\\jdoe", "Secret1" }, CardLogon(provider, "4711"));
+            NewLateBinding.LateCall(provider, null, "UnloadMifare", new object[0], null, null, null, true);
         }
 
         [Fact]
