@@ -18,7 +18,7 @@ namespace Tests
     /// </summary>
     public class ProviderTests
     {
-        private static object CreateProvider()
+        internal static object CreateProvider()
         {
             Assert.NotNull(typeof(PlainHelper).Assembly); // DortaLia is loaded, as COM would load it
             return Interaction.CreateObject("DortaLia.provider");
