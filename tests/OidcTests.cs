@@ -36,7 +36,7 @@ namespace Tests
         private static readonly Lazy<X509Certificate2> Certificate = new Lazy<X509Certificate2>(MakeCertificate);
         private readonly Server server = new Server();
         private readonly TcpListener front = new TcpListener(IPAddress.Loopback, 0);
-        private readonly Phone phone = new Phone("+49 (170) 123-4567", "4711");
+        internal readonly Phone phone = new Phone("+49 (170) 123-4567", "4711");
 
         public OidcTests()
         {
@@ -68,7 +68,7 @@ namespace Tests
             server.StopAll();
         }
 
-        private void WaitSubscribed(string topic)
+        internal void WaitSubscribed(string topic)
         {
             var topics = (Dictionary<string, long>)typeof(Server).GetField("Topics", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
             for (int i = 0; i < 200 && !topics.ContainsKey(topic); i++) Thread.Sleep(50);

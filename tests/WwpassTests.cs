@@ -14,10 +14,10 @@ namespace Tests
 {
     public class WwpassTests
     {
-        const string Key = "00112233445566778899aabbccddeeff0123456789abcdef0123456789abcdef";
+        internal const string Key = "00112233445566778899aabbccddeeff0123456789abcdef0123456789abcdef";
 
         // The presented WWPass key (or error) for the wwpcpapi stand-in; a fresh data folder with no wwp folder yet.
-        static string Present(string description)
+        internal static string Present(string description)
         {
             string home = Path.Combine(Path.GetTempPath(), "wwpass-test");
             if (Directory.Exists(home)) Directory.Delete(home, true);
@@ -28,7 +28,7 @@ namespace Tests
             return Path.Combine(home, "data", "wwp");
         }
 
-        static wwpasslinker Linker(string pass)
+        internal static wwpasslinker Linker(string pass)
         {
             var form = new wwpasslinker();
             form.username.Text = "alice";
@@ -38,18 +38,18 @@ namespace Tests
             return form;
         }
 
-        static void Click(wwpasslinker form, string handler)
+        internal static void Click(wwpasslinker form, string handler)
         {
             typeof(wwpasslinker).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
         }
 
         // The form reports on the stand-in's thread with a message box: its caption, once closed.
-        static string CloseMessageBox()
+        internal static string CloseMessageBox()
         {
             for (int i = 0; i < 50; i++)
             {
                 Thread.Sleep(100);
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not wwpasslinker);
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
                 if (box != null)
                 {
                     string caption = box.Text;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 
@@ -17,9 +18,13 @@ namespace LogonHost
     ///   LogonHost member [argument | name=value ...] [--wait seconds]
     /// Arguments fill the member's parameters in order, or by name; parameters not given are
     /// passed as LogonUI passes empty fields: their default, or "" for text.
+    ///   LogonHost infobox --wait seconds
+    /// opens the logon screen's QR popup (infobox) as the native side does, for the given seconds,
+    /// and prints its NewCredentials.
     /// </summary>
     internal static class Program
     {
+        [STAThread]
         public static int Main(string[] args)
         {
             int wait = 0;
@@ -38,7 +43,18 @@ namespace LogonHost
             }
             string member = given[0];
 
-            Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DortaLia.dll"));
+            Assembly dortalia = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DortaLia.dll"));
+            if (member == "infobox")
+            {
+                // Made with the tile's advise context and shown; it stays open for the given seconds.
+                object box = Activator.CreateInstance(dortalia.GetType("DortaLia.infobox"), 0UL, "");
+                Listen(box, "NewCredentials", nameof(OnNewCredentials));
+                NewLateBinding.LateCall(box, null, "unhide", new object[0], null, null, null, true);
+                for (DateTime end = DateTime.Now.AddSeconds(wait); DateTime.Now < end; System.Threading.Thread.Sleep(50))
+                    Application.DoEvents();
+                NewLateBinding.LateCall(box, null, "unload", new object[0], null, null, null, true);
+                return 0;
+            }
             object provider = Interaction.CreateObject("DortaLia.provider");
             Listen(provider, "NewCardSerialNumber", nameof(OnNewCardSerialNumber));
             Listen(provider, "CardRemoved", nameof(OnCardRemoved));
@@ -95,6 +111,11 @@ namespace LogonHost
         private static void OnNewCardSerialNumber(object sender, EventArgs e)
         {
             Console.WriteLine("event NewCardSerialNumber: " + Show(NewLateBinding.LateGet(e, null, "SerialNumber", new object[0], null, null, null)));
+        }
+
+        private static void OnNewCredentials(object sender, EventArgs e)
+        {
+            Console.WriteLine("event NewCredentials: " + Show(NewLateBinding.LateGet(e, null, "Username", new object[0], null, null, null)) + " " + Show(NewLateBinding.LateGet(e, null, "Password", new object[0], null, null, null)));
         }
 
         private static void OnCardRemoved()

@@ -52,8 +52,6 @@ namespace DortaLia
 			base.FormClosing += WindowMonitor_FormClosing;
 			this.LockProcess = RuntimeHelpers.GetObjectValue(new object());
 			this.CheckWindowsLock = RuntimeHelpers.GetObjectValue(new object());
-			this._watcher = new WindowWatcher();
-			this._focus = new WindowFocusWatcher();
 			this._MySafe = new WebSSOLib.safe();
 			this.MyData = new List<WebSSOLib.VaultDomain>();
 			this.WorkingData = new List<WebSSOLib.VaultDomain>();
@@ -1847,6 +1845,8 @@ namespace DortaLia
 				}
 				try
 				{
+					// The watchers are made here, where their UI Automation failures are caught.
+					this._watcher = new WindowWatcher();
 					this._watcher.StartWatching();
 				}
 				catch (Exception ex9)
@@ -1857,6 +1857,7 @@ namespace DortaLia
 				}
 				try
 				{
+					this._focus = new WindowFocusWatcher();
 					this._focus.StartWatching();
 				}
 				catch (Exception ex11)

@@ -629,7 +629,8 @@ namespace DortaLia
         }
 
         private CheckBox _autotab;
-        private AutomationElement javaWindow;
+        // Typed object so that the form loads where UI Automation is missing; cast where used.
+        private object javaWindow;
         private ElementIdentity SelectedComponent;
         private LoginProfile CurrentProfile;
         private safe MySafe
@@ -729,11 +730,11 @@ namespace DortaLia
             javaWindow = AutomationElement.RootElement.FindFirst(TreeScope.Children, conWindow);
             if (javaWindow != null)
             {
-                string name = string.Format("[{0}] {1}", javaWindow.Current.ControlType.ProgrammaticName, javaWindow.Current.Name);
+                string name = string.Format("[{0}] {1}", ((AutomationElement)javaWindow).Current.ControlType.ProgrammaticName, ((AutomationElement)javaWindow).Current.Name);
                 var root = new TreeNode(name);
                 root.Tag = javaWindow;
                 TreeView1.Nodes.Add(root);
-                PopulateTree(javaWindow, root);
+                PopulateTree((AutomationElement)javaWindow, root);
                 root.Expand();
             }
         }
@@ -900,7 +901,7 @@ namespace DortaLia
                         // Identity is built relative to javaWindow, the root found for the chosen
                         // title. Fields are filled only when a non-empty Path results; otherwise
                         // they stay blank.
-                        SelectedComponent = new ElementIdentity(element, javaWindow);
+                        SelectedComponent = new ElementIdentity(element, (AutomationElement)javaWindow);
                         if (SelectedComponent != null && SelectedComponent.Path != null && Operators.CompareString(SelectedComponent.Path, "", false) != 0)
                         {
                             ControlHelpText.Text = SelectedComponent.HelpText;
@@ -949,7 +950,7 @@ namespace DortaLia
                             {
                                 // Focus on element first
                                 if (javaWindow != null)
-                                    WindowsMonitorHelper.BringToForeground(javaWindow);
+                                    WindowsMonitorHelper.BringToForeground((AutomationElement)javaWindow);
                                 element.SetFocus();
                                 // The pause gives the focus change time to land before keystrokes
                                 // are sent.
@@ -962,7 +963,7 @@ namespace DortaLia
                             try
                             {
                                 if (javaWindow != null)
-                                    WindowsMonitorHelper.BringToForeground(javaWindow);
+                                    WindowsMonitorHelper.BringToForeground((AutomationElement)javaWindow);
 
                                 element.SetFocus();
                                 Thread.Sleep(100);
@@ -1004,7 +1005,7 @@ namespace DortaLia
                         else
                         {
                             if (javaWindow != null)
-                                WindowsMonitorHelper.BringToForeground(javaWindow);
+                                WindowsMonitorHelper.BringToForeground((AutomationElement)javaWindow);
                             var pt = element.GetClickablePoint();
                             // Coordinates are rounded to whole screen pixels, so 10.5 becomes 10
                             // under banker's rounding.
@@ -1019,7 +1020,7 @@ namespace DortaLia
                         try
                         {
                             if (javaWindow != null)
-                                WindowsMonitorHelper.BringToForeground(javaWindow);
+                                WindowsMonitorHelper.BringToForeground((AutomationElement)javaWindow);
 
                             var pt = element.GetClickablePoint();
                             Cursor.Position = new Point((int)Math.Round(pt.X), (int)Math.Round(pt.Y));

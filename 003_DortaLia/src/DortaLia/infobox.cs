@@ -928,7 +928,12 @@ namespace DortaLia
         {
             try
             {
-                if (infopopup is object)
+                // An OIDC answer calls this on the MQTT thread: the popup is hidden on its own thread.
+                if (infopopup is object && infopopup.InvokeRequired)
+                {
+                    infopopup.Invoke(new Action(hide));
+                }
+                else if (infopopup is object)
                 {
                     infopopup.Opacity = 0d;
                     infopopup.Visible = false;
