@@ -68,7 +68,7 @@ namespace Tests
             server.StopAll();
         }
 
-        private void WaitSubscribed(string topic)
+        internal void WaitSubscribed(string topic)
         {
             var topics = (Dictionary<string, long>)typeof(Server).GetField("Topics", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
             for (int i = 0; i < 200 && !topics.ContainsKey(topic); i++) Thread.Sleep(50);
