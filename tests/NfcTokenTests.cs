@@ -40,12 +40,6 @@ namespace Tests
             PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\RemoteDataFolder", true, false, "");
             Directory.Delete(home, true);
         }
-
-        internal static object Call(object form, string name, params object[] args)
-        {
-            return form.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
-        }
-
         /// <summary>
         /// Runs a handler and returns the text of the message box it shows, closing the box.
         /// </summary>
@@ -67,7 +61,7 @@ namespace Tests
             Application.Idle += close;
             try
             {
-                Call(form, handler, null, EventArgs.Empty);
+                LicenceTests.Call(form, handler, null, EventArgs.Empty);
             }
             finally
             {
@@ -114,7 +108,7 @@ namespace Tests
             object ignoreCard = false;
             using (NFCToken form = new NFCToken(ref ignoreCard))
             {
-                Call(form, "NFCToken_Load", null, EventArgs.Empty);
+                LicenceTests.Call(form, "NFCToken_Load", null, EventArgs.Empty);
                 Assert.True(Until(() => form.CardSerial.Text == Serial && form.store.Enabled));
                 form.username.Text = "jdoe";
                 form.domain.Text = "CORP";
@@ -135,7 +129,7 @@ namespace Tests
             Assert.Equal("Secret1" + DortaLia.stickcredentials.paddingstring, PlainHelper.AES_Decrypt(users["corp\\jdoe"].Token, Serial + "4711" + DortaLia.stickcredentials.paddingstring, false));
             using (NFCAdmin admin = new NFCAdmin())
             {
-                Call(admin, "NFCAdmin_Load", null, EventArgs.Empty);
+                LicenceTests.Call(admin, "NFCAdmin_Load", null, EventArgs.Empty);
                 admin.tokenlist.SelectedIndex = admin.tokenlist.Items.IndexOf(Serial);
                 Assert.Equal(new[] { "corp\\jdoe" }, admin.userlistbox.Items.Cast<string>());
             }

@@ -6,6 +6,7 @@ using Microsoft.VisualBasic.CompilerServices;
 using Microsoft.Win32;
 using Xunit;
 using static Tests.NfcTokenTests;
+using static Tests.LicenceTests;
 
 namespace Tests
 {

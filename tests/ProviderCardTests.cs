@@ -43,7 +43,7 @@ namespace Tests
 
             string inserted = "{\"readers\":[{\"name\":\"Reader A\",\"card\":{\"uid\":\"04DDEEFF\"}}]}";
             File.WriteAllText(readers, inserted);
-            WaitFor(() => serials.Count == 1);
+            NfcTokenTests.Until(() => serials.Count == 1);
             Assert.Equal("04DDEEFF", serials[0]);
             Assert.Equal(1, NewLateBinding.LateGet(tile, null, "Cards", new object[0], null, null, null));
             object[] logon = { "", "1234", "", false, "", "1234" };
@@ -51,11 +51,11 @@ namespace Tests
             Assert.Equal(new object[] { "", "1234", "", false, "", "1234" }, logon);
 
             File.WriteAllText(readers, "{\"readers\":[{\"name\":\"Reader A\"}]}");
-            WaitFor(() => removals == 1);
+            NfcTokenTests.Until(() => removals == 1);
             Assert.Equal(0, NewLateBinding.LateGet(tile, null, "Cards", new object[0], null, null, null));
 
             File.WriteAllText(readers, inserted);
-            WaitFor(() => serials.Count == 2);
+            NfcTokenTests.Until(() => serials.Count == 2);
             NewLateBinding.LateCall(tile, null, "UnloadMifare", new object[0], null, null, null, true);
             File.WriteAllText(readers, "{\"readers\":[{\"name\":\"Reader A\"}]}");
             Thread.Sleep(1000);
@@ -134,12 +134,6 @@ namespace Tests
             object[] args = { upn, "", "", "1234", "", provider.NFCMatchingWhenEmpty.ReturnAny, "" };
             object found = NewLateBinding.LateGet(tile, null, "KerberosContainerName", args, null, null, new[] { false, true, true, false, false, false, true });
             return new[] { found, args[1], args[2], args[6] };
-        }
-
-        private static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 50 && !condition(); i++)
-                Thread.Sleep(100);
         }
     }
 }

@@ -44,51 +44,15 @@ namespace Tests
             process.WaitForExit();
             Assert.True(process.ExitCode == 0, file + " " + args + " failed (needs root)");
         }
-
-        private static object Call(object form, string name, params object[] args)
-        {
-            return form.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
-        }
-
         private static object Field(object form, string name)
         {
             return form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
-        /// <summary>
-        /// Runs a handler and returns the text of the message box it shows, closing the box.
-        /// </summary>
-        private static string Answer(object form, string handler)
-        {
-            string text = null;
-            Type boxType = typeof(MessageBox).Assembly.GetType("System.Windows.Forms.MessageBox+MessageBoxForm");
-            EventHandler close = (s, e) =>
-            {
-                foreach (Form box in new ArrayList(Application.OpenForms))
-                {
-                    if (box.GetType() == boxType)
-                    {
-                        text = (string)boxType.GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-                        box.Close();
-                    }
-                }
-            };
-            Application.Idle += close;
-            try
-            {
-                Call(form, handler, null, EventArgs.Empty);
-            }
-            finally
-            {
-                Application.Idle -= close;
-            }
-            return text;
-        }
-
         private sticktoken OpenOnStick()
         {
             sticktoken form = new sticktoken();
-            Call(form, "sticktoken_Load", null, EventArgs.Empty);
+            LicenceTests.Call(form, "sticktoken_Load", null, EventArgs.Empty);
             form.drivebox.SelectedIndex = Array.IndexOf((string[])Field(form, "usb_drives"), stick);
             return form;
         }
@@ -102,7 +66,7 @@ namespace Tests
                 form.domain.Text = "CORP";
                 form.pass1.Text = form.pass2.Text = "Secret1";
                 form.pin1.Text = form.pin2.Text = "4711";
-                Assert.Equal("Stored credentials OK", Answer(form, "store_Click"));
+                Assert.Equal("Stored credentials OK", NfcTokenTests.Answer(form, "store_Click"));
             }
 
             string token = "", user = "JDOE", pin = "4711", domain = "";
@@ -122,9 +86,9 @@ namespace Tests
                 form.username.Text = "jdoe";
                 form.domain.Text = "CORP";
                 form.pass1.Text = form.pass2.Text = "Secret1";
-                Assert.Equal("Validated credentials OK", Answer(form, "validatecredentials_Click"));
+                Assert.Equal("Validated credentials OK", NfcTokenTests.Answer(form, "validatecredentials_Click"));
                 form.pass1.Text = form.pass2.Text = "Secret2";
-                Assert.Equal("Could not validate credentials", Answer(form, "validatecredentials_Click"));
+                Assert.Equal("Could not validate credentials", NfcTokenTests.Answer(form, "validatecredentials_Click"));
             }
         }
 

@@ -31,29 +31,7 @@ namespace Tests
             form.username.Text = user;
             form.domain.Text = domain;
             form.pass1.Text = form.pass2.Text = password;
-            string text = null;
-            Type boxType = typeof(MessageBox).Assembly.GetType("System.Windows.Forms.MessageBox+MessageBoxForm");
-            EventHandler close = (s, e) =>
-            {
-                foreach (Form box in new ArrayList(Application.OpenForms))
-                {
-                    if (box.GetType() == boxType)
-                    {
-                        text = (string)boxType.GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-                        box.Close();
-                    }
-                }
-            };
-            Application.Idle += close;
-            try
-            {
-                form.GetType().GetMethod("store_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form.store, EventArgs.Empty });
-            }
-            finally
-            {
-                Application.Idle -= close;
-            }
-            return text;
+            return NfcTokenTests.Answer(form, "store_Click");
         }
 
         [Fact]

@@ -42,12 +42,6 @@ namespace Tests
             vault.AskForCredentials("{\"action\":\"getCredentials\",\"rpId\":\"shop.example\",\"origin\":\"https://shop.example\",\"url\":\"" + url + "\"}", ref user, ref password, ref autoSubmit, ref totp);
             return new[] { user, password, totp };
         }
-
-        static void Call(object target, string handler, params object[] args)
-        {
-            target.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
-        }
-
         // Adds a user with the dialog's button; its input box is answered from another thread.
         static void AddUser(dialog manager, string name)
         {
@@ -60,7 +54,7 @@ namespace Tests
                         return;
                     }
             }) { IsBackground = true }.Start();
-            Call(manager, "adduserbutton_Click", manager, EventArgs.Empty);
+            LicenceTests.Call(manager, "adduserbutton_Click", manager, EventArgs.Empty);
         }
 
         [Fact]
@@ -69,10 +63,10 @@ namespace Tests
             UseFreshVaultFolder();
             DescribeReader(null);
             var manager = new dialog();
-            Call(manager, "dialog_Load", manager, EventArgs.Empty);
+            LicenceTests.Call(manager, "dialog_Load", manager, EventArgs.Empty);
             var window = new NewDomainForm { domainname = "https://Shop.Example/login?next=1", domainnotes = "the shop" };
             manager.GetType().GetProperty("DomainWindows", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, window);
-            Call(manager, "DomainWindows_FormClosing", window, new FormClosingEventArgs(CloseReason.UserClosing, false));
+            LicenceTests.Call(manager, "DomainWindows_FormClosing", window, new FormClosingEventArgs(CloseReason.UserClosing, false));
             AddUser(manager, "alice");
             manager.userpassword.Text = "pw-a";
             manager.isDefaultUser.Checked = true;
@@ -80,7 +74,7 @@ namespace Tests
             manager.userpassword.Text = "pw-b";
             manager.nfccardserial.Text = "04A1B2C3";
             manager.userotp.Text = "otpauth://totp/shop:bob?secret=" + Key + "&issuer=shop";
-            Call(manager, "SaveData_Click", manager, EventArgs.Empty);
+            LicenceTests.Call(manager, "SaveData_Click", manager, EventArgs.Empty);
 
             var vault = new safe();
             Assert.DoesNotContain("alice", File.ReadAllText(vault.DataFilePath));
