@@ -18,12 +18,14 @@ namespace Tests
             File.WriteAllText(path + ".tmp", "{\"readers\":[{\"name\":\"Reader A\"" + (card == null ? "" : ",\"card\":" + card) + "}]}");
             File.Copy(path + ".tmp", path, true);
             Environment.SetEnvironmentVariable("MIFARE_READERS", path);
+            // The program keeps the reader list for ten seconds; an earlier test may have left another.
+            WebSSOLib.ScardCache.set_ReaderCache(10, new List<string> { "Reader A" });
             return path;
         }
 
         static T Wait<T>(Func<T> value) where T : class
         {
-            for (int i = 0; i < 50 && value() == null; i++) Thread.Sleep(100);
+            NfcTokenTests.Until(() => value() != null);
             return value();
         }
 

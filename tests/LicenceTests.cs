@@ -44,7 +44,7 @@ namespace Tests
                 Call(dialog, "SaveKey_Click", dialog, EventArgs.Empty);
 
                 // The check resumes on the dialog's thread, as under the message loop.
-                for (int i = 0; i < 100 && LicKey.get_Registry_LicenseCSV(LicKey.Products.unknown, "", true) != ""; i++) { Application.DoEvents(); Thread.Sleep(100); }
+                NfcTokenTests.Until(() => LicKey.get_Registry_LicenseCSV(LicKey.Products.unknown, "", true) == "");
                 Assert.Contains(server.Requests, r => r.Contains("\"license\":\"ab12 cd34\"") && r.Contains("\"action\":\"register\""));
                 Assert.Equal("", LicKey.get_Registry_LicenseCSV(LicKey.Products.unknown, "", false));
                 Assert.Equal("", LicKey.get_Registry_LicenseCSV(LicKey.Products.unknown, "", true));

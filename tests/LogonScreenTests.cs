@@ -24,7 +24,7 @@ namespace Tests
             box.NewCredentials += (sender, e) => raised = e;
             box.unhide();
             meanwhile();
-            for (int i = 0; i < 200 && raised == null; i++) { Application.DoEvents(); Thread.Sleep(50); }
+            NfcTokenTests.Until(() => raised != null);
             box.unload();
             return raised;
         }

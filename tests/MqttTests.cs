@@ -46,8 +46,7 @@ namespace Tests
         private static void WaitSubscribed(Server server, string topic)
         {
             var topics = (Dictionary<string, long>)typeof(Server).GetField("Topics", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
-            for (int i = 0; i < 100 && !topics.ContainsKey(topic); i++) Thread.Sleep(50);
-            Assert.True(topics.ContainsKey(topic));
+            Assert.True(NfcTokenTests.Until(() => topics.ContainsKey(topic)));
         }
 
         // SimpleClient pointed at the broker by the NodeServerAddress setting, as its callers do.

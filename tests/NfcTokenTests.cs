@@ -31,6 +31,7 @@ namespace Tests
             // The reader name the other card tests use: the reader list is cached for a while.
             File.WriteAllText(home + "/readers.json", "{\"readers\":[{\"name\":\"Reader A\",\"card\":{\"uid\":\"" + Serial + "\"}}]}");
             Environment.SetEnvironmentVariable("MIFARE_READERS", home + "/readers.json");
+            WebSSOLib.ScardCache.set_ReaderCache(10, new List<string> { "Reader A" });
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey("Software\\Wow6432Node\\Selravio"))
                 key.SetValue("language", "en");
         }
@@ -70,9 +71,13 @@ namespace Tests
             return text;
         }
 
+        /// <summary>
+        /// The tests' one wait: until done holds, with the test thread's messages pumped meanwhile,
+        /// for up to a minute (a new machine's first run is slow).
+        /// </summary>
         internal static bool Until(Func<bool> done)
         {
-            for (int i = 0; i < 50 && !done(); i++) Thread.Sleep(100);
+            for (int i = 0; i < 1200 && !done(); i++) { Application.DoEvents(); Thread.Sleep(50); }
             return done();
         }
 

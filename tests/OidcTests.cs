@@ -71,8 +71,7 @@ namespace Tests
         internal void WaitSubscribed(string topic)
         {
             var topics = (Dictionary<string, long>)typeof(Server).GetField("Topics", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
-            for (int i = 0; i < 200 && !topics.ContainsKey(topic); i++) Thread.Sleep(50);
-            Assert.True(topics.ContainsKey(topic));
+            Assert.True(NfcTokenTests.Until(() => topics.ContainsKey(topic)));
         }
 
         // TLS in front of the broker's plain port.

@@ -111,8 +111,7 @@ namespace Tests
             ScardCache.set_ReaderCache(10, new List<string> { "Reader A" });
             helpercache.CardSerials.Clear();
             object provider = ProviderTests.CreateProvider();
-            for (int i = 0; i < 50 && !helpercache.CardSerials.Values.Contains("04A1B2C3"); i++)
-                Thread.Sleep(100);
+            NfcTokenTests.Until(() => helpercache.CardSerials.Values.Contains("04A1B2C3"));
 
             object[] found = { "", "", "" };
             Assert.True((bool)NewLateBinding.LateGet(provider, null, "Find2FaUser", found, null, null, new[] { true, true, true }));

@@ -68,8 +68,8 @@ namespace Tests
                 object provider = ProviderTests.CreateProvider();
                 NewLateBinding.LateCall(provider, null, "Start_WebPing", new object[] { key }, null, null, null, true);
                 // Mono's registry keeps what an open key read: each look opens the key anew.
-                for (int i = 0; i < 100 && Equals(Registry.GetValue(Cache, mark, null), last); i++) Thread.Sleep(100);
-                for (int i = 0; i < 100 && last != null && server.Requests.Count == 0; i++) Thread.Sleep(100);
+                NfcTokenTests.Until(() => !Equals(Registry.GetValue(Cache, mark, null), last));
+                NfcTokenTests.Until(() => last == null || server.Requests.Count > 0);
                 hour = (int)Registry.GetValue(Cache, mark, null);
                 NewLateBinding.LateCall(provider, null, "UnloadMifare", new object[0], null, null, null, true);
                 return server.Requests;

@@ -303,20 +303,32 @@ namespace Tests
         }
 
         /// <summary>
-        /// GetObjectData hands over the readers the provider watches and the serial kept for each.
+        /// GetObjectData hands over the readers the provider watches and the serial of the card now
+        /// in each: a card put in while watching is listed, a card taken out is not.
         /// </summary>
         [Fact]
-        public void GetObjectDataSerialisesTheWatchedReaders()
+        public void GetObjectDataSerialisesTheWatchedReadersAndTheirCards()
         {
             string readers = Path.Combine(Path.GetTempPath(), "settingstest-" + Guid.NewGuid().ToString("N") + "-readers.json");
-            File.WriteAllText(readers, "{\"readers\":[{\"name\":\"Reader A\"},{\"name\":\"Reader B\"}]}");
+            string reader = "{{\"name\":\"Reader {0}\"{1}}}", card = ",\"card\":{{\"uid\":\"{0}\"}}";
+            File.WriteAllText(readers, "{\"readers\":[" + string.Format(reader, "A", string.Format(card, "04A1B2C3")) + "," + string.Format(reader, "B", string.Format(card, "04D5E6F7")) + "," + string.Format(reader, "C", "") + "]}");
             Environment.SetEnvironmentVariable("MIFARE_READERS", readers);
-            ScardCache.set_ReaderCache(10, new List<string> { "Reader A", "Reader B" });
+            ScardCache.set_ReaderCache(10, new List<string> { "Reader A", "Reader B", "Reader C" });
+            helpercache.CardSerials.Clear();
             object provider = ProviderTests.CreateProvider();
-            var info = new SerializationInfo(provider.GetType(), new FormatterConverter());
-            NewLateBinding.LateCall(provider, null, "GetObjectData", new object[] { info, new StreamingContext(StreamingContextStates.All) }, null, null, null, true);
-            Assert.Equal(new[] { "Reader A", "Reader B" }, info.GetValue("ReaderNames", typeof(string[])));
-            Assert.Equal(new[] { "", "" }, info.GetValue("ReaderSerial", typeof(string[])));
+            Func<object> serials = () =>
+            {
+                var info = new SerializationInfo(provider.GetType(), new FormatterConverter());
+                NewLateBinding.LateCall(provider, null, "GetObjectData", new object[] { info, new StreamingContext(StreamingContextStates.All) }, null, null, null, true);
+                Assert.Equal(new[] { "Reader A", "Reader B", "Reader C" }, info.GetValue("ReaderNames", typeof(string[])));
+                return info.GetValue("ReaderSerial", typeof(string[]));
+            };
+            NfcTokenTests.Until(() => helpercache.CardSerials.Count == 2);
+            Assert.Equal(new[] { "04A1B2C3", "04D5E6F7", "" }, serials());
+
+            File.WriteAllText(readers, "{\"readers\":[" + string.Format(reader, "A", "") + "," + string.Format(reader, "B", string.Format(card, "04D5E6F7")) + "," + string.Format(reader, "C", string.Format(card, "0499AABB")) + "]}");
+            NfcTokenTests.Until(() => helpercache.CardSerials.ContainsKey("Reader C") && !helpercache.CardSerials.ContainsKey("Reader A"));
+            Assert.Equal(new[] { "", "04D5E6F7", "0499AABB" }, serials());
             Unload(provider);
         }
     }

@@ -59,8 +59,7 @@ namespace Tests
             ScardCache.set_ReaderCache(10, new List<string> { "Reader A" });
             helpercache.CardSerials.Clear();
             object provider = CreateProvider();
-            for (int i = 0; i < 50 && !helpercache.CardSerials.Values.Contains("04A1B2C3"); i++)
-                Thread.Sleep(100);
+            NfcTokenTests.Until(() => helpercache.CardSerials.Values.Contains("04A1B2C3"));
 
             object[] logon = { "", "1234", "", false, "", "1234" };
             bool[] byRef = { true, true, true, true, true, false };

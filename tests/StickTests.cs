@@ -6,6 +6,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using DortaLia;
+using Microsoft.VisualBasic.CompilerServices;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using stickcredentials;
@@ -69,13 +70,15 @@ namespace Tests
                 Assert.Equal("Stored credentials OK", NfcTokenTests.Answer(form, "store_Click"));
             }
 
-            string token = "", user = "JDOE", pin = "4711", domain = "";
-            Assert.Equal("Secret1", DortaLia.stickcredentials.GetUserToken(ref token, ref user, ref pin, ref domain));
-            Assert.Equal("jdoe", user);
-            Assert.Equal("CORP", domain);
-            token = "";
-            pin = "4712";
-            Assert.Equal("", DortaLia.stickcredentials.GetUserToken(ref token, ref user, ref pin, ref domain));
+            // The logon screen reaches the stick token through the provider, created by its ProgId.
+            object provider = ProviderTests.CreateProvider();
+            object[] logon = { "JDOE", "4711" };
+            NewLateBinding.LateCall(provider, null, "User_Password", logon, null, null, new[] { true, true }, true);
+            Assert.Equal(new object[] { "CORP\\jdoe", "Secret1" }, logon);
+            logon = new object[] { "JDOE", "4712" };
+            NewLateBinding.LateCall(provider, null, "User_Password", logon, null, null, new[] { true, true }, true);
+            Assert.NotEqual("Secret1", logon[1]);
+            NewLateBinding.LateCall(provider, null, "UnloadMifare", new object[0], null, null, null, true);
         }
 
         [Fact]

@@ -46,18 +46,12 @@ namespace Tests
         // The form reports on the stand-in's thread with a message box: its caption, once closed.
         internal static string CloseMessageBox()
         {
-            for (int i = 0; i < 50; i++)
-            {
-                Thread.Sleep(100);
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
-                if (box != null)
-                {
-                    string caption = box.Text;
-                    box.Invoke(new Action(box.Close));
-                    return caption;
-                }
-            }
-            return null;
+            Form box = null;
+            if (!NfcTokenTests.Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null))
+                return null;
+            string caption = box.Text;
+            box.Invoke(new Action(box.Close));
+            return caption;
         }
 
         [Fact]
@@ -90,7 +84,7 @@ namespace Tests
             var ww = (wwpass)typeof(wwpasslinker).GetProperty("ww", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             string problem = null;
             ww.Problem += (description, error, user) => problem = error + " " + description;
-            for (int i = 0; i < 50 && problem == null; i++) Thread.Sleep(100);
+            NfcTokenTests.Until(() => problem != null);
             Assert.Equal("42 the key was refused", problem);
             Assert.True(form.LinkIT.Enabled && form.testit.Enabled && form.pass1.Enabled && form.username.Enabled);
         }

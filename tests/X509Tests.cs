@@ -76,6 +76,30 @@ namespace Tests
             Assert.False(certificates.ValidateSecret("4712", secret));
         }
 
+        /// <summary>
+        /// With the TOTP tool's certificate in the store as well, a user linked to each certificate
+        /// keeps a token of its own: neither link overwrites the other.
+        /// </summary>
+        [Fact]
+        public void UsersLinkedToTwoCertificatesBothLogOn()
+        {
+            byte[] pfx = null;
+            Assert.NotNull(MiroFensario.MiteTia_totp.GetEncCertificate("MiteTia_TOTP", ref pfx, false));
+            using (var form = OpenForm())
+            {
+                Fill(form, "alice", "corp", "Alice1", "Alice1", "");
+                Assert.Equal("The credentials are linked to the certificate", Click(form, "store_Click"));
+                form.certlist.SelectedItem = form.certlist.Items.Cast<string>().First(i => i.Contains(") MiteTia_TOTP, "));
+                Fill(form, "bob", "corp", "Bob1", "Bob1", "");
+                Assert.Equal("The credentials are linked to the certificate", Click(form, "store_Click"));
+            }
+            string token = "", user = "alice", domain = "corp", secret = "";
+            Assert.Equal("Alice1", certificates.DecryptUserToken(ref token, ref user, ref domain, ref secret));
+            token = "";
+            user = "bob";
+            Assert.Equal("Bob1", certificates.DecryptUserToken(ref token, ref user, ref domain, ref secret));
+        }
+
         [Fact]
         public void ValidateReportsAWrongPassword()
         {

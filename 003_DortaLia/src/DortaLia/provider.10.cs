@@ -259,6 +259,10 @@ internal partial class provider : provider._provider, iprovider, ISerializable
             [DispId(50)]
             get;
         }
+        [DispId(51)]
+        [HandleProcessCorruptedStateExceptions]
+        [SecurityCritical]
+        void User_Password(ref string Username, ref string Token);
     }
 
     internal sealed partial class cv

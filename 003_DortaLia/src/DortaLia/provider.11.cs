@@ -87,36 +87,10 @@ namespace DortaLia
         }
 
         /// <summary>
-        /// Keeps the serial each reader's watcher can read at once in ReaderSerial.
+        /// Hooked to each watcher; the card's serial arrives with NewSerialNumber.
         /// </summary>
         private void mifare_CardWasInserted(SmartCard NewSmartCard, SmartCardReader Reader)
         {
-            try
-            {
-                for (int i = 0; i < ConnectedReaders.Length; i++)
-                {
-                    try
-                    {
-                        string serial = ConnectedReaders[i].GetSerial().Result;
-                        if (serial != null && Operators.CompareString(serial, "", false) != 0)
-                        {
-                            ReaderSerial[i] = serial;
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        ProjectData.SetProjectError(ex);
-                        Exception ex2 = ex;
-                        ProjectData.ClearProjectError();
-                    }
-                }
-            }
-            catch (Exception ex3)
-            {
-                ProjectData.SetProjectError(ex3);
-                Exception ex4 = ex3;
-                ProjectData.ClearProjectError();
-            }
         }
 
         public static string WinDir
@@ -233,14 +207,24 @@ namespace DortaLia
             return GetRegSTR(WhichCredentialsProvider);
         }
 
+        void _provider.User_Password(ref string Username, ref string Token)
+        {
+            User_Password(ref Username, ref Token);
+        }
+
         /// <summary>
-        /// The readers the provider watches and the card serial last read in each; the watchers
-        /// themselves are live devices and are not serialised.
+        /// The readers the provider watches and the serial of the card now in each ("" for none);
+        /// the watchers themselves are live devices and are not serialised.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
         [SecurityCritical]
         public void GetObjectData(SerializationInfo Info, StreamingContext Context)
         {
+            for (int i = 0; i < ReaderNames.Length; i++)
+            {
+                string serial;
+                ReaderSerial[i] = helpercache.CardSerials.TryGetValue(ReaderNames[i], out serial) && serial != null ? serial : "";
+            }
             Info.AddValue("ReaderNames", ReaderNames);
             Info.AddValue("ReaderSerial", ReaderSerial);
         }

@@ -2228,7 +2228,8 @@ namespace NorriZo
         /// Returns the unique key container name of the certificate's private key. The RSA cast is
         /// tried first, then DSA, and the first non-empty name wins. RSA_Provider is set only on
         /// the RSA path. It returns "" when there is no private key or when neither cast applies,
-        /// because the cast exceptions are swallowed.
+        /// because the cast exceptions are swallowed. An RSA key whose container has no name is
+        /// named by the certificate's thumbprint.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
         [SecurityCritical]
@@ -2307,6 +2308,10 @@ namespace NorriZo
                     ProjectData.ClearProjectError();
                 }
             }
+            // A key whose container has no name of its own (Mono gives "\\" for every key) is named
+            // by its certificate's thumbprint, so each certificate keeps its own token file.
+            if (Operators.CompareString(result.Trim('\\', ' '), "", false) == 0 && RSA_Provider != null && cert != null)
+                result = cert.Thumbprint;
             try
             {
                 if ((result != null))
