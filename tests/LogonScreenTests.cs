@@ -50,15 +50,13 @@ namespace Tests
             using (var net = new OidcTests())
             {
                 PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\RemoteDataFolder", true, false, "");
-                string enrolment = net.phone.Enrol("Alice", "CORP", "Secret 1");
-                byte[] key = net.phone.F;
-                File.Move(enrolment, enrolment.Substring(0, enrolment.LastIndexOf('\\') + 1) + oidcauth.xx_Hash(ref key) + ".oidc");
+                net.phone.Enrol("Alice", "CORP", "Secret 1");
                 var box = new infobox(1UL);
 
                 NewCredentialsEventArgs raised = Credentials(box, () =>
                 {
                     net.WaitSubscribed((string)Field(box, "answertopic"));
-                    net.phone.Scan((Bitmap)((InfoForm)Field(box, "_infopopup")).QRImage.Image);
+                    Assert.True(net.phone.Scan((Bitmap)((InfoForm)Field(box, "_infopopup")).QRImage.Image));
                 });
 
                 Assert.Equal(new[] { "CORP\\Alice", "Secret 1" }, new[] { raised.Username, raised.Password });

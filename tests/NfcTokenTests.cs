@@ -77,7 +77,8 @@ namespace Tests
         /// </summary>
         internal static bool Until(Func<bool> done)
         {
-            for (int i = 0; i < 1200 && !done(); i++) { Application.DoEvents(); Thread.Sleep(50); }
+            for (DateTime end = DateTime.Now.AddMinutes(1); !done() && DateTime.Now < end; Thread.Sleep(50))
+                Application.DoEvents();
             return done();
         }
 

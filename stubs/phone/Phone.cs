@@ -1,14 +1,16 @@
 // Stand-in for the phone app (a device): the app on the user's phone that answers the OIDC logon.
-// It links to the MQTT broker with the product's SimpleClient (on the MQTT stand-in), listens on its
+// It links to the node server (NodeServer.cs) as the OIDC clients do, with the product's SimpleClient over TLS (on the
+// MQTT stand-in), listens on its
 // number's topic (helper.PhoneNumberHash of the normalised number) and answers each "oidc" request
 // (sent encrypted with the binding PIN) on the request's answer topic "at" with
 // {"t":"oidcresult","phone","nonce","jwt"}, encrypted with that PIN. It also scans a QR request
-// shown at the logon screen ({"t":"oidcreq","rnd","qr","e"}) and answers it the same way, encrypted
-// with the QR's PIN. The JWT is signed ES256 with the phone's own P-256 key, which the token names in
+// shown at the logon screen ({"t":"oidcreq","rnd","qr","e"}), found in a picture such as a screenshot, and
+// answers it the same way, encrypted with the QR's PIN. The JWT is signed ES256 with the phone's own P-256 key, which the token names in
 // its "jwk" header; its claims are the request's state and nonce, phone_number, iat and exp.
-// Enrol writes a user's enrolment where the provider's OIDC logon reads it:
+// Enrol writes a user's enrolment where the provider's OIDC logon reads it,
 // <data folder>\OIDCCredentials\<user>.oidc = {"token": {username, domain, password} encrypted with
-// the phone's key bytes (Crypto4Android), "pin", "mobile"}.
+// the phone's key bytes (Crypto4Android), "pin", "mobile"}, and the same as <xx_Hash of the key>.oidc,
+// where the logon screen's QR popup reads it.
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -44,10 +46,11 @@ namespace PhoneStandIn
             JoseHelper.GenerateECCKeys(ref X, ref Y, ref D, ref F);
         }
 
-        public void Start(string host, int port)
+        public void Start(string host)
         {
             string number = Number, error = "";
-            link = new SimpleClient("", "", port, false, host, "null");
+            link = new SimpleClient("", "", 1883, false, host, "null");
+            link.EnableTLS();
             link.TheStartupTopic = helper.PhoneNumberHash(ref number, ref error);
             link.DictReceived += Received;
             link.SubscriberStart("phone_" + Number, false, true);
@@ -66,14 +69,26 @@ namespace PhoneStandIn
             string credentials = JsonConvert.SerializeObject(new Dictionary<string, string> { { "username", user }, { "domain", domain }, { "password", password } });
             string file = folder + user.ToLower() + ".oidc";
             File.WriteAllText(file, JsonConvert.SerializeObject(new Dictionary<string, string> { { "token", Crypto4Android.Encrypt_2b_64(credentials, F) }, { "pin", Pin }, { "mobile", Mobile } }));
+            File.Copy(file, folder + oidcauth.xx_Hash(ref F) + ".oidc", true);
             return file;
         }
 
-        public void Scan(Bitmap picture)
+        // Finds the QR code in a screenshot, or takes a picture of the code alone (whose narrow margin the search
+        // can miss) as it is; false when the picture shows no QR code.
+        public bool Scan(Bitmap picture)
         {
-            var camera = new ZXing.BarcodeReader { Options = { PureBarcode = true } };
-            var shown = JsonConvert.DeserializeObject<Dictionary<string, string>>(camera.Decode(picture).Text);
+            var camera = new ZXing.BarcodeReader { Options = { TryHarder = true, PossibleFormats = new List<ZXing.BarcodeFormat> { ZXing.BarcodeFormat.QR_CODE } } };
+            ZXing.Result code = camera.Decode(picture);
+            if (code == null)
+            {
+                camera.Options.PureBarcode = true;
+                code = camera.Decode(picture);
+            }
+            if (code == null)
+                return false;
+            var shown = JsonConvert.DeserializeObject<Dictionary<string, string>>(code.Text);
             Answer(JsonConvert.DeserializeObject<Dictionary<string, string>>(Crypto4Android.Decrypt_2b_64(shown["e"], shown["rnd"])), shown["qr"]);
+            return true;
         }
 
         private void Received(ref Dictionary<string, object> dict, ref string topic)
