@@ -27,7 +27,7 @@ namespace Tests
 
             CredentialProviderInstaller.Program.Main(new string[0]);
 
-            Assert.True(process.WaitForExit(5000));
+            Assert.True(NfcTokenTests.Until(() => process.HasExited));
             using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(path))
             {
                 Assert.DoesNotContain(mine, key.GetSubKeyNames());

@@ -95,7 +95,8 @@ namespace Tests
                 client.SubscriberStart("ClientSubscriber", false, false);
 
                 Task<string> result = Task.Run(() => client.Send2Publisher4Result("Code 1234", false, client.PhoneNumber2ID(ref number, ref errors), "MiteTia Auth", MqttQualityOfServiceLevel.ExactlyOnce, 5000));
-                Assert.True(inbox.TryTake(out Dictionary<string, string> sms, 5000));
+                Dictionary<string, string> sms = null;
+                Assert.True(NfcTokenTests.Until(() => inbox.TryTake(out sms)));
                 Assert.Equal(new[] { "sms", "Code 1234", "MiteTia Auth" }, new[] { sms["t"], sms["m"], sms["s"] });
                 Publish(phone, "answer_7", "{\"t\":\"receipt\",\"m\":\"delivered\"}");
 
@@ -123,7 +124,8 @@ namespace Tests
                 Publish(phone, "null", "{\"t\":\"hello\",\"s\":\"491700000002\",\"chid\":\"CHANNEL_B\",\"clid\":\"phone_CHANNEL_B\"}");
                 Publish(phone, "null", "{\"t\":\"forwardsms\",\"s\":\"00491700000001\",\"r\":\"+491700000002\",\"m\":\"Hello B\",\"chid\":\"CHANNEL_A\"}");
 
-                Assert.True(inbox.TryTake(out Dictionary<string, string> sms, 5000));
+                Dictionary<string, string> sms = null;
+                Assert.True(NfcTokenTests.Until(() => inbox.TryTake(out sms)));
                 Assert.Equal(new[] { "sms", "Hello B", "+491700000001", "491700000002", "CHANNEL_B" }, new[] { sms["t"], sms["m"], sms["s"], sms["r"], sms["o"] });
                 phone.StopAsync().Wait();
             }
@@ -146,7 +148,7 @@ namespace Tests
                 client.SubscriberStopped += () => stopped.Set();
                 client.SubscriberStart("ClientSubscriber", false, false);
 
-                Assert.True(stopped.Wait(5000));
+                Assert.True(NfcTokenTests.Until(() => stopped.IsSet));
                 Assert.False(connected);
             }
             finally

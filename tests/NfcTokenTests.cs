@@ -77,9 +77,10 @@ namespace Tests
         /// </summary>
         internal static bool Until(Func<bool> done)
         {
-            for (DateTime end = DateTime.Now.AddMinutes(1); !done() && DateTime.Now < end; Thread.Sleep(50))
+            bool held;
+            for (DateTime end = DateTime.Now.AddMinutes(1); !(held = done()) && DateTime.Now < end; Thread.Sleep(50))
                 Application.DoEvents();
-            return done();
+            return held;
         }
 
         /// <summary>

@@ -100,7 +100,8 @@ namespace Tests
             phone.Lifetime = 300;
             Assert.True(phone.Scan(qr));
 
-            Assert.True(results.TryTake(out Dictionary<string, object> result, 10000));
+            Dictionary<string, object> result = null;
+            Assert.True(NfcTokenTests.Until(() => results.TryTake(out result)));
             string header = "", payload = "", exp = "", nbf = "";
             Dictionary<string, object> claims = null;
             byte[] x = null, y = null, d = null, key = null;
