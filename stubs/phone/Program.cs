@@ -28,17 +28,17 @@ namespace PhoneStandIn
             }
             phone.Start("127.0.0.1");
             Console.WriteLine("Phone " + phone.Number + " answers; a picture file's name scans its QR code, an empty line stops it.");
-            string line;
-            while (!string.IsNullOrEmpty(line = Console.ReadLine()))
+            string file;
+            while (!string.IsNullOrEmpty(file = Console.ReadLine()?.Trim()))
             {
                 try
                 {
-                    using (var picture = new Bitmap(line.Trim()))
-                        Console.WriteLine((phone.Scan(picture) ? "Answered the QR code in " : "No QR code in ") + line.Trim());
+                    using (var picture = new Bitmap(file))
+                        Console.WriteLine((phone.Scan(picture) ? "Answered the QR code in " : "No QR code in ") + file);
                 }
                 catch (Exception e)
                 {
-                    Console.WriteLine("No QR code answered from " + line.Trim() + ": " + e.Message);
+                    Console.WriteLine("No QR code answered from " + file + ": " + e.Message);
                 }
             }
             phone.Stop();

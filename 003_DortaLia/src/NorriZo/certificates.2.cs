@@ -32,36 +32,9 @@ namespace NorriZo
         {
             try
             {
-                SecureRandom random = new SecureRandom();
-                RsaKeyPairGenerator keyGenerator = new RsaKeyPairGenerator();
-                keyGenerator.Init(new KeyGenerationParameters(random, 2048));
-                AsymmetricCipherKeyPair keys = keyGenerator.GenerateKeyPair();
-
-                X509Name name = new X509Name("CN=" + SubjectName.Trim());
-                X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
-                generator.SetSerialNumber(new BigInteger(64, random).Add(BigInteger.One));
-                generator.SetIssuerDN(name);
-                generator.SetSubjectDN(name);
-                generator.SetNotBefore(NotBefore.ToUniversalTime());
-                generator.SetNotAfter(NotAfter.ToUniversalTime());
-                generator.SetPublicKey(keys.Public);
-                int usage = 0;
-                if (ForEncryption)
-                    usage = usage | KeyUsage.KeyEncipherment | KeyUsage.DataEncipherment;
-                if (ForSignature)
-                    usage = usage | KeyUsage.DigitalSignature;
-                if (usage != 0)
-                    generator.AddExtension(X509Extensions.KeyUsage, false, new KeyUsage(usage));
-                Org.BouncyCastle.X509.X509Certificate bcCert = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private, random));
-
-                Pkcs12Store pkcs12 = new Pkcs12StoreBuilder().Build();
-                pkcs12.SetKeyEntry(SubjectName.Trim(), new AsymmetricKeyEntry(keys.Private), new X509CertificateEntry[] { new X509CertificateEntry(bcCert) });
-                byte[] pfx;
-                using (MemoryStream stream = new MemoryStream())
-                {
-                    pkcs12.Save(stream, new char[0], random);
-                    pfx = stream.ToArray();
-                }
+                AsymmetricCipherKeyPair keys;
+                Org.BouncyCastle.X509.X509Certificate bcCert;
+                byte[] pfx = SelfSignedPfx(SubjectName, NotBefore, NotAfter, ForEncryption, ForSignature, out keys, out bcCert);
 
                 X509Certificate2 cert = new X509Certificate2(pfx, "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
                 X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
@@ -99,6 +72,44 @@ namespace NorriZo
                 Exception ex = excep;
                 MiteTiaHelper.WriteLog("Could not create certificate " + SubjectName + ": " + ex.Message);
                 ProjectData.ClearProjectError();
+            }
+        }
+
+        /// <summary>
+        /// A self-signed "CN=&lt;SubjectName&gt;" certificate with a new 2048-bit RSA key, as PFX
+        /// without a password; the key pair and the certificate come back as well. The key usage
+        /// is as CreateSelfSignCertificate describes.
+        /// </summary>
+        internal static byte[] SelfSignedPfx(string SubjectName, DateTime NotBefore, DateTime NotAfter, bool ForEncryption, bool ForSignature, out AsymmetricCipherKeyPair Keys, out Org.BouncyCastle.X509.X509Certificate Certificate)
+        {
+            SecureRandom random = new SecureRandom();
+            RsaKeyPairGenerator keyGenerator = new RsaKeyPairGenerator();
+            keyGenerator.Init(new KeyGenerationParameters(random, 2048));
+            Keys = keyGenerator.GenerateKeyPair();
+
+            X509Name name = new X509Name("CN=" + SubjectName.Trim());
+            X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(new BigInteger(64, random).Add(BigInteger.One));
+            generator.SetIssuerDN(name);
+            generator.SetSubjectDN(name);
+            generator.SetNotBefore(NotBefore.ToUniversalTime());
+            generator.SetNotAfter(NotAfter.ToUniversalTime());
+            generator.SetPublicKey(Keys.Public);
+            int usage = 0;
+            if (ForEncryption)
+                usage = usage | KeyUsage.KeyEncipherment | KeyUsage.DataEncipherment;
+            if (ForSignature)
+                usage = usage | KeyUsage.DigitalSignature;
+            if (usage != 0)
+                generator.AddExtension(X509Extensions.KeyUsage, false, new KeyUsage(usage));
+            Certificate = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", Keys.Private, random));
+
+            Pkcs12Store pkcs12 = new Pkcs12StoreBuilder().Build();
+            pkcs12.SetKeyEntry(SubjectName.Trim(), new AsymmetricKeyEntry(Keys.Private), new X509CertificateEntry[] { new X509CertificateEntry(Certificate) });
+            using (MemoryStream stream = new MemoryStream())
+            {
+                pkcs12.Save(stream, new char[0], random);
+                return stream.ToArray();
             }
         }
 
