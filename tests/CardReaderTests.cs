@@ -45,7 +45,8 @@ namespace Tests
             // A card whose applet answers: its answer is the serial.
             DescribeReader("{\"uid\":\"04A1B2C3\",\"apdus\":{\"" + SelectFirstApplet + "\":\"0011aabb9000\"}}");
             Assert.Equal("0011AABB", Wait(() => serial));
-            Assert.Equal("0011AABB", cardSerial);
+            // Raised on the watcher's thread right after NewSerialNumber.
+            Assert.Equal("0011AABB", Wait(() => cardSerial));
 
             DescribeReader(null);
             Assert.Equal("Reader A", Wait(() => removed));

@@ -310,8 +310,10 @@ namespace Tests
         public void GetObjectDataSerialisesTheWatchedReadersAndTheirCards()
         {
             string readers = Path.Combine(Path.GetTempPath(), "settingstest-" + Guid.NewGuid().ToString("N") + "-readers.json");
-            string reader = "{{\"name\":\"Reader {0}\"{1}}}", card = ",\"card\":{{\"uid\":\"{0}\"}}";
-            File.WriteAllText(readers, "{\"readers\":[" + string.Format(reader, "A", string.Format(card, "04A1B2C3")) + "," + string.Format(reader, "B", string.Format(card, "04D5E6F7")) + "," + string.Format(reader, "C", "") + "]}");
+            // Readers A, B and C with the cards of the given serials (null: empty).
+            Action<string[]> describe = cards => File.WriteAllText(readers, "{\"readers\":[" + string.Join(",", cards.Select((uid, i) =>
+                "{\"name\":\"Reader " + "ABC"[i] + "\"" + (uid == null ? "" : ",\"card\":{\"uid\":\"" + uid + "\"}") + "}")) + "]}");
+            describe(new[] { "04A1B2C3", "04D5E6F7", null });
             Environment.SetEnvironmentVariable("MIFARE_READERS", readers);
             ScardCache.set_ReaderCache(10, new List<string> { "Reader A", "Reader B", "Reader C" });
             helpercache.CardSerials.Clear();
@@ -326,7 +328,7 @@ namespace Tests
             NfcTokenTests.Until(() => helpercache.CardSerials.Count == 2);
             Assert.Equal(new[] { "04A1B2C3", "04D5E6F7", "" }, serials());
 
-            File.WriteAllText(readers, "{\"readers\":[" + string.Format(reader, "A", "") + "," + string.Format(reader, "B", string.Format(card, "04D5E6F7")) + "," + string.Format(reader, "C", string.Format(card, "0499AABB")) + "]}");
+            describe(new[] { null, "04D5E6F7", "0499AABB" });
             NfcTokenTests.Until(() => helpercache.CardSerials.ContainsKey("Reader C") && !helpercache.CardSerials.ContainsKey("Reader A"));
             Assert.Equal(new[] { "", "04D5E6F7", "0499AABB" }, serials());
             Unload(provider);
