@@ -85,7 +85,18 @@ namespace NorriZo
             SecureRandom random = new SecureRandom();
             RsaKeyPairGenerator keyGenerator = new RsaKeyPairGenerator();
             keyGenerator.Init(new KeyGenerationParameters(random, 2048));
-            Keys = keyGenerator.GenerateKeyPair();
+            // Mono hands a stored key to its TLS layer, which refuses it ("Assigning private key
+            // failed") when D (at the modulus' length) or DP, DQ or QInv (at half of it) begins
+            // with a 0 byte; the key would be lost, so such a key pair is made again.
+            RsaPrivateCrtKeyParameters key;
+            int bytes;
+            do
+            {
+                Keys = keyGenerator.GenerateKeyPair();
+                key = (RsaPrivateCrtKeyParameters)Keys.Private;
+                bytes = (key.Modulus.BitLength + 7) / 8;
+            }
+            while (key.Exponent.BitLength <= 8 * (bytes - 1) || key.DP.BitLength <= 8 * (bytes / 2 - 1) || key.DQ.BitLength <= 8 * (bytes / 2 - 1) || key.QInv.BitLength <= 8 * (bytes / 2 - 1));
 
             X509Name name = new X509Name("CN=" + SubjectName.Trim());
             X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
