@@ -12,12 +12,14 @@ namespace Tests
         public void StartDeletesTheUsersCardTokenKeysAndStopsTheProductsProcesses()
         {
             const string path = "SOFTWARE\\WOW6432Node\\MiteTia\\CP\\CardToken";
-            string mine = "token_" + Environment.UserName + "_1", other = "token_someoneelse_1";
+            // DoAction names a user's key "user@domain"; a longer name that holds this one stays.
+            string mine = Environment.UserName + "@" + Environment.UserDomainName, other = "token_someoneelse_1", longer = Environment.UserName + "2@" + Environment.UserDomainName;
             using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             using (RegistryKey key = baseKey.CreateSubKey(path))
             {
                 key.CreateSubKey(mine).Close();
                 key.CreateSubKey(other).Close();
+                key.CreateSubKey(longer).Close();
             }
             string dir = Path.Combine(Path.GetTempPath(), "installertest");
             Directory.CreateDirectory(dir);
@@ -32,6 +34,7 @@ namespace Tests
             {
                 Assert.DoesNotContain(mine, key.GetSubKeyNames());
                 Assert.Contains(other, key.GetSubKeyNames());
+                Assert.Contains(longer, key.GetSubKeyNames());
             }
         }
     }

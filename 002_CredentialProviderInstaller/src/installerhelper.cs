@@ -91,7 +91,7 @@ namespace CredentialProviderInstaller
                         {
                             break;
                         }
-                        if (text3.IndexOf(text2, StringComparison.OrdinalIgnoreCase) >= 0 || text3.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (string.Equals(text3, text2, StringComparison.OrdinalIgnoreCase) || text3.StartsWith(text2 + "@", StringComparison.OrdinalIgnoreCase) || string.Equals(text3, text, StringComparison.OrdinalIgnoreCase))
                         {
                             try
                             {
