@@ -792,6 +792,7 @@ namespace DortaLia
 
                             if (IsAnswerOK(ref Answer, ref Data))
                             {
+                                text = "";
                                 for (int l = 0; l <= Data.Length - 1; l++)
                                 {
                                     text += Data[l].ToString("X2");
@@ -853,6 +854,7 @@ namespace DortaLia
 
                     // array stays empty if no MiFareCard could be created. text then stays empty
                     // and no event is raised.
+                    text = "";
                     for (int m = 0; m <= array.Length - 1; m++)
                     {
                         text += array[m].ToString("X2");
