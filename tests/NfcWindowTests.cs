@@ -76,7 +76,23 @@ namespace Tests
                 Assert.Equal(new[] { "", "" }, CardLogon(provider, "2580"));
                 Assert.Equal(new[] { alice, "NewPw-9" }, CardLogon(provider, "3690"));
 
+                // A user shown with an action after another user keeps its own comment.
                 admin.userlistbox.SelectedIndex = admin.userlistbox.Items.IndexOf("corp\\jdoe");
+                admin.ActionBox.SelectedIndex = 1;
+                admin.userlistbox.SelectedIndex = admin.userlistbox.Items.IndexOf(".\\alice");
+                admin.comment.Text = "front desk";
+                Call(admin, "updatetoken_Click", null, EventArgs.Empty);
+                admin.userlistbox.SelectedIndex = admin.userlistbox.Items.IndexOf("corp\\jdoe");
+                Assert.Equal("", admin.comment.Text);
+
+                // A renamed user is stored under the new name only.
+                admin.uname.Text = "jdoe2";
+                Call(admin, "updatetoken_Click", null, EventArgs.Empty);
+                admin.tokenlist.SelectedIndex = -1;
+                admin.tokenlist.SelectedIndex = admin.tokenlist.Items.IndexOf(Serial);
+                Assert.Equal(new[] { ".\\alice", "corp\\jdoe2" }, admin.userlistbox.Items.Cast<string>().OrderBy(s => s));
+
+                admin.userlistbox.SelectedIndex = admin.userlistbox.Items.IndexOf("corp\\jdoe2");
                 Call(admin, "deleteuser_Click", null, EventArgs.Empty);
                 Assert.Equal(new[] { "", "" }, CardLogon(provider, "1111"));
                 Assert.Equal(new[] { alice, "NewPw-9" }, CardLogon(provider, "3690"));

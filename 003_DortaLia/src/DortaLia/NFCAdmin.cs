@@ -616,6 +616,7 @@ namespace DortaLia
                         keyid = "";
                     if (!string.Equals(keyid.Trim(), "", StringComparison.Ordinal))
                     {
+                        userlist.Remove(Userselected);
 
                         if (userlist.ContainsKey(keyid))
                         {
@@ -750,6 +751,7 @@ namespace DortaLia
                                     currentuser.Action = "0";
                                 }
 
+                                comment.Text = currentuser.Comment ?? "";
                                 if (string.Equals(currentuser.Action, "1", StringComparison.Ordinal) | string.Equals(currentuser.Action, "2", StringComparison.Ordinal))
                                 {
                                     switch (currentuser.Action ?? "")
