@@ -333,7 +333,7 @@ namespace DortaLia
                                 {
                                     nonce = "";
                                 }
-                                if (nonce == LastRND | nonce == "")
+                                if (nonce == LastRND)
                                 {
                                     try
                                     {
