@@ -530,9 +530,9 @@ namespace DortaLia
                 try {
                     if (MemCache.Contains(x, null)) {
                         lastval = Conversions.ToString(MemCache.Get(x, null));
-                        // A cached empty string does not count as an existing value, so this path
-                        // neither removes it nor marks the new value as unchanged.
-                        if (lastval != null && Operators.CompareString(lastval, "", false) != 0) {
+                        // A cached empty string counts as an existing value, so it is removed when
+                        // the new value differs and kept when the new value is also empty.
+                        if (lastval != null) {
                             string s1 = lastval;
                             string s2 = value;
                             if (Operators.CompareString(s1, s2, false) != 0) {
@@ -564,8 +564,8 @@ namespace DortaLia
                             maxtime = 10L;
                         }
                         pol.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(maxtime);
-                        // If an empty string was cached, it was not removed above, so this Add
-                        // returns false and the empty value stays until it expires.
+                        // If another thread added the key between the Remove and this Add, Add
+                        // returns false and this value is dropped.
                         MemCache.Add(x, value, pol, null);
                     } catch (Exception ex2) {
                         ProjectData.SetProjectError(ex2);
