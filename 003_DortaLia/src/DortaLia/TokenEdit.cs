@@ -322,7 +322,7 @@ namespace DortaLia
 									aDCredentials.Password = password.Trim();
 									flag = true;
 								}
-								if (Operators.CompareString(password.Trim(), aDCredentials.Password.Trim(), false) == 0)
+								if (!flag && Operators.CompareString(password.Trim(), aDCredentials.Password.Trim(), false) == 0)
 								{
 									result = true;
 								}
