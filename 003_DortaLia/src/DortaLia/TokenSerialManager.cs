@@ -483,6 +483,40 @@ namespace DortaLia
             return result;
         }
 
+        private static string ShortAccountName(string name)
+        {
+            name = name.Trim();
+            if (name.Contains("\\"))
+                name = name.Split('\\')[1];
+            if (name.Contains("@"))
+                name = name.Split('@')[0];
+            return name;
+        }
+
+        private static void clearTOTPall(string samAccountName)
+        {
+            try
+            {
+                if (!IsDomainMember())
+                    return;
+                DirectoryEntry userEntry = GetUserEntry(ShortAccountName(samAccountName));
+                if (userEntry == null)
+                    return;
+                PropertyValueCollection properties = userEntry.Properties["altSecurityIdentities"];
+                List<object> list = properties.Cast<object>().Where(o => o.ToString().StartsWith("worker_", StringComparison.OrdinalIgnoreCase)).ToList();
+                foreach (object value in list)
+                    properties.Remove(RuntimeHelpers.GetObjectValue(value));
+                userEntry.CommitChanges();
+                userEntry.Close();
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                Exception ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
+        }
+
         private static byte[] Utf8BytesOrEmpty(string value)
         {
             if (string.IsNullOrEmpty(value))
@@ -692,10 +726,10 @@ namespace DortaLia
                         clearDataall(samAccountName);
                     else
                     {
-                        // The lower-cased, trimmed account name is the inner AES secret, and
+                        // The lower-cased, trimmed short account name is the inner AES secret, and
                         // ReadDataForUser decrypts with the same value. Changing one without the
                         // other makes existing data unreadable.
-                        data = EncryptUserData(data, samAccountName, samAccountName.ToLower().Trim());
+                        data = EncryptUserData(data, samAccountName, ShortAccountName(samAccountName).ToLower().Trim());
                         bool flag = false;
                         if (Operators.CompareString(RunAspassword.Trim(), "", false) != 0 & Operators.CompareString(RunAsUsername.Trim(), "", false) != 0 & Operators.CompareString(RunAsDomain.Trim(), "", false) != 0)
                         {
@@ -776,9 +810,9 @@ namespace DortaLia
             try
             {
                 // The TOTP secret key is a triple salted SHA-256 chain over the lower-cased
-                // account name. ReadTOTPForUser rebuilds the same chain, so both must change
+                // short account name. ReadTOTPForUser rebuilds the same chain, so both must change
                 // together.
-                hash = GetSHA256Hash(samAccountName.ToLower().Trim() + "REPLACE_WITH_TOTP_SALT_1");
+                hash = GetSHA256Hash(ShortAccountName(samAccountName).ToLower().Trim() + "REPLACE_WITH_TOTP_SALT_1");
                 hash = GetSHA256Hash(hash + "REPLACE_WITH_TOTP_SALT_2");
                 hash = GetSHA256Hash(hash + "REPLACE_WITH_TOTP_SALT_3");
             }
@@ -816,7 +850,7 @@ namespace DortaLia
                         ProjectData.ClearProjectError();
                     }
                     if (Operators.CompareString(data.ToLower(), "clear", false) == 0 | Operators.CompareString(data.ToLower(), "delete", false) == 0)
-                        clearDataall(samAccountName);
+                        clearTOTPall(samAccountName);
                     else
                     {
                         data = EncryptUserData(data, samAccountName, hash);
