@@ -820,8 +820,8 @@ namespace DortaLia
 
         /// <summary>
         /// Choosing another window discards every role picked so far, along with the owner file, so
-        /// a profile never mixes controls from two windows. PreClick is not cleared here, so an
-        /// earlier PreClick choice carries over.
+        /// a profile never mixes controls from two windows. PreClick is cleared here too, so an
+        /// earlier PreClick choice does not carry over.
         /// </summary>
         private void WindowTitles_SelectedIndexChanged(object sender, EventArgs e)
         {
@@ -834,6 +834,7 @@ namespace DortaLia
                 CurrentProfile.PassField = null;
                 CurrentProfile.LoginButton = null;
                 CurrentProfile.UserField = null;
+                CurrentProfile.PreClick = null;
                 SelectedComponent = null;
             }
             catch (Exception ex)
@@ -1068,7 +1069,7 @@ namespace DortaLia
         }
 
         /// <summary>
-        /// Set becomes available only after a role is chosen. Set itself does not check that a tree
+        /// Set becomes available only after a role is chosen. Set itself does nothing when no tree
         /// node is selected.
         /// </summary>
         private void ComponentType_SelectedIndexChanged(object sender, EventArgs e)
@@ -1080,11 +1081,13 @@ namespace DortaLia
         /// Marks the selected tree node as one of four login roles, copies the shown fields into
         /// the profile, and saves the profile to the registry and the local store. Only one node
         /// per role carries its tag, because ClearMarkings strips that tag from the whole tree
-        /// first. If no node is selected, TreeView1.SelectedNode is null and the first line that
-        /// touches it throws before anything is saved.
+        /// first. If no node is selected, the method returns at once and nothing is changed or
+        /// saved.
         /// </summary>
         private void setbutton_Click(object sender, EventArgs e)
         {
+            if (TreeView1.SelectedNode == null)
+                return;
             bool EditFinished = false;
             string CompType = ComponentType.Text.ToLower().Trim();
             switch (CompType ?? "")
