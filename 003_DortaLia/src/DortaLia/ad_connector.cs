@@ -78,9 +78,8 @@ namespace DortaLia
                 // Properties to retrieve
                 searcher.PropertiesToLoad.Add("sAMAccountName");
 
-                SearchResultCollection results = searcher.FindAll();
-
                 // More than one user can carry the same serial, so all matches are returned.
+                using (SearchResultCollection results = searcher.FindAll())
                 foreach (SearchResult r in results)
                 {
                     if (r.Properties.Contains("sAMAccountName"))
