@@ -1296,9 +1296,8 @@ namespace DortaLia
                 {
                     if (ResponseCode != 204 && Data.Length > 0)
                     {
-                        // Content-Length is the character count of Data. It matches the bytes sent
-                        // only when every character encodes to a single byte.
-                        Response.AppendHeader("Content-Length", Conversions.ToString(Data.Length));
+                        // Content-Length is the byte count of Data in the response encoding.
+                        Response.AppendHeader("Content-Length", Conversions.ToString(Response.ContentEncoding.GetByteCount(Data)));
                     }
                 }
 
@@ -1554,6 +1553,7 @@ namespace DortaLia
 
                 try
                 {
+                    Response.StatusCode = ResponseCode;
                     Response.Status = Conversions.ToString(ResponseCode);
                 }
 
@@ -1566,7 +1566,7 @@ namespace DortaLia
 
                 try
                 {
-                    Response.AppendHeader("Content-Length", Conversions.ToString(Data.Length));
+                    Response.AppendHeader("Content-Length", Conversions.ToString(Response.ContentEncoding.GetByteCount(Data)));
                 }
 
                 catch (Exception ex)
