@@ -1173,11 +1173,11 @@ namespace DortaLia
                                                     {
                                                         if (Operators.CompareString(TokenFolder, "", TextCompare: false) != 0)
                                                         {
-                                                            // TokenFolder is joined to the hash without a
-                                                            // separator, so it must end with a backslash.
-                                                            if (File.Exists(TokenFolder + xx_hash + ".oidc"))
+                                                            // TokenFolder is joined to the hash with
+                                                            // Path.Combine, so a trailing backslash is optional.
+                                                            if (File.Exists(Path.Combine(TokenFolder, xx_hash + ".oidc")))
                                                             {
-                                                                var aval = JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(TokenFolder + xx_hash + ".oidc"));
+                                                                var aval = JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(Path.Combine(TokenFolder, xx_hash + ".oidc")));
                                                                 if (aval is not null && aval.Count() > 0)
                                                                 {
                                                                     try
