@@ -323,8 +323,8 @@ namespace DortaLia
         
         /// <summary>
         /// Validates a bearer against the cached server X and Y and fills the optional claim
-        /// outputs. Returns true once the token passed validation and the JSON shape check, even
-        /// when it is later found expired.
+        /// outputs. Returns true once the token passed validation, the JSON shape check and claim
+        /// reading, even when it is later found expired.
         /// </summary>
         public static bool ValidateBearer(ref string bearer, ref string bearerplain, ref object bearerobject, [Optional][DefaultParameterValue("")] ref string uname, [Optional][DefaultParameterValue("")] ref string scope, [Optional][DefaultParameterValue("")] ref string state, [Optional][DefaultParameterValue("")] ref string exp, [Optional][DefaultParameterValue("")] ref string auth_time, [Optional][DefaultParameterValue("")] ref string response_type, [Optional][DefaultParameterValue("")] ref string iat, [Optional][DefaultParameterValue("")] ref string client_id)
         {
@@ -499,6 +499,7 @@ namespace DortaLia
                 {
                     ProjectData.SetProjectError(ex1);
                     Exception ex2 = ex1;
+                    done = false;
                     ProjectData.ClearProjectError();
                 }
                 result = done;
