@@ -1494,6 +1494,7 @@ namespace DortaLia
                         timer.AutoReset = false;
                         timer.Enabled = true;
                         r_ConnectedEvent.WaitOne();
+                        timer.Stop();
                         Thread.Sleep(99);
                         try
                         {
@@ -1507,6 +1508,7 @@ namespace DortaLia
                         timer1.AutoReset = false;
                         timer1.Enabled = true;
                         r_SubscribedEvent.WaitOne();
+                        timer1.Stop();
                     }
                     try
                     {
@@ -1525,6 +1527,7 @@ namespace DortaLia
                     timer2.AutoReset = false;
                     timer2.Enabled = true;
                     s_ConnectedEvent.WaitOne();
+                    timer2.Stop();
                     Thread.Sleep(99);
                     try
                     {
@@ -1547,6 +1550,7 @@ namespace DortaLia
                     timer3.AutoReset = false;
                     timer3.Enabled = true;
                     s_SubscribedEvent.WaitOne();
+                    timer3.Stop();
                     Thread.Sleep(99);
                     try
                     {
@@ -1566,6 +1570,7 @@ namespace DortaLia
                     timer5.AutoReset = false;
                     timer5.Enabled = true;
                     m_Event.WaitOne();
+                    timer5.Stop();
                     ReceivedMessage = m_Result;
                     Thread.Sleep(99);
                     try
@@ -1874,7 +1879,7 @@ namespace DortaLia
                     {
                         if (State != null && State != "")
                         {
-                            jjwt = Conversions.ToString(Dict["jwt"]);
+                            jjwt = Dict.ContainsKey("jwt") ? Conversions.ToString(Dict["jwt"]) : "";
                             if (jjwt != null && jjwt != "")
                             {
                                 string tmp = "";
