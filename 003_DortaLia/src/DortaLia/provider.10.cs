@@ -337,7 +337,10 @@ internal class AdminCheck
             {
                 IsAdministratorVal = TokenInformation != 0;
             }
-            IsAdministratorVal = false;
+            else
+            {
+                IsAdministratorVal = false;
+            }
         }
         finally
         {
