@@ -232,8 +232,8 @@ namespace DortaLia
                     }
                     try
                     {
-                        // This is the only call that persists the rules. Its failure is swallowed,
-                        // so the success message below is printed even when nothing was written.
+                        // This is the only call that persists the rules. Its failure is passed on
+                        // to the outer handler, so the success message below is not printed.
                         objFileInfo.SetAccessControl(objFileSecurity);
                     }
                     catch (Exception ex19)
@@ -241,6 +241,7 @@ namespace DortaLia
                         ProjectData.SetProjectError(ex19);
                         Exception e13 = ex19;
                         ProjectData.ClearProjectError();
+                        throw;
                     }
                     Console.WriteLine("File permissions successfully updated.");
                 }
