@@ -160,9 +160,17 @@ namespace DortaLia
                 List<SecurityIdentifier> identities = new List<SecurityIdentifier>()
                 {
                     new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
-                    new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
-                    new SecurityIdentifier(WellKnownSidType.AccountAdministratorSid, null)
+                    new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null)
                 };
+                try
+                {
+                    identities.Add(new SecurityIdentifier(WellKnownSidType.AccountAdministratorSid, null));
+                }
+                catch (Exception ex)
+                {
+                    Microsoft.VisualBasic.CompilerServices.ProjectData.SetProjectError(ex);
+                    Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
+                }
 
                 try
                 {
@@ -445,7 +453,7 @@ namespace DortaLia
                 foreach (var group in identity.Groups)
                 {
                     var sid = group.Translate(typeof(SecurityIdentifier)) as SecurityIdentifier;
-                    if (sid != null)
+                    if (sid != null && sid.IsAccountSid())
                     {
                         var sidValue = sid.Value;
                         var lastDashIndex = sidValue.LastIndexOf('-');
