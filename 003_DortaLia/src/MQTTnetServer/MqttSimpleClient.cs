@@ -129,7 +129,7 @@ namespace MQTTnetServer
             {
                 if (certification.Subject.ToLower().Contains("com.mitetia.sms"))
                 {
-                    ret = true;
+                    ret = false;
                 }
                 else
                 {
@@ -498,6 +498,8 @@ namespace MQTTnetServer
             TiMeOuT.AutoReset = false; // makes it fire only once
             TiMeOuT.Enabled = true;
             m_Event.WaitOne();
+            TiMeOuT.Stop();
+            TiMeOuT.Dispose();
             ret = EventResult;
         }
         catch (Exception ex)
@@ -660,7 +662,7 @@ namespace MQTTnetServer
         string topic_ = "";
         try
         {
-            tmp = System.Text.Encoding.UTF8.GetString(arg.ApplicationMessage.PayloadSegment.Array);
+            tmp = System.Text.Encoding.UTF8.GetString(arg.ApplicationMessage.PayloadSegment.Array, arg.ApplicationMessage.PayloadSegment.Offset, arg.ApplicationMessage.PayloadSegment.Count);
         }
         catch (Exception ex)
         {
