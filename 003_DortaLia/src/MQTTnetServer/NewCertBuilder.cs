@@ -80,7 +80,7 @@ namespace MQTTnetServer
             }
             catch (Exception ex)
             {
-
+                Console.Error.WriteLine($"Certificate creation failed: {ex}");
             }
 
             return retVal;
