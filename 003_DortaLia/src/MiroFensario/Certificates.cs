@@ -1315,10 +1315,10 @@ namespace MiroFensario
                                                             if ((string.Compare(container, "", false) != 0))
                                                             {
                                                                 // Each provider's default key is fetched at most
-                                                                // once. Later files naming a provider already in the
-                                                                // dictionary are skipped, even if their container
-                                                                // differs.
-                                                                if (LoadedContainersDict.ContainsKey(currentProvider) == false)
+                                                                // once per stored container. Later files naming a
+                                                                // provider and container already in the dictionary
+                                                                // are skipped.
+                                                                if (LoadedContainersDict.ContainsKey(currentProvider + "|" + container) == false)
                                                                 {
                                                                     RSACryptoServiceProvider RSACryptoServiceProvider = null;
                                                                     CspParameters MyCspParameters = null;
@@ -1328,7 +1328,7 @@ namespace MiroFensario
                                                                         NativeCrypto.GetDefaultKey(currentProvider, ref RSACryptoServiceProvider, ref MyCspParameters);
                                                                         if ((RSACryptoServiceProvider != null))
                                                                         {
-                                                                            LoadedContainersDict.Add(currentProvider, container);
+                                                                            LoadedContainersDict.Add(currentProvider + "|" + container, container);
                                                                         }
 
                                                                     }
@@ -1614,7 +1614,7 @@ namespace MiroFensario
                                                                 rootConfig = null;
                                                                 try
                                                                 {
-                                                                    rootConfig = JsonConvert.DeserializeObject<Dictionary<string, object>>(wholefile);
+                                                                    rootConfig = JsonConvert.DeserializeObject<Dictionary<string, object>>(possUserTokenJson);
                                                                 }
                                                                 catch (Exception ex)
                                                                 {
