@@ -17,6 +17,9 @@ namespace MiroFensario
         [DllImport("advapi32.dll", EntryPoint = "LogonUser", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool LogonUser(string lpszUsername, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, ref IntPtr phToken);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
+
         public static T RunAsUser<T>(string user, string domain, string password, Func<T> func)
         {
             IntPtr token = IntPtr.Zero;
@@ -29,9 +32,16 @@ namespace MiroFensario
                 // call can overwrite it.
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
             }
-            using (var identity = new WindowsIdentity(token))
-            using (identity.Impersonate())
-                return func();
+            try
+            {
+                using (var identity = new WindowsIdentity(token))
+                using (identity.Impersonate())
+                    return func();
+            }
+            finally
+            {
+                CloseHandle(token);
+            }
         }
     }
 }
