@@ -426,6 +426,7 @@ namespace MiroFensario
                                         Ans = con.Transceive(SelectMiteTiaSignator());
                                     if (IsAnswerOK(ref Ans, ref recData) == true)
                                     {
+                                        Serial = "";
                                         for (int x = 0, loopTo = recData.Length - 1; x <= loopTo; x++)
                                             Serial += recData[x].ToString("X2");
                                         // A serial made only of zeros, such as "00000000", counts
