@@ -28,7 +28,7 @@ namespace MiroFensario
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool CryptSetProvParam(IntPtr hProv, int dwParam, byte[] pbData, int dwFlags);
         
-        [DllImport("advapi32.dll", SetLastError = true)]
+        [DllImport("crypt32.dll", SetLastError = true)]
         public static extern bool CertSetCertificateContextProperty(IntPtr pCertContext, CertificateProperty propertyId, uint dwFlags, IntPtr pvData);
                
         [DllImport("crypt32.dll", SetLastError = true)]
@@ -77,7 +77,6 @@ namespace MiroFensario
             uint pdwDataLen = 0;
             uint num2 = 1;
             bool flag2 = false;
-            CSPName = "MiteTia Credential Provider";
             try
             {
                 // Provider type 1 is PROV_RSA_FULL. -268435456 is 0xF0000000, CRYPT_VERIFYCONTEXT
@@ -107,10 +106,10 @@ namespace MiroFensario
                 }
                 if (flag2)
                 {
-                    Interaction.MsgBox("asdf", MsgBoxStyle.OkOnly, null);
                     // One extra character leaves room for the terminator. checked makes a length
                     // near uint.MaxValue throw, and the outer catch does not cover that.
                     StringBuilder pbData = new StringBuilder(checked((int)(pdwDataLen + 1)));
+                    uint num3 = pdwDataLen;
                     try
                     {
                         // The first pass uses CRYPT_FIRST and every later pass CRYPT_NEXT (2). The
@@ -120,6 +119,7 @@ namespace MiroFensario
                         {
                             list.Add(pbData.ToString());
                             num2 = 2;
+                            pdwDataLen = num3;
                         }
                     }
                     catch (Exception exception5)
@@ -232,8 +232,8 @@ namespace MiroFensario
         }
 
         /// <summary>
-        /// Builds a NoPrompt RSACryptoServiceProvider from the provider type and name of the
-        /// certificate's key. Every failure is swallowed, including a key that is not an
+        /// Builds a NoPrompt RSACryptoServiceProvider for the certificate's key container and sets
+        /// it as the certificate's private key. Every failure is swallowed, including a key that is not an
         /// RSACryptoServiceProvider, where the cast throws.
         /// </summary>
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
@@ -250,8 +250,11 @@ namespace MiroFensario
                         RSACryptoServiceProvider rsacryptoServiceProvider = new System.Security.Cryptography.RSACryptoServiceProvider();
                         rsacryptoServiceProvider = (RSACryptoServiceProvider)cert.PrivateKey;
                         cspParameters = new System.Security.Cryptography.CspParameters(rsacryptoServiceProvider.CspKeyContainerInfo.ProviderType, rsacryptoServiceProvider.CspKeyContainerInfo.ProviderName);
+                        cspParameters.KeyContainerName = rsacryptoServiceProvider.CspKeyContainerInfo.KeyContainerName;
+                        cspParameters.KeyNumber = (int)rsacryptoServiceProvider.CspKeyContainerInfo.KeyNumber;
                         cspParameters.Flags = System.Security.Cryptography.CspProviderFlags.NoPrompt;
                         rsacryptoServiceProvider = new RSACryptoServiceProvider(cspParameters);
+                        cert.PrivateKey = rsacryptoServiceProvider;
                     }
                 }
             }
@@ -347,7 +350,7 @@ namespace MiroFensario
                             ProjectData.ClearProjectError();
                         }
                     }
-                    else if (RSA != null)
+                    if (rsacryptoServiceProvider == null & RSA != null)
                     {
                         rsacryptoServiceProvider = RSA;
                     }
@@ -359,8 +362,8 @@ namespace MiroFensario
                     {
                         IntPtr phProv = IntPtr.Zero;
                         // ASCII encoding maps any non-ASCII character to '?', so such a PIN
-                        // reaches the card altered. "1234" becomes 4 bytes.
-                        byte[] bytes = Encoding.ASCII.GetBytes(pin);
+                        // reaches the card altered. "1234" becomes 5 bytes with the terminating null.
+                        byte[] bytes = Encoding.ASCII.GetBytes(pin + "\0");
                         try
                         {
                             // 0x40 is CRYPT_SILENT, so the provider must not show UI; if it would
