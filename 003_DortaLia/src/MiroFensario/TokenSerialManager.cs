@@ -52,7 +52,7 @@ namespace MiroFensario
             {
                 try
                 {
-                    string CacheKey = "StartEnsureDomainComputersCanReadAltSecurityIdentitiessamAccountName";
+                    string CacheKey = "StartEnsureDomainComputersCanReadAltSecurityIdentitiessamAccountName" + samAccountName.ToLower().Trim();
                     string CachedState = "";
                     try
                     {
@@ -577,6 +577,7 @@ namespace MiroFensario
                 }
                 catch (Exception ex)
                 {
+                    strbuff = Array.Empty<byte>();
                 }
             }
 
@@ -749,7 +750,7 @@ namespace MiroFensario
 
                     if (data.ToLower() == "clear" | data.ToLower() == "delete")
                     {
-                        clearDataall(samAccountName);
+                        clearTOTPall(samAccountName);
                     }
                     else
                     {
@@ -998,6 +999,36 @@ namespace MiroFensario
                     }
                     entry.CommitChanges();
                     entry.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+            }
+        }
+
+        private static void clearTOTPall(string samAccountName)
+        {
+            try
+            {
+                if (IsDomainMember())
+                {
+                    DirectoryEntry entry = GetUserEntry(samAccountName);
+                    if (entry != null)
+                    {
+                        var attr = entry.Properties[ATTRIBUTE_NAME];
+                        var values = new List<object>();
+                        foreach (var val in attr)
+                        {
+                            if (val.ToString().StartsWith(totpPREFIX, StringComparison.OrdinalIgnoreCase))
+                            {
+                                values.Add(val);
+                            }
+                        }
+                        foreach (var val in values)
+                            attr.Remove(val);
+                        entry.CommitChanges();
+                        entry.Close();
+                    }
                 }
             }
             catch (Exception ex)
@@ -1764,7 +1795,7 @@ namespace MiroFensario
                                 {
                                     MatcherString = MatcherString.Split('_')[0];
                                 }
-                                if (ret_serial.StartsWith(PREFIX + MatcherString, StringComparison.OrdinalIgnoreCase))
+                                if (ret_serial.Equals(PREFIX + MatcherString, StringComparison.OrdinalIgnoreCase) || ret_serial.StartsWith(PREFIX + MatcherString + "_", StringComparison.OrdinalIgnoreCase))
                                 {
                                     ret = true;
                                     break;
