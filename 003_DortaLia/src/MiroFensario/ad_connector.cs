@@ -58,15 +58,16 @@ namespace MiroFensario
             try
             {
                 // Active Directory 서버 설정
-                DirectoryEntry root = new DirectoryEntry("LDAP://RootDSE");
+                string defaultNamingContext;
                 // Throws when the domain cannot be reached; the catch below then yields an empty
                 // list, the same as for no matching users.
-                string defaultNamingContext = root.Properties["defaultNamingContext"].Value.ToString();
+                using (DirectoryEntry root = new DirectoryEntry("LDAP://RootDSE"))
+                    defaultNamingContext = root.Properties["defaultNamingContext"].Value.ToString();
 
                 using (DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + defaultNamingContext))
+                // AD에서 특정 NFC 시리얼을 가진 사용자 검색
+                using (DirectorySearcher deSearch = new DirectorySearcher(rootEntry))
                 {
-                    // AD에서 특정 NFC 시리얼을 가진 사용자 검색
-                    DirectorySearcher deSearch = new DirectorySearcher(rootEntry);
                     // The serial is escaped but the prefix is not, so the filter matches the
                     // stored value exactly as written by SetNfcSerial_Internal; the directory
                     // compares it by the attribute's matching rule, not by the case-insensitive
@@ -76,7 +77,8 @@ namespace MiroFensario
 
                     // Several users may hold the same serial, so every match is returned; results
                     // lacking sAMAccountName are skipped.
-                    foreach (SearchResult sr in deSearch.FindAll())
+                    using (SearchResultCollection results = deSearch.FindAll())
+                    foreach (SearchResult sr in results)
                     {
                         if (sr.Properties.Contains("sAMAccountName"))
                         {
