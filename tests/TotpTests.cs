@@ -25,12 +25,15 @@ namespace Tests
         /// Fills the form and runs its "Link TOTP" handler; returns the text of the message box it
         /// showed (closed at once), or null when none opened.
         /// </summary>
-        internal static string Link(linkotpform form, string user, string domain, string password)
+        internal static string Link(linkotpform form, string user, string domain, string password, string key = "", string secret = "", string repeat = "")
         {
             form.GetType().GetMethod("linkotpform_Load", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
             form.username.Text = user;
             form.domain.Text = domain;
             form.pass1.Text = form.pass2.Text = password;
+            form.totp_key.Text = key;
+            form.pin1.Text = secret;
+            form.pin2.Text = repeat;
             return NfcTokenTests.Answer(form, "store_Click");
         }
 
@@ -74,6 +77,18 @@ namespace Tests
             var data = MiteTia_totp.LoadAndDecryptData("BOB");
             Assert.Equal(secret, data["totpkey"]);
             Assert.Equal(Environment.MachineName, data["domain"]);
+        }
+
+        // A key the user typed is linked as typed, also with the domain left empty; a repeated secret that differs is refused.
+        [Fact]
+        public void WhatTheUserTypesIsLinkedOrRefused()
+        {
+            using (var form = new linkotpform())
+                Assert.Equal("Secrets do not match", Link(form, "bob", "", "Secret2", "", "1234", "4321"));
+            Assert.False(File.Exists(MiteTia_totp.GetUserFile("bob")));
+            using (var form = new linkotpform())
+                Assert.Null(Link(form, "bob", "", "Secret2", "JBSWY3DPEHPK3PXP"));
+            Assert.Equal("JBSWY3DPEHPK3PXP", MiteTia_totp.LoadAndDecryptData("bob")["totpkey"]);
         }
     }
 }

@@ -862,12 +862,15 @@ namespace MiroFensario
                             }
                             else
                             {
-                                opin = "23084711";
+                                Interaction.MsgBox("Secrets do not match", MsgBoxStyle.Information, "Information");
+                                return;
                             }
 
                             if (Operators.CompareString(domain.Text.Trim(), "", false) == 0 | Operators.CompareString(domain.Text.Trim(), ".", false) == 0)
                             {
+                                string keepKey = totpkey;
                                 domain.Text = Environment.MachineName;
+                                totpkey = keepKey;
                                 CurrentUser = (domain.Text.Trim().ToLower() + "\\" + username.Text.Trim().ToLower());
                             }
 
@@ -945,7 +948,10 @@ namespace MiroFensario
                             }
                             else
                             {
-                                EncryptAndStoreData(CurrentUser);
+                                if (!EncryptAndStoreData(CurrentUser))
+                                {
+                                    Interaction.MsgBox("Could not store data", MsgBoxStyle.Critical, "Problem");
+                                }
                                 return;
                             }
                         }
