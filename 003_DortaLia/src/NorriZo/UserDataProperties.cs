@@ -21,7 +21,7 @@ namespace NorriZo
         /// written, and on a too-small buffer it holds the size needed.
         /// </summary>
         [DllImport("secur32.dll", CharSet = CharSet.Auto, SetLastError = false)]
-        private static extern int GetUserNameEx([In] int nameFormat, [Optional][In][MarshalAs(UnmanagedType.LPWStr)] StringBuilder userName, [Optional][In] [Out][MarshalAs(UnmanagedType.U4)] ref int userNameSize);
+        private static extern int GetUserNameEx([In] int nameFormat, [Optional][In][Out][MarshalAs(UnmanagedType.LPWStr)] StringBuilder userName, [Optional][In] [Out][MarshalAs(UnmanagedType.U4)] ref int userNameSize);
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool OpenProcessToken([In] IntPtr ProcessHandle,   [In] uint DesiredAccess,   [In] [Out] ref IntPtr TokenHandle);
         [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
@@ -32,6 +32,8 @@ namespace NorriZo
         private static extern IntPtr LocalFree([In] IntPtr hMem);
         [DllImport("kernel32.dll", SetLastError = false)]
         private static extern IntPtr GetCurrentProcess();
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle([In] IntPtr hObject);
         /// <summary>
         /// Access right that only permits querying the token, which is all that reading the user's
         /// security identifier requires.
@@ -431,6 +433,7 @@ namespace NorriZo
             if (!GetTokenInformation(zero, TOKEN_INFORMATION_CLASS.TokenUser, intPtr, returnLength, ref returnLength))
             {
                 Marshal.FreeHGlobal(intPtr);
+                CloseHandle(zero);
                 result = null;
                 return result;
             }
@@ -441,6 +444,7 @@ namespace NorriZo
             if (!ConvertSidToStringSid(tOKEN_USER.User.Sid, ref intPtr2))
             {
                 Marshal.FreeHGlobal(intPtr);
+                CloseHandle(zero);
                 result = null;
                 return result;
             }
@@ -449,6 +453,7 @@ namespace NorriZo
             // Marshal.FreeHGlobal.
             LocalFree(intPtr2);
             Marshal.FreeHGlobal(intPtr);
+            CloseHandle(zero);
             result = stringAuto;
             return result;
         }
