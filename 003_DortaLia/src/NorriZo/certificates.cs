@@ -1266,11 +1266,9 @@ namespace NorriZo
                                                             Exception excep = excep1;
                                                             ProjectData.ClearProjectError();
                                                         }
-                                                        // Each provider is queried once. It is recorded in
-                                                        // usedProviders as soon as it yields a default key,
-                                                        // whether or not that key's container matches. Later
-                                                        // files naming the same provider are skipped even if
-                                                        // their container would match.
+                                                        // A provider is queried for each file naming it. It is
+                                                        // recorded in usedProviders only when its default key's
+                                                        // container matches the file's container.
                                                         if ((curcontainer_1 != null && Operators.CompareString(curcontainer_1, "", false) != 0 && (usedProviders.ContainsKey(curprov_1) == false)))
                                                         {
                                                              System.Security.Cryptography.RSACryptoServiceProvider DefRSA1 = null;
@@ -1278,7 +1276,7 @@ namespace NorriZo
                                                             try
                                                             {
                                                                 NativeCrypto.GetDefaultKey(curprov_1, ref DefRSA1, ref csppass);
-                                                                if ((DefRSA1 != null))
+                                                                if ((DefRSA1 != null && Operators.CompareString((DefRSA1.CspKeyContainerInfo.UniqueKeyContainerName ?? "").Trim().ToLower(), curcontainer_1.Trim().ToLower(), false) == 0))
                                                                 {
                                                                     usedProviders.Add(curprov_1, curcontainer_1);
                                                                 }
