@@ -243,6 +243,11 @@ namespace WWPassWrapper
                 // (Unix) the dllmap in DortaLia.dll.config loads it from DortaLia.dll's folder.
                 if (Environment.OSVersion.Platform == PlatformID.Unix || (dllFolderPath.Contains("\\") && SetDllDirectory(dllFolderPath)))
                 {
+                    if (Session != IntPtr.Zero)
+                    {
+                        wwpcpapi_stop_authentication_session(Session);
+                        Session = IntPtr.Zero;
+                    }
                     staticupdateQrCodeCallback = HandleUpdateQrCode;
                     staticsuccessfulAuthenticationCallback = HandleSuccessfulAuthentication;
                     staticerrorCallback = HandleError;
@@ -286,6 +291,8 @@ namespace WWPassWrapper
                 if (StopSession != IntPtr.Zero)
                 {
                     wwpcpapi_stop_authentication_session(StopSession);
+                    if (StopSession == Session)
+                        Session = IntPtr.Zero;
                 }
                 else if (Session != IntPtr.Zero)
                 {
@@ -299,9 +306,12 @@ namespace WWPassWrapper
 
             try
             {
-                staticupdateQrCodeCallback = null;
-                staticsuccessfulAuthenticationCallback = null;
-                staticerrorCallback = null;
+                if (Session == IntPtr.Zero)
+                {
+                    staticupdateQrCodeCallback = null;
+                    staticsuccessfulAuthenticationCallback = null;
+                    staticerrorCallback = null;
+                }
             }
             catch
             {
