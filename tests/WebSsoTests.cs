@@ -83,6 +83,13 @@ namespace Tests
             Assert.Equal(new[] { "the shop", "/login" }, new[] { shop.Notes, shop.AllowedPaths.Single().Pattern });
             Assert.Equal(new[] { "alice pw-a True  ", "bob pw-b False 04A1B2C3 " + Key },
                 shop.Accounts.Select(a => a.Username + " " + a.Password + " " + a.IsDefault + " " + a.AssignedNFCCard + " " + a.OTPKey));
+
+            // Opened again, the chosen domain shows its first account.
+            var again = new dialog();
+            LicenceTests.Call(again, "dialog_Load", again, EventArgs.Empty);
+            again.domainlist.SelectedIndex = -1;
+            again.domainlist.SelectedIndex = again.domainlist.Items.IndexOf("shop.example");
+            Assert.Equal("pw-a", again.userpassword.Text);
         }
 
         [Fact]

@@ -991,6 +991,22 @@ namespace WebSSOLib
                 var ex2 = ex;
                 ProjectData.ClearProjectError();
             }
+
+            try
+            {
+                // The user still selected in the list is loaded again, which restores
+                // SelectedUserIndex and the user boxes.
+                if (userlist.SelectedIndex > -1)
+                {
+                    userlist_SelectedIndexChanged(userlist, EventArgs.Empty);
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                var ex2 = ex;
+                ProjectData.ClearProjectError();
+            }
         }
 
         private void FillUserList(string SelectUser = "")
