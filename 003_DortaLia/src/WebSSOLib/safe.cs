@@ -1459,7 +1459,21 @@ namespace WebSSOLib
 
                         if (Bytes != null && Bytes.Length > 0)
                         {
-                            if (File.Exists(FilePath))
+                            string TempPath = FilePath + ".tmp";
+                            bool TempWritten = false;
+                            try
+                            {
+                                File.WriteAllBytes(TempPath, Bytes);
+                                TempWritten = true;
+                            }
+                            catch (Exception ex4)
+                            {
+                                ProjectData.SetProjectError(ex4);
+                                Exception exc = ex4;
+                                ProjectData.ClearProjectError();
+                            }
+
+                            if (TempWritten && File.Exists(FilePath))
                             {
                                 try
                                 {
@@ -1475,11 +1489,11 @@ namespace WebSSOLib
 
                             try
                             {
-                                if (!File.Exists(FilePath))
+                                if (TempWritten && !File.Exists(FilePath))
                                 {
-                                    File.WriteAllBytes(FilePath, Bytes);
+                                    File.Move(TempPath, FilePath);
                                 }
-                                Result = File.Exists(FilePath);
+                                Result = TempWritten && File.Exists(FilePath);
                             }
                             catch (Exception ex3)
                             {
