@@ -2009,7 +2009,7 @@ namespace DortaLia
                                 {
                                     nonce = "";
                                 }
-                                if (nonce == LastRND | nonce == "")
+                                if (nonce == LastRND)
                                 {
                                     try
                                     {
