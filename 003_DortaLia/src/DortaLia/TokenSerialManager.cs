@@ -46,9 +46,8 @@ namespace DortaLia
                 return;
             try
             {
-                // The key is a fixed string and does not include the account name. After one
-                // account triggers it, every other account is skipped for the rest of the window.
-                string cacheKey = "StartEnsureDomainComputersCanReadAltSecurityIdentitiessamAccountName";
+                // The key includes the account name, so each account is handled once in the window.
+                string cacheKey = "StartEnsureDomainComputersCanReadAltSecurityIdentitiessamAccountName" + text.ToLower().Trim();
                 string cachedValue = "";
                 try
                 {
@@ -611,9 +610,10 @@ namespace DortaLia
         }
 
         /// <summary>
-        /// Undoes EncryptUserData in reverse order. Each step that fails, or whose DPAPI result is
-        /// shorter than two bytes, passes its input through. SkipDPAPI lets data that was written
-        /// without the DPAPI layer be read.
+        /// Undoes EncryptUserData in reverse order. The DPAPI and outer AES steps pass their input
+        /// through when they fail (or DPAPI's result is shorter than two bytes); a failed
+        /// user-secret step gives "". SkipDPAPI lets data that was written without the DPAPI layer
+        /// be read.
         /// </summary>
         public static string DecryptUserData(string Data, string usersecret = "", bool SkipDPAPI = false)
         {
@@ -665,7 +665,7 @@ namespace DortaLia
                 {
                     ProjectData.SetProjectError(ex);
                     Exception ex2 = ex;
-                    bytes = array3;
+                    bytes = new byte[0];
                     ProjectData.ClearProjectError();
                 }
             }
@@ -1779,7 +1779,8 @@ namespace DortaLia
             }
         }
         /// <summary>
-        /// This is a prefix match on the serial base, so "AB" matches a stored "ABC_1".
+        /// The serial base must match a stored serial whole, so "ABC" matches a stored "ABC_1" and
+        /// "AB" does not.
         /// </summary>
         public static bool HasUserThisSerial(string samAccountName, string serial)
         {
@@ -1811,7 +1812,7 @@ namespace DortaLia
                                 string value = RuntimeHelpers.GetObjectValue(obj).ToString();
                                 if (serial.Contains("_"))
                                     serial = serial.Split('_')[0];
-                                if (value.StartsWith("mitetia_" + serial, StringComparison.OrdinalIgnoreCase))
+                                if (value.Equals("mitetia_" + serial, StringComparison.OrdinalIgnoreCase) || value.StartsWith("mitetia_" + serial + "_", StringComparison.OrdinalIgnoreCase))
                                 {
                                     flag = true;
                                     break;
@@ -1881,8 +1882,8 @@ namespace DortaLia
         }
 
         /// <summary>
-        /// The serial is escaped so that "*" and parentheses are taken literally. The trailing
-        /// wildcard makes this a prefix search, so "AB" also finds users holding "ABC".
+        /// The serial is escaped so that "*" and parentheses are taken literally. The wildcard
+        /// only follows "_", so "AB" finds users holding "AB" or "AB_1" but not "ABC".
         /// </summary>
         public static List<string> FindUsersBySerial(string serial)
         {
@@ -1894,7 +1895,7 @@ namespace DortaLia
                     string text = new DirectoryEntry("LDAP://RootDSE").Properties["defaultNamingContext"][0].ToString();
                     DirectoryEntry searchRoot = new DirectoryEntry("LDAP://" + text);
                     DirectorySearcher directorySearcher = new DirectorySearcher(searchRoot);
-                    directorySearcher.Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", "altSecurityIdentities", "mitetia_", EscapeLdapFilterValue(serial));
+                    directorySearcher.Filter = string.Format("(&(objectClass=user)(|({0}={1}{2})({0}={1}{2}_*)))", "altSecurityIdentities", "mitetia_", EscapeLdapFilterValue(serial));
                     directorySearcher.PropertiesToLoad.Add("sAMAccountName");
                     foreach (SearchResult searchResult in directorySearcher.FindAll())
                     {
@@ -2106,7 +2107,7 @@ namespace DortaLia
                     DirectoryEntry searchRoot = new DirectoryEntry("LDAP://" + text2);
                     SearchResultCollection searchResultCollection = new DirectorySearcher(searchRoot)
                     {
-                        Filter = string.Format("(&(objectClass=user)({0}={1}{2}*))", "altSecurityIdentities", "mitetia_", EscapeLdapFilterValue(serialNumber)),
+                        Filter = string.Format("(&(objectClass=user)(|({0}={1}{2})({0}={1}{2}_*)))", "altSecurityIdentities", "mitetia_", EscapeLdapFilterValue(serialNumber)),
                         PropertiesToLoad =
                         {
                             "sAMAccountName"
