@@ -16,6 +16,9 @@ namespace DortaLia
             int dwLogonProvider,
             ref IntPtr phToken);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
+
         /// <summary>
         /// Value 9 makes LogonUser keep the caller's local identity and use these credentials only
         /// for outbound network access, so the logon succeeds without verifying them locally.
@@ -39,13 +42,21 @@ namespace DortaLia
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
 
-            using (WindowsIdentity identity = new WindowsIdentity(token))
+            try
             {
-                // Disposing the context reverts impersonation even when func throws.
-                using (WindowsImpersonationContext context = identity.Impersonate())
+                using (WindowsIdentity identity = new WindowsIdentity(token))
                 {
-                    return func();
+                    // Disposing the context reverts impersonation even when func throws.
+                    using (WindowsImpersonationContext context = identity.Impersonate())
+                    {
+                        return func();
+                    }
                 }
+            }
+            finally
+            {
+                // The identity holds its own copy of the token, so this one is closed here.
+                CloseHandle(token);
             }
         }
     }
