@@ -81,9 +81,6 @@ namespace NorriZo
             var dataLen = (uint)0 ;
             var flag2 = (uint)1; 
             var readSuccess = false;
-            // The CSPName argument is overwritten here, so the caller's value and the default are
-            // never used; enumeration always runs against this provider name.
-            CSPName = "MiteTia Credential Provider";
             try
             {
                 // CRYPT_VERIFYCONTEXT opens the provider without a key container, which is enough
@@ -110,10 +107,12 @@ namespace NorriZo
                 }
                 if (readSuccess)
                 {
-                    Interaction.MsgBox("asdf");
                     // One extra character is reserved for the terminating null the provider writes
                     // after the name.
                     StringBuilder builder = new StringBuilder(((int)(dataLen + 1L)));
+                    // Each call sets dataLen to the name it returned, so it is put back to the
+                    // longest length before the next call.
+                    uint maxLen = dataLen;
                     try
                     {
                         // Each call overwrites the builder with the next name; the loop ends when
@@ -125,6 +124,7 @@ namespace NorriZo
                             // CRYPT_NEXT (2) so later calls continue the enumeration instead of
                             // restarting it.
                             flag2 = 2;
+                            dataLen = maxLen;
                         }
                     }
                     catch (Exception exception3)
@@ -244,11 +244,12 @@ namespace NorriZo
                     rsaPrivateKey = (RSACryptoServiceProvider)cert.PrivateKey;
                     provParams = new CspParameters(rsaPrivateKey.CspKeyContainerInfo.ProviderType, rsaPrivateKey.CspKeyContainerInfo.ProviderName)
                     {
+                        KeyContainerName = rsaPrivateKey.CspKeyContainerInfo.KeyContainerName,
+                        KeyNumber = (int)rsaPrivateKey.CspKeyContainerInfo.KeyNumber,
                         Flags = CspProviderFlags.NoPrompt
                     };
-                    // The provider is built with NoPrompt and then dropped; its only effect is
-                    // whatever opening the container with that flag does in the provider.
-                    new RSACryptoServiceProvider(provParams);
+                    // The certificate's key is opened again with NoPrompt and set as its private key.
+                    cert.PrivateKey = new RSACryptoServiceProvider(provParams);
                 }
             }
             catch (Exception exception1)
@@ -336,7 +337,7 @@ namespace NorriZo
                                 ProjectData.ClearProjectError();
                             }
                         }
-                        else if (RSA != null)
+                        if (provider == null & RSA != null)
                         {
                             provider = RSA;
                         }
@@ -349,9 +350,9 @@ namespace NorriZo
                         if (!(error || (provider == null)))
                         {
                             IntPtr phProv = IntPtr.Zero;
-                            // The CryptoAPI PIN parameter takes the PIN as ASCII bytes, unlike the
-                            // CNG path which uses UTF-16.
-                            byte[] bytes = Encoding.ASCII.GetBytes(pin);
+                            // The CryptoAPI PIN parameter takes the PIN as null-terminated ASCII
+                            // bytes, unlike the CNG path which uses UTF-16.
+                            byte[] bytes = Encoding.ASCII.GetBytes(pin + "\0");
                             try
                             {
                                 // 0x40 is CRYPT_SILENT, so opening the container never shows a
