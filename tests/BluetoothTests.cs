@@ -55,7 +55,7 @@ namespace Tests
             form.pin1.Text = "";
             Call(form, "Connect_Click");
 
-            // read back as provider.8.cs Validate_Bluetooth does
+            // read back as provider.BluetoothLogon.cs Validate_Bluetooth does
             string key = "<TOKEN_KEY>";
             var fields = JsonConvert.DeserializeObject<Dictionary<string, string>>(PlainHelper.AES_Decrypt(File.ReadAllText(token), key + key));
             Assert.Equal("alice", fields["user"]);

@@ -53,7 +53,7 @@ namespace MiFare.Classic
 namespace MiFare.Classic.Common
 {
     /// <summary>
-    /// Nothing of this namespace is called; provider.9.cs imports it, and a namespace exists in an
+    /// Nothing of this namespace is called; provider.TotpLogon.cs imports it, and a namespace exists in an
     /// assembly only while it holds a type.
     /// </summary>
     internal static class NamespaceHolder
