@@ -1829,7 +1829,7 @@ namespace DortaLia
 
         private void DictReceived(ref Dictionary<string, object> Dict, ref string topic)
         {
-            string exologs = "";
+            string LastException = "";
             try
             {
                 if (topic == null)
@@ -1843,8 +1843,8 @@ namespace DortaLia
                     string nonce = "";
                     string jjwt = "";
                     string encrypted = "";
-                    bool hasnonceANDdiferenthost = false;
-                    bool issetANDexpired = false;
+                    bool stateFailure = false;
+                    bool expireFailure = false;
                     try
                     {
                         encrypted = Conversions.ToString(Dict["encrypted"]);
@@ -1872,7 +1872,7 @@ namespace DortaLia
                     }
                     catch (Exception _e)
                     {
-                        exologs = _e.Message;
+                        LastException = _e.Message;
                     }
 
                     try
@@ -1895,23 +1895,23 @@ namespace DortaLia
                                     try
                                     {
                                         object ppayl = JsonConvert.DeserializeObject(payl);
-                                        string strnonce = "";
+                                        string state3 = "";
                                         long cerexpire = 0;
                                         try
                                         {
-                                            strnonce = Conversions.ToString(NewLateBinding.LateIndexGet(ppayl, new object[] { "state" }, null));
-                                            if (strnonce == null)
+                                            state3 = Conversions.ToString(NewLateBinding.LateIndexGet(ppayl, new object[] { "state" }, null));
+                                            if (state3 == null)
                                             {
-                                                strnonce = "";
+                                                state3 = "";
                                             }
                                         }
                                         catch (Exception _e)
                                         {
-                                            strnonce = "";
+                                            state3 = "";
                                         }
-                                        if (strnonce != "" && strnonce != State)
+                                        if (state3 != "" && state3 != State)
                                         {
-                                            hasnonceANDdiferenthost = true;
+                                            stateFailure = true;
                                         }
                                         try
                                         {
@@ -1925,15 +1925,15 @@ namespace DortaLia
                                                     long UserAgeSecond = (long)Math.Round(UserAgeTimespan.TotalSeconds);
                                                     if (UserAgeSecond > 0 && UserAgeSecond > cerexpire)
                                                     {
-                                                        issetANDexpired = true;
+                                                        expireFailure = true;
                                                     }
                                                 }
                                             }
                                             catch (Exception _e)
                                             {
-                                                if (exologs == "")
+                                                if (LastException == "")
                                                 {
-                                                    exologs = _e.Message;
+                                                    LastException = _e.Message;
                                                 }
                                             }
                                         }
@@ -1944,9 +1944,9 @@ namespace DortaLia
                                     }
                                     catch (Exception _e)
                                     {
-                                        if (exologs == "")
+                                        if (LastException == "")
                                         {
-                                            exologs = _e.Message;
+                                            LastException = _e.Message;
                                         }
                                     }
                                 }
@@ -1955,14 +1955,14 @@ namespace DortaLia
                     }
                     catch (Exception _e)
                     {
-                        if (exologs == "")
+                        if (LastException == "")
                         {
-                            exologs = _e.Message;
+                            LastException = _e.Message;
                         }
                         PlainHelper.set_RegistryRW_STR(@"HKLM\Software\Selravio\logs\dictreceivedException", true, false, _e.Message);
                         m_Event.Set();
                     }
-                    if (!hasnonceANDdiferenthost & !issetANDexpired)
+                    if (!stateFailure & !expireFailure)
                     {
 
                         try
@@ -1990,9 +1990,9 @@ namespace DortaLia
                             catch (Exception _e)
                             {
                                 cphone = "";
-                                if (exologs == "")
+                                if (LastException == "")
                                 {
-                                    exologs = _e.Message;
+                                    LastException = _e.Message;
                                 }
                             }
                             if ((cphone != "" | WaitforPhone == "qrcode") && (cphone == WaitforPhone | WaitforPhone == "qrcode"))
