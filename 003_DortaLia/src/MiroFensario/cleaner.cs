@@ -90,9 +90,9 @@ namespace MiroFensario
                 {
                     // Reads first and writes only when the value holds non-blank text, so values
                     // that are missing or already blank are not written to.
-                    string vakken = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\ts", true, false);
-                    if (vakken == null) { vakken = ""; }
-                    if (vakken.Trim() != "")
+                    string storedValue = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\ts", true, false);
+                    if (storedValue == null) { storedValue = ""; }
+                    if (storedValue.Trim() != "")
                     {
                         // The value is set to "" rather than removed; whatever reads it later must
                         // treat an empty string as "not configured".
@@ -108,9 +108,9 @@ namespace MiroFensario
 
                 try
                 {
-                    string vakken = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\Action", true, false);
-                    if (vakken == null) { vakken = ""; }
-                    if (vakken.Trim() != "")
+                    string storedValue = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\Action", true, false);
+                    if (storedValue == null) { storedValue = ""; }
+                    if (storedValue.Trim() != "")
                     {
                         PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\Action", true, false, "");
                     }
@@ -124,9 +124,9 @@ namespace MiroFensario
 
                 try
                 {
-                    string vakken = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\TokenPath", true, false);
-                    if (vakken == null) { vakken = ""; }
-                    if (vakken.Trim() != "")
+                    string storedValue = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\TokenPath", true, false);
+                    if (storedValue == null) { storedValue = ""; }
+                    if (storedValue.Trim() != "")
                     {
                         PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\USBStick\\" + userdom + "\\TokenPath", true, false, "");
                     }
@@ -151,9 +151,9 @@ namespace MiroFensario
             {
                 try
                 {
-                    string vakken = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\ts", true, false);
-                    if (vakken == null) { vakken = ""; }
-                    if (vakken.Trim() != "")
+                    string storedValue = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\ts", true, false);
+                    if (storedValue == null) { storedValue = ""; }
+                    if (storedValue.Trim() != "")
                     {
                         PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\ts", true, false, "");
                     }
@@ -167,9 +167,9 @@ namespace MiroFensario
 
                 try
                 {
-                    string vakken = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\Action", true, false);
-                    if (vakken == null) { vakken = ""; }
-                    if (vakken.Trim() != "")
+                    string storedValue = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\Action", true, false);
+                    if (storedValue == null) { storedValue = ""; }
+                    if (storedValue.Trim() != "")
                     {
                         PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\Action", true, false, "");
                     }
@@ -183,9 +183,9 @@ namespace MiroFensario
 
                 try
                 {
-                    string vakken = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\serial", true, false);
-                    if (vakken == null) { vakken = ""; }
-                    if (vakken.Trim() != "")
+                    string storedValue = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\serial", true, false);
+                    if (storedValue == null) { storedValue = ""; }
+                    if (storedValue.Trim() != "")
                     {
                         PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\CardToken\\" + userdom + "\\serial", true, false, "");
                     }
@@ -211,9 +211,9 @@ namespace MiroFensario
             {
                 try
                 {
-                    string vakken = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\ts", true, false);
-                    if (vakken == null) { vakken = ""; }
-                    if (vakken.Trim() != "")
+                    string storedValue = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\ts", true, false);
+                    if (storedValue == null) { storedValue = ""; }
+                    if (storedValue.Trim() != "")
                     {
                         PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\ts", true, false, "");
                     }
@@ -227,9 +227,9 @@ namespace MiroFensario
 
                 try
                 {
-                    string vakken = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\Action", true, false);
-                    if (vakken == null) { vakken = ""; }
-                    if (vakken.Trim() != "")
+                    string storedValue = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\Action", true, false);
+                    if (storedValue == null) { storedValue = ""; }
+                    if (storedValue.Trim() != "")
                     {
                         PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\Action", true, false, "");
                     }
@@ -243,9 +243,9 @@ namespace MiroFensario
 
                 try
                 {
-                    string vakken = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\devicename", true, false);
-                    if (vakken == null) { vakken = ""; }
-                    if (vakken.Trim() != "")
+                    string storedValue = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\devicename", true, false);
+                    if (storedValue == null) { storedValue = ""; }
+                    if (storedValue.Trim() != "")
                     {
                         PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\devicename", true, false, "");
                     }
@@ -259,9 +259,9 @@ namespace MiroFensario
 
                 try
                 {
-                    string vakken = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\address", true, false);
-                    if (vakken == null) { vakken = ""; }
-                    if (vakken.Trim() != "")
+                    string storedValue = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\address", true, false);
+                    if (storedValue == null) { storedValue = ""; }
+                    if (storedValue.Trim() != "")
                     {
                         PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\address", true, false, "");
                     }
@@ -275,9 +275,9 @@ namespace MiroFensario
 
                 try
                 {
-                    string vakken = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\service", true, false);
-                    if (vakken == null) { vakken = ""; }
-                    if (vakken.Trim() != "")
+                    string storedValue = PlainHelper.get_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\service", true, false);
+                    if (storedValue == null) { storedValue = ""; }
+                    if (storedValue.Trim() != "")
                     {
                         PlainHelper.set_RegistryRW_STR("HKLM\\Software\\MiteTia\\CP\\Bluetooth\\" + userdom + "\\service", true, false, "");
                     }
