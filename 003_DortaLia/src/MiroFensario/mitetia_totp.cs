@@ -1326,13 +1326,13 @@ namespace MiroFensario
                                             {
                                                 if (filenam != "")
                                                 {
-                                                    string useoutchekc = Strings.Left(filenam, Strings.Len(filenam) - Strings.Len(ext));
-                                                    if (useoutchekc.Contains("@"))
+                                                    string fileUser = Strings.Left(filenam, Strings.Len(filenam) - Strings.Len(ext));
+                                                    if (fileUser.Contains("@"))
                                                     {
-                                                        useoutchekc = useoutchekc.Replace("@", @"\");
+                                                        fileUser = fileUser.Replace("@", @"\");
                                                     }
                                                     blog = new Dictionary<string, string>();
-                                                    blog = MiteTia_totp.LoadAndDecryptData(useoutchekc, opin);
+                                                    blog = MiteTia_totp.LoadAndDecryptData(fileUser, opin);
                                                     if (blog != null)
                                                     {
                                                         if (blog.Count > 0)
