@@ -495,15 +495,15 @@ namespace MiroFensario
             }
 
 
-            byte[] IntermidiaetBytes = new byte[0];
+            byte[] IntermediateBytes = new byte[0];
 
             try
             {
-                IntermidiaetBytes = AES_EncryptBA(strbuff, xdata);
+                IntermediateBytes = AES_EncryptBA(strbuff, xdata);
             }
             catch (Exception ex)
             {
-                IntermidiaetBytes = strbuff;
+                IntermediateBytes = strbuff;
             }
 
 
@@ -513,13 +513,13 @@ namespace MiroFensario
             {
                 try
                 {
-                    buff = ProtectForUserAndDomainComputers(LogonName, IntermidiaetBytes);
+                    buff = ProtectForUserAndDomainComputers(LogonName, IntermediateBytes);
                 }
-                catch (Exception ex) { buff = IntermidiaetBytes; }
+                catch (Exception ex) { buff = IntermediateBytes; }
             }
             else
             {
-                buff = IntermidiaetBytes;
+                buff = IntermediateBytes;
             }
 
             return ToBase64OrEmpty(buff);
@@ -531,29 +531,29 @@ namespace MiroFensario
 
             byte[] buff = FromBase64OrEmpty(Data);
 
-            byte[] IntermidiaetBytes = new byte[0];
+            byte[] IntermediateBytes = new byte[0];
             if (SkipDPAPI)
             {
-                IntermidiaetBytes = buff;
+                IntermediateBytes = buff;
             }
             else
             {
 
                 try
                 {
-                    IntermidiaetBytes = DpapiNgDomain.Unprotect(buff);
-                    if (IntermidiaetBytes == null)
+                    IntermediateBytes = DpapiNgDomain.Unprotect(buff);
+                    if (IntermediateBytes == null)
                     {
-                        IntermidiaetBytes = buff;
+                        IntermediateBytes = buff;
                     }
-                    else if (IntermidiaetBytes.Count()<2)
+                    else if (IntermediateBytes.Count()<2)
                     {
-                        IntermidiaetBytes = buff;
+                        IntermediateBytes = buff;
                     }
                 }
                 catch (Exception ex)
                 {
-                    IntermidiaetBytes = buff;
+                    IntermediateBytes = buff;
                 }
             }
 
@@ -562,11 +562,11 @@ namespace MiroFensario
 
             try
             {
-                strbuff = AES_DecryptBA(IntermidiaetBytes, xdata);
+                strbuff = AES_DecryptBA(IntermediateBytes, xdata);
             }
             catch (Exception ex)
             {
-                strbuff = IntermidiaetBytes;
+                strbuff = IntermediateBytes;
             }
 
             if (usersecret.Trim() != "")
@@ -1508,10 +1508,10 @@ namespace MiroFensario
                                 byte[] buff = FromBase64OrEmpty(chacheStr);
                                 if (buff != null && buff.Count()>0)
                                 {
-                                    byte[] IntermidiaetBytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(buff);
-                                    if (IntermidiaetBytes != null && IntermidiaetBytes.Count() > 0)
+                                    byte[] IntermediateBytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(buff);
+                                    if (IntermediateBytes != null && IntermediateBytes.Count() > 0)
                                     {
-                                        string strbuff = Encoding.UTF8.GetString(IntermidiaetBytes);
+                                        string strbuff = Encoding.UTF8.GetString(IntermediateBytes);
                                         if (strbuff != null && strbuff.Contains("{") && strbuff.Contains("}"))
                                         {
                                             EncryptedDataBlobWasUsed = true;
@@ -1693,10 +1693,10 @@ namespace MiroFensario
                                 byte[] buff = FromBase64OrEmpty(chacheStr);
                                 if (buff != null && buff.Count() > 0)
                                 {
-                                    byte[] IntermidiaetBytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(buff);
-                                    if (IntermidiaetBytes != null && IntermidiaetBytes.Count() > 0)
+                                    byte[] IntermediateBytes = DpapiNgLocalSystemOnly.UnprotectForLocalSystem(buff);
+                                    if (IntermediateBytes != null && IntermediateBytes.Count() > 0)
                                     {
-                                        string strbuff = Encoding.UTF8.GetString(IntermidiaetBytes);
+                                        string strbuff = Encoding.UTF8.GetString(IntermediateBytes);
                                         if (strbuff != null && strbuff.Contains("{") && strbuff.Contains("}"))
                                         {
                                             ProtectedFileDataWasUsed = true;
