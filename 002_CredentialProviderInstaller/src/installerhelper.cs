@@ -54,50 +54,45 @@ namespace CredentialProviderInstaller
         {
             checked
             {
-                int result;
-                
-                int num = 0;
-                string text = WindowsIdentity.GetCurrent().Name;
-                string text2 = text;
+                int deleted = 0;
+                string fullName = WindowsIdentity.GetCurrent().Name;
+                string userName = fullName;
                 // Keeps the full name when there is no backslash or it is the last character.
-                int num2 = text.IndexOf('\\');
-                if (num2 >= 0 && num2 < text.Length - 1)
+                int backslash = fullName.IndexOf('\\');
+                if (backslash >= 0 && backslash < fullName.Length - 1)
                 {
-                    text2 = text.Substring(num2 + 1);
+                    userName = fullName.Substring(backslash + 1);
                 }
-                RegistryKey registryKey = null;
-                RegistryKey registryKey2 = null;
+                RegistryKey baseKey = null;
+                RegistryKey cardTokenKey = null;
                 try
                 {
-                    registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                    baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                     // The 64-bit view is opened and WOW6432Node is named in the path, so the same
                     // 32-bit branch is reached whether this process runs as 32-bit or 64-bit.
-                    registryKey2 = registryKey.OpenSubKey("SOFTWARE\\WOW6432Node\\MiteTia\\CP\\CardToken", true);
-                    if (registryKey2 == null)
+                    cardTokenKey = baseKey.OpenSubKey("SOFTWARE\\WOW6432Node\\MiteTia\\CP\\CardToken", true);
+                    if (cardTokenKey == null)
                     {
-                        result = 0;
-                        return result;
+                        return 0;
                     }
-                    string[] subKeyNames = registryKey2.GetSubKeyNames();
-                    int num3 = 0;
-                    string[] array = subKeyNames;
-                    for (int i = 0; i < array.Length; i++)
+                    string[] subKeyNames = cardTokenKey.GetSubKeyNames();
+                    int checkedKeys = 0;
+                    foreach (string subKeyName in subKeyNames)
                     {
-                        string text3 = array[i];
-                        num3++;
+                        checkedKeys++;
                         // Only the first 1000 subkeys are checked; any after that are left in
                         // place.
-                        if (num3 > 1000)
+                        if (checkedKeys > 1000)
                         {
                             break;
                         }
-                        if (string.Equals(text3, text2, StringComparison.OrdinalIgnoreCase) || text3.StartsWith(text2 + "@", StringComparison.OrdinalIgnoreCase) || string.Equals(text3, text, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(subKeyName, userName, StringComparison.OrdinalIgnoreCase) || subKeyName.StartsWith(userName + "@", StringComparison.OrdinalIgnoreCase) || string.Equals(subKeyName, fullName, StringComparison.OrdinalIgnoreCase))
                         {
                             try
                             {
                                 // Passing false means no exception if the key is already gone.
-                                registryKey2.DeleteSubKeyTree(text3, false);
-                                num++;
+                                cardTokenKey.DeleteSubKeyTree(subKeyName, false);
+                                deleted++;
                             }
                             catch (Exception ex) { ProjectData.SetProjectError(ex); ProjectData.ClearProjectError(); }
                         }
@@ -106,12 +101,10 @@ namespace CredentialProviderInstaller
                 finally
                 {
                     // Closes both keys on every path, including the early return.
-                    if (registryKey2 != null) registryKey2.Close();
-                    if (registryKey != null) registryKey.Close();
+                    if (cardTokenKey != null) cardTokenKey.Close();
+                    if (baseKey != null) baseKey.Close();
                 }
-                result = num;
-                
-                return result;
+                return deleted;
             }
         }
 
