@@ -84,9 +84,10 @@ namespace Tests
             Assert.Equal("", new oidcauth().DecryptWithMobile(oidc["mobile"], oidc["pin"], oidc["token"]));
         }
 
-        // The phone answers first with an expired token, then with a good one: only the good one raises ResultDict.
+        // The phone answers first with an expired token, then with one signed by another key, then with a good one:
+        // only the good one raises ResultDict.
         [Fact]
-        public void AQrRequestAnsweredByThePhoneRaisesResultDictButNotForAnExpiredToken()
+        public void AQrRequestAnsweredByThePhoneRaisesResultDictButNotForAnExpiredOrWronglySignedToken()
         {
             string topic = "", pin = "815", state = Guid.NewGuid().ToString("N");
             Bitmap qr = oidchelper.get_QRCodeBMP(ref topic, ref pin, state, "", "code", state, "Windows Login", "https://server", "openid", "", "code", "");
@@ -98,6 +99,11 @@ namespace Tests
             phone.Lifetime = -600;
             Assert.True(phone.Scan(qr));
             phone.Lifetime = 300;
+            byte[] phoneKey = phone.D, otherX = null, otherY = null, otherKey = null, otherPublic = null;
+            JoseHelper.GenerateECCKeys(ref otherX, ref otherY, ref otherKey, ref otherPublic);
+            phone.D = otherKey;
+            Assert.True(phone.Scan(qr));
+            phone.D = phoneKey;
             Assert.True(phone.Scan(qr));
 
             Dictionary<string, object> result = null;

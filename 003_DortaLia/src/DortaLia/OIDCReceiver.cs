@@ -189,6 +189,7 @@ namespace DortaLia
                     string encrypted = "";
                     bool stateFailure = false;
                     bool expireFailure = false;
+                    bool signatureFailure = false;
                     try
                     {
                         encrypted = Conversions.ToString(Dict["encrypted"]);
@@ -229,7 +230,7 @@ namespace DortaLia
                                 string jwtkeys = "";
                                 byte[] signbyte = null;
 
-                                jose.ValidateToken(jwt, ref valid, ref payload, ref header, ref keyId, ref nonce5, ref sign, jwtkeys, ref signbyte);
+                                signatureFailure = !jose.ValidateToken(jwt, ref valid, ref payload, ref header, ref keyId, ref nonce5, ref sign, jwtkeys, ref signbyte);
 
                                 if (payload != null && payload != "")
                                 {
@@ -299,7 +300,7 @@ namespace DortaLia
 
                         PlainHelper.set_RegistryRW_STR("HKLM\\Software\\Selravio\\logs\\dictreceivedException", true, false, myException.Message);
                     }
-                    if (!stateFailure && !expireFailure)
+                    if (!stateFailure && !expireFailure && !signatureFailure)
                     {
                         try
                         {

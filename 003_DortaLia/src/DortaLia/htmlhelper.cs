@@ -229,10 +229,10 @@ namespace DortaLia
                 if (mAuthId != "" & phoneNumber != "" & CodeBApp != "" && IsPlainName(mAuthId) && IsPlainName(phoneNumber) && IsPlainName(CodeBApp))
                 {
                     var _testValue = "";
-                    // The cache key is the three values joined, trimmed and lower-cased. For
-                    // example, "A1", "sms" and "123" become "a1sms123". Different splits of the
-                    // same characters share a key.
-                    ckey = (mAuthId + CodeBApp + phoneNumber).Trim().ToLower();
+                    // The cache key is the three values joined by a slash, which no plain name
+                    // holds, trimmed and lower-cased. For example, "A1", "sms" and "123" become
+                    // "a1/sms/123".
+                    ckey = (mAuthId + "/" + CodeBApp + "/" + phoneNumber).Trim().ToLower();
                     try
                     {
                         // A failed cache read counts as a miss and falls through to the file
